@@ -1,0 +1,15 @@
+using System.Collections.Generic;
+using ShopwareConnector.ShopwareApi.v6.Models.Shopware.Error;
+
+namespace ShopwareConnector.ShopwareApi.v6
+{
+    /// <summary>
+    /// Shape of single-record responses. Fields absent from the JSON stay null or 0.
+    /// </summary>
+    public class BaseSingleResponse<TModel>
+    {
+        public TModel data;
+        public int total;
+        public List<Error> errors;
+    }
+}

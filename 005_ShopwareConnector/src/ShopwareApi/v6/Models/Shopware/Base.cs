@@ -1,0 +1,9 @@
+namespace ShopwareConnector.ShopwareApi.v6.Models.Shopware
+{
+    /// <summary>
+    /// Empty common root of all shop models.
+    /// </summary>
+    public class Base
+    {
+    }
+}

@@ -1,0 +1,37 @@
+namespace CSVConnector.Models.CSV
+{
+    /// <summary>
+    /// One supplier row of the CSV import, all columns as raw text. Under CsvHelper's default
+    /// mapping the property names serve as column headers.
+    /// </summary>
+    public class Lieferant
+    {
+
+        public string ImportKennung { get; set; }
+
+        public string Name { get; set; }
+        
+        public string KennungMarke { get; set; }
+        
+        public string FreiFeld1 { get; set; }
+        
+        public string FreiFeld2 { get; set; }
+        
+        public string FreiFeld3 { get; set; }
+        
+        public string FreiFeld4 { get; set; }
+        
+        public string FreiFeld5 { get; set; }
+        
+        public string FreiFeld6 { get; set; }
+        
+        public string FreiFeld7 { get; set; }
+        
+        public string FreiFeld8 { get; set; }
+        
+        public string FreiFeld9 { get; set; }
+        
+        public string FreiFeld10 { get; set; }
+
+    }
+}

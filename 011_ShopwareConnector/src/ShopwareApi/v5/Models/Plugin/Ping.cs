@@ -1,0 +1,9 @@
+namespace ShopwareConnector.ShopwareApi.v5.Models.Plugin
+{
+	/// <summary>
+	/// Has no fields. Ping.Add posts null rather than an instance.
+	/// </summary>
+	public class Ping
+	{
+	}
+}
