@@ -1,3 +1,4 @@
+using System;
 using System.ComponentModel;
 using DbUp.Engine.Output;
 
@@ -12,19 +13,32 @@ namespace WartungsModul
         {
             this.backgroundWorker = backgroundWorker;
         }
-        public void WriteError(string format, params object[] args)
+        public void LogError(string format, params object[] args)
         {
             backgroundWorker.ReportProgress(0, string.Format(format, args));
         }
 
-        public void WriteInformation(string format, params object[] args)
+        public void LogError(Exception ex, string format, params object[] args)
+        {
+            backgroundWorker.ReportProgress(0, string.Format(format, args) + "\n" + ex.Message);
+        }
+
+        public void LogInformation(string format, params object[] args)
         {
             backgroundWorker.ReportProgress(0, string.Format(format, args));
         }
 
-        public void WriteWarning(string format, params object[] args)
+        public void LogWarning(string format, params object[] args)
         {
             backgroundWorker.ReportProgress(0, string.Format(format, args));
+        }
+
+        public void LogTrace(string format, params object[] args)
+        {
+        }
+
+        public void LogDebug(string format, params object[] args)
+        {
         }
     }
 }

@@ -182,7 +182,7 @@ namespace WartungsModul
             bitteWartenComputer.Hide();
             if (mitSystem)
             {
-                Process my_process = Process.Start(Path.Combine(instOrdner, "WartungsModul.exe"), "y42 \"" + Datenverzeichnis.Pfad + "\\\" \"" + instOrdner + "\\\" " + "update-db");
+                Process my_process = Process.Start(Path.Combine(instOrdner, "WartungsModul.exe"), "y42 \"" + Datenverzeichnis.Pfad + "\\\" \"" + instOrdner.TrimEnd('\\') + "\\\\\" " + "update-db");
                 my_process.WaitForExit();
                 using (var con = new Npgsql.NpgsqlConnection(DB.ConnectionString))
                 {

@@ -16,6 +16,13 @@ namespace brideTor {
             }
         }
 
+        public static string SafeSubstring(this string value, int start, int length) {
+            if(value == null || start >= value.Length) {
+                return value == null ? null : "";
+            }
+            return value.Substring(start, Math.Min(length, value.Length - start));
+        }
+
         public static bool Greater(this string value, string comp) {
             return (String.Compare(value, comp) == 1);
         }

@@ -49,7 +49,6 @@ namespace brideTor {
             if(String.IsNullOrEmpty(encryptedText)) return "";
             try {
                 using(var aesAlg = Aes.Create()) {
-                    aesAlg.Padding = PaddingMode.Zeros;
                     aesAlg.Key = ErstelleSchluessel();
                     aesAlg.IV = InitialisiereVector();
                     MemoryStream ms = new MemoryStream();

@@ -161,7 +161,7 @@ namespace brideTor {
             return Option.LeseOption("zaltetixSystem.Shutdown", AktBenutzer.Id, AktComputer.Id, "", "0") == "1";
         }
 
-        public static bool IstConnectorUser(bool mitMeldung) {
+        public static bool IstConnectorUser(bool mitMeldung = false) {
             string idBenutzer = Option.LeseOption("zaltetixSystem.ConnectorUser", "");
             bool istConnectorUser;
             if(String.IsNullOrWhiteSpace(idBenutzer)) {

@@ -141,7 +141,7 @@ namespace brideTor.MsgDialoge
                     conn.Open();
                     // ILIKE compares case-insensitively, so a stored number in different casing
                     // still counts as present.
-                    using (var cmd = new NpgsqlCommand("select 1 as existiert from fenvitec.lizenzen where (nummer ILIKE @nummer)", conn))
+                    using (var cmd = new NpgsqlCommand("select 1 as existiert from y42.lizenzen where (nummer ILIKE @nummer)", conn))
                     {
                         cmd.Parameters.AddWithValue("@nummer", lizenz_daten.Nummer);
                         // ExecuteScalar yields null when no row matches, which Convert.ToInt32

@@ -268,7 +268,7 @@ namespace brideTor.Models.Std
             // gives a different value. Id, the timestamps, the import fields, VarianteVonId and
             // Varianten are not included. Steuersatz is included, so a new tax rate taking effect
             // changes the checksum even if the row itself is unchanged.
-            return Tools.CreateMD5(
+            return brideTor.Tools.CreateMD5(
                 this.HauptlieferantId.ToString() + "|" +
                 this.MarkeId.ToString() + "|" +
                 this.Artikelnummer + "|" +
@@ -332,7 +332,7 @@ namespace brideTor.Models.Std
                 // one that started most recently. Example: rates starting in 2019 and 2021 with a
                 // later one still ahead: the 2021 rate is returned.
                 Steuersatz steuersatz = DBConnection.GetList<Models.Std.Steuersatz>(
-                    $"where kennung = @kennung AND gueltig_ab <= fenvitec.utc_now() ORDER BY gueltig_ab DESC",
+                    $"where kennung = @kennung AND gueltig_ab <= y42.utc_now() ORDER BY gueltig_ab DESC",
                     new {kennung = steuersatzKennung}
                     ).FirstOrDefault();
 

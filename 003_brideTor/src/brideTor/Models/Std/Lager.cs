@@ -127,7 +127,7 @@ namespace brideTor.Models.Std
 
 		private string MD5Daten()
 		{
-			return Tools.CreateMD5(Name + "|" + Bemerkung + "|" + HatAutomatik.ToString() + "|" + Script);
+			return brideTor.Tools.CreateMD5(Name + "|" + Bemerkung + "|" + HatAutomatik.ToString() + "|" + Script);
 		}
 	}
 

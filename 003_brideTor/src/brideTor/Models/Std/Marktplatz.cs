@@ -264,7 +264,7 @@ namespace brideTor.Models.Std
 
 		private string MD5Daten()
 		{
-			return Tools.CreateMD5(Name + "|" + Bemerkung + "|" + PreislisteId.ToString() + "|" + Preisliste2Id.ToString() + "|" + Preisliste3Id.ToString() + "|" + Preisliste4Id.ToString() + "|" + Preisliste5Id.ToString() + "|" + LagerId.ToString() + "|" + Lager2Id.ToString() + "|" + Lager3Id.ToString() + "|" + Lager4Id.ToString() + "|" + Lager5Id.ToString() + "|" + ScriptKategorien);
+			return brideTor.Tools.CreateMD5(Name + "|" + Bemerkung + "|" + PreislisteId.ToString() + "|" + Preisliste2Id.ToString() + "|" + Preisliste3Id.ToString() + "|" + Preisliste4Id.ToString() + "|" + Preisliste5Id.ToString() + "|" + LagerId.ToString() + "|" + Lager2Id.ToString() + "|" + Lager3Id.ToString() + "|" + Lager4Id.ToString() + "|" + Lager5Id.ToString() + "|" + ScriptKategorien);
 		}
 
 

@@ -116,7 +116,7 @@ namespace brideTor.Models.Std
 
 		private string MD5Daten()
 		{
-			return Tools.CreateMD5(Name + "|" + Bemerkung + "|" + HatAutomatik.ToString() + "|" + Script + "|" + IstBrutto.ToString());
+			return brideTor.Tools.CreateMD5(Name + "|" + Bemerkung + "|" + HatAutomatik.ToString() + "|" + Script + "|" + IstBrutto.ToString());
 		}
 
 		/// <summary>
