@@ -269,7 +269,7 @@ namespace SelectlineConnector.Worker
                     // Per quantity, only the rows with the latest VonDatum (compared at minute
                     // precision) are kept. ToDictionary throws if two different prices remain for
                     // the same quantity.
-                    var artikelPreise = mssqlcon.Query<ArtikelPreis>(@"SELECT DISTINCT ap1.Menge as mengeBis, ap1.Preis, ap1.VonDatum FROM ARPREIS ap1 WHERE ap1.Artikelnummer = @Artikelnummer AND FORMAT(CAST(ap1.VonDatum as datetime), 'yyyy-MM-dd hh:mm') = (SELECT FORMAT(CAST(MAX(ap2.VonDatum) as datetime), 'yyyy-MM-dd hh:mm') FROM ARPReis ap2 WHERE ap2.Artikelnummer = @Artikelnummer AND ap1.Menge = ap2.Menge) ORDER BY ap1.VonDatum", new { Artikelnummer = PreisArtikelNummer }).ToDictionary(pair => pair.mengeBis, pair => pair.preis);
+                    var artikelPreise = mssqlcon.Query<Models.ArtikelPreis>(@"SELECT DISTINCT ap1.Menge as mengeBis, ap1.Preis, ap1.VonDatum FROM ARPREIS ap1 WHERE ap1.Artikelnummer = @Artikelnummer AND FORMAT(CAST(ap1.VonDatum as datetime), 'yyyy-MM-dd hh:mm') = (SELECT FORMAT(CAST(MAX(ap2.VonDatum) as datetime), 'yyyy-MM-dd hh:mm') FROM ARPReis ap2 WHERE ap2.Artikelnummer = @Artikelnummer AND ap1.Menge = ap2.Menge) ORDER BY ap1.VonDatum", new { Artikelnummer = PreisArtikelNummer }).ToDictionary(pair => pair.mengeBis, pair => pair.preis);
                     var preislistenLieferant = new SortedDictionary<float, float>(artikelPreise);
 
                     // SelectLine-Artikelrabatte
