@@ -240,10 +240,21 @@ namespace SelectlineConnector.HauptDialog
             timer_artikeldaten.Value = Settings.TimerImportArtikel;
             timer_bestellimport.Value = Settings.TimerExportBestellungen;
 
+            matching_optionen_emailadresse.IsChecked = Settings.MatchingOptionEMailAdresse;
+            matching_optionen_firma.IsChecked = Settings.MatchingOptionFirma;
+            matching_optionen_name.IsChecked = Settings.MatchingOptionName;
+            matching_optionen_adresse.IsChecked = Settings.MatchingOptionAdresse;
+            bestellungs_optionen_ueberschreiben.IsChecked = Settings.BestellungsOptionenUeberschreiben;
+            bestellungs_optionen_verwerfen.IsChecked = Settings.BestellungsOptionenVerwerfen;
+            bestellungs_optionen_neu.IsChecked = Settings.BestellungsOptionenNeu;
+            belegtyp_kennung.Text = Settings.Belegtypkennung;
+
             if (Settings.Mandant != null)
             {
                 mandant_aktuell_label.Content = $"Aktueller Mandant: {Settings.Mandant}";
             }
+
+            mssql_windows_auth.IsChecked = Settings.SqlWindowsAuth;
 
             // With Windows authentication the user and password fields are left empty.
             if (!Settings.SqlWindowsAuth)
@@ -366,19 +377,19 @@ namespace SelectlineConnector.HauptDialog
             {
                 con.Open();
 
-                // Only rows whose custom_daten_konfig equals "SelectlineConnector" are removed.
+                // Only rows whose import_kennung equals "SelectlineConnector" are removed.
                 // Each call is its own statement with no surrounding transaction, so an exception
                 // partway through leaves the earlier tables already deleted.
-                con.DeleteList<brideTor.Models.Std.Marke>(new { custom_daten_konfig = "SelectlineConnector" });
-                con.DeleteList<brideTor.Models.Std.Lieferant>(new { custom_daten_konfig = "SelectlineConnector" });
-                con.DeleteList<brideTor.Models.Std.Artikel>(new { custom_daten_konfig = "SelectlineConnector" });
-                con.DeleteList<brideTor.Models.Std.ArtikelLieferantR>(new { custom_daten_konfig = "SelectlineConnector" });
-                con.DeleteList<brideTor.Models.Std.Lager>(new { custom_daten_konfig = "SelectlineConnector" });
-                con.DeleteList<brideTor.Models.Std.ArtikelLagerR>(new { custom_daten_konfig = "SelectlineConnector" });
-                con.DeleteList<brideTor.Models.Std.Preisliste>(new { custom_daten_konfig = "SelectlineConnector" });
-                con.DeleteList<brideTor.Models.Std.ArtikelPreislisteR>(new { custom_daten_konfig = "SelectlineConnector" });
-                con.DeleteList<brideTor.Models.Std.Marktplatz>(new { custom_daten_konfig = "SelectlineConnector" });
-                con.DeleteList<brideTor.Models.Std.Steuersatz>(new { custom_daten_konfig = "SelectlineConnector" });
+                con.DeleteList<brideTor.Models.Std.Marke>(new { import_kennung = "SelectlineConnector" });
+                con.DeleteList<brideTor.Models.Std.Lieferant>(new { import_kennung = "SelectlineConnector" });
+                con.DeleteList<brideTor.Models.Std.Artikel>(new { import_kennung = "SelectlineConnector" });
+                con.DeleteList<brideTor.Models.Std.ArtikelLieferantR>(new { import_kennung = "SelectlineConnector" });
+                con.DeleteList<brideTor.Models.Std.Lager>(new { import_kennung = "SelectlineConnector" });
+                con.DeleteList<brideTor.Models.Std.ArtikelLagerR>(new { import_kennung = "SelectlineConnector" });
+                con.DeleteList<brideTor.Models.Std.Preisliste>(new { import_kennung = "SelectlineConnector" });
+                con.DeleteList<brideTor.Models.Std.ArtikelPreislisteR>(new { import_kennung = "SelectlineConnector" });
+                con.DeleteList<brideTor.Models.Std.Marktplatz>(new { import_kennung = "SelectlineConnector" });
+                con.DeleteList<brideTor.Models.Std.Steuersatz>(new { import_kennung = "SelectlineConnector" });
 
                 MessageBox.Show("Sämtliche vom SelectlineConnector verwaltete Daten wurde erfolgreich aus dem System gelöscht.", "Verwaltete Daten löschen", MessageBoxButton.OK, MessageBoxImage.Asterisk);
                 return;

@@ -299,7 +299,7 @@ namespace SelectlineConnector.Worker
                                 kunde = new SelectlineKunde();
                             }
 
-                            if (kundenVorhanden == 0)
+                            if (kundenVorhanden == 0 || Settings.BestellungsOptionenNeu)
                             {
                                 // MAX on a text column compares strings, not numbers, so "K9"
                                 // ranks above "K10" and the next number is derived from "K9". If
@@ -355,7 +355,7 @@ namespace SelectlineConnector.Worker
                             bool nichtImportieren = false;
                             // A customer that was not found is always inserted with the newly
                             // computed number. A customer that was found is inserted again under
-                            // Neu, but keeps the number read from the database. Under
+                            // Neu, with a newly computed number as well. Under
                             // Ueberschreiben it is updated. Otherwise the stored customer is left
                             // as it is.
                             if (kundenVorhanden == 0)
