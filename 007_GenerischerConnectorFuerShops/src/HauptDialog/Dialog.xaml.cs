@@ -436,6 +436,7 @@ namespace GenerischerConnectorFuerShops.HauptDialog
                     {
                         MessageBox.Show("Beim Versuch, mit den eingegebenen Zugangsdaten eine Verbindung zu Ihrem Internet-Server aufzubauen ist ein Fehler aufgetreten.\n\nBitte überprüfen Sie Ihre Einstellungen", "Fehler beim Verbindungsaufbau", MessageBoxButton.OK, MessageBoxImage.Error);
                         SetzeFocus(1, bestelldaten_host);
+                        return;
                     };
                 }
 

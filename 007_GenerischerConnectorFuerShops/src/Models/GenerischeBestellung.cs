@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using brideTor.Models.Std;
 
 namespace GenerischerConnectorFuerShops.Models
 {

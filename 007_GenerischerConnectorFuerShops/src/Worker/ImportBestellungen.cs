@@ -209,7 +209,7 @@ namespace GenerischerConnectorFuerShops.Worker
                                         string marktplatzBestellnummer = order.SelectSingleNode("PurchaseOrderNumber").InnerText.Trim();
                                         string bestelltAm = order.SelectSingleNode("OrderDate").InnerText.Trim();
 
-                                        if (connectionTools.GetList<Bestellung>("where id_marktplatz = @idm and marktplatz_bestellnummer = @mpnr", new { idm = shopConnectorMarktplatz.Id, mpnr = importId }).FirstOrDefault() == null)
+                                        if (connectionTools.GetList<Bestellung>("where id_marktplatz = @idm and marktplatz_bestellnummer = @mpnr", new { idm = shopConnectorMarktplatz.Id, mpnr = marktplatzBestellnummer }).FirstOrDefault() == null)
                                         {
                                             // Es existiert noch nicht
                                             // Wir holen die Bestellung
@@ -257,7 +257,7 @@ namespace GenerischerConnectorFuerShops.Worker
                                                 deliver.Plz = adressNode.SelectSingleNode("Zip") != null ? adressNode.SelectSingleNode("Zip").InnerText.Trim() : null;
                                                 deliver.Stadt = adressNode.SelectSingleNode("City") != null ? adressNode.SelectSingleNode("City").InnerText.Trim() : null;
                                                 deliver.Land = adressNode.SelectSingleNode("Country") != null ? adressNode.SelectSingleNode("Country").InnerText.Trim() : null;
-                                                deliver.EMail = adressNode.SelectSingleNode("EMail") != null ? adressNode.SelectSingleNode("EMail").InnerText.Trim() : null;
+                                                deliver.EMail = adressNode.SelectSingleNode("Email") != null ? adressNode.SelectSingleNode("Email").InnerText.Trim() : null;
                                                 deliver.Telefon = adressNode.SelectSingleNode("Phone") != null ? adressNode.SelectSingleNode("Phone").InnerText.Trim() : null;
 
                                                 // Rechnungs-Addresse
@@ -334,7 +334,7 @@ namespace GenerischerConnectorFuerShops.Worker
                                                     ZahlungTransaktionskennung = "",
 
                                                     Kommentar = deliverNote,
-                                                    Portokosten = Convert.ToDecimal(shippingFee),
+                                                    Portokosten = Convert.ToDecimal(shippingFee, CultureInfo.InvariantCulture),
 
                                                     Versandart = shippingMethod
                                                 };
