@@ -44,6 +44,7 @@ namespace WinSCP
         public string Password { get; set; }
         public TimeSpan Timeout { get; set; } = TimeSpan.FromSeconds(15);
         public FtpSecure FtpSecure { get; set; }
+        /// <summary>SSH.NET nimmt ohne eigene Prüfung jeden Host-Schlüssel an, wie WinSCP mit diesem Schalter.</summary>
         public bool GiveUpSecurityAndAcceptAnySshHostKey { get; set; }
     }
 
