@@ -169,9 +169,11 @@ namespace DorlaBex.Worker
 
                         #pragma warning disable CS8179
                         // distinct yields each order once, even if several of its positions are
-                        // still open.
-                        using (NpgsqlCommand ncArtikel = new NpgsqlCommand("select distinct b.id from std.bestellungen b, std.bestellpositionen bp where b.id = bp.id_bestellung and bp.in_wws_exportiert_am IS NULL", connectionMain))
+                        // still open. Only positions of this module count, as only those are
+                        // exported and stamped below.
+                        using (NpgsqlCommand ncArtikel = new NpgsqlCommand("select distinct b.id from std.bestellungen b, std.bestellpositionen bp where b.id = bp.id_bestellung and bp.in_wws_exportiert_am IS NULL and bp.artikel_import_kennung = @aik", connectionMain))
                         {
+                            ncArtikel.Parameters.AddWithValue("@aik", BCSettings.ModulKennungOptionen);
                             NpgsqlDataReader nr = ncArtikel.ExecuteReader();
                             int zaehler = 0;
                             while (nr.Read())
@@ -231,7 +233,7 @@ namespace DorlaBex.Worker
                                 {
                                     // Only positions carrying this module's import code were
                                     // loaded, so positions of other modules in the same order stay
-                                    // unstamped and keep the order in the open query.
+                                    // unstamped.
                                     bp.InWWSExportiertAm = DateTime.UtcNow;
                                     connectionTools.Update(bp);
                                 }

@@ -273,6 +273,11 @@ namespace DorlaBex.Worker
 				if( dbBestellung != null)
 				{
 					// Bestellung gefunden
+					if( dbBestellung.Status_WWS != bestellStatus)
+					{
+						dbBestellung.Status_WWS = bestellStatus;
+						dbBestellung.Status_WWS_geaendertAm = DateTime.UtcNow;
+					}
 					connectionTools.Update( dbBestellung);
 
 					// A status of 1000 or more marks every position of the order as processed in
@@ -914,10 +919,9 @@ namespace DorlaBex.Worker
 		private void DelDaten( string tabelle, DateTime standImportDaten)
 		{
 			
-			// Deletes in batches of at most 5000 ids per statement and repeats until nothing is
-			// removed. The subquery picks the first 5000 ids of the whole table, not only matching
-			// rows, so a pass can delete 0 rows while stale rows with higher ids remain.
-			using( NpgsqlCommand cmd = new NpgsqlCommand( "delete from std." + tabelle + " where import_kennung = @ik and import_stand != @is and id IN (SELECT id FROM std." + tabelle + " ORDER BY id LIMIT 5000)", connectionTools))
+			// Deletes in batches of at most 5000 matching ids per statement and repeats until
+			// nothing is removed.
+			using( NpgsqlCommand cmd = new NpgsqlCommand( "delete from std." + tabelle + " where id IN (SELECT id FROM std." + tabelle + " where import_kennung = @ik and import_stand != @is ORDER BY id LIMIT 5000)", connectionTools))
 			{
 				cmd.Parameters.AddWithValue( "@is", standImportDaten);
 				cmd.Parameters.AddWithValue( "@ik", Settings.ModulKennungOptionen);
