@@ -3,7 +3,7 @@ using System.Windows;
 using Microsoft.Win32;
 using Npgsql;
 using brideTor;
-using static IdealoConnector.ISettings;
+using IdealoConnector.ISettings;
 
 namespace IdealoConnector
 {
@@ -44,16 +44,16 @@ namespace IdealoConnector
             switch (_log.ToLower())
             {
                 case "info":
-                    SimpleLog.SetLogFile(severity: SimpleLog.Severity.Info);
+                    SimpleLog.SetLogFile(minSeverity: SimpleLog.Severity.Info);
                     break;
                 case "warning":
-                    SimpleLog.SetLogFile(severity: SimpleLog.Severity.Warning);
+                    SimpleLog.SetLogFile(minSeverity: SimpleLog.Severity.Warning);
                     break;
                 case "error":
-                    SimpleLog.SetLogFile(severity: SimpleLog.Severity.Error);
+                    SimpleLog.SetLogFile(minSeverity: SimpleLog.Severity.Error);
                     break;
                 default:
-                    SimpleLog.SetLogFile(severity: SimpleLog.Severity.Exception);
+                    SimpleLog.SetLogFile(minSeverity: SimpleLog.Severity.Exception);
                     break;
 
             }

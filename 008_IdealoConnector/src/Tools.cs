@@ -5,7 +5,7 @@
     using Newtonsoft.Json;
     using Npgsql;
     using brideTor.Models.Std;
-    using brideTor.Tools;
+    using static brideTor.Tools;
 
 
     namespace IdealoConnector
@@ -121,9 +121,9 @@
             {
                 /// <summary>
                 /// Import key that identifies the connector's marketplace, warehouse and price
-                /// list; changing it would make the lookups create new records.
+                /// list: the module's key, the same that HandleAlteOptionen gives old records.
                 /// </summary>
-                public const string MARKTPLATZKENNUNG = "IdealoConnector";
+                public static string MARKTPLATZKENNUNG => Settings.ModulKennungOptionen;
             }
         }
     }

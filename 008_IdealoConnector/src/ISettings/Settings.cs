@@ -30,9 +30,10 @@ namespace IdealoConnector.ISettings
         }
 
         /// <summary>
-        /// idealo_sandbox is not stored here and must be set before this is read.
+        /// idealo_sandbox is not stored here and must be set before this is read. The live address can be
+        /// pointed elsewhere by the option .APIAdresse (e.g. at a test server).
         /// </summary>
-        public static string APIAdresse => idealo_sandbox ? "https://orders-sandbox.idealo.com" : "https://orders.idealo.com";
+        public static string APIAdresse => idealo_sandbox ? "https://orders-sandbox.idealo.com" : Option.LeseOption(ModulKennungOptionen + ".APIAdresse", "https://orders.idealo.com");
 
         // clientId für die API-Authorisierung
         public static string ClientId
