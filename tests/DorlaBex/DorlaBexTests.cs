@@ -43,6 +43,7 @@ namespace Tests.DorlaBex
             finally
             {
                 Directory.SetCurrentDirectory(vorher);
+                Directory.Delete(verzeichnis, true);
             }
         }
 
