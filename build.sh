@@ -4,7 +4,7 @@
 set -e
 cd "$(dirname "$0")"
 
-if ! command -v mono >/dev/null || ! ls /usr/lib/postgresql/*/bin/initdb >/dev/null 2>&1 || ! python3 -c 'import pyftpdlib' 2>/dev/null; then
+if ! command -v mono >/dev/null || ! ls /usr/lib/postgresql/*/bin/initdb >/dev/null 2>&1 || ! /usr/bin/python3 -c 'import pyftpdlib' 2>/dev/null; then
     apt-get update -q
     DEBIAN_FRONTEND=noninteractive apt-get install -y -q mono-devel postgresql python3-pyftpdlib
 fi
