@@ -53,8 +53,8 @@ namespace RalvaVik
 				Debuglevel = "Exception";
 			}
 			Y42s.SetLogFile(
-				filepath: Path.Combine(Y42.Datenverzeichnis.Pfad, "Log", Environment.MachineName, "RalvaVik"),
-				quelle: $"_{DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString()}");
+				logDir: Path.Combine(Y42.Datenverzeichnis.Pfad, "Log", Environment.MachineName, "RalvaVik"),
+				postfix: $"_{DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString()}");
 			switch (Debuglevel.ToLower())
 			{
 				case "info":
@@ -207,7 +207,7 @@ namespace RalvaVik
 				"Modul.StarteAktion",
 				Y42.AktBenutzer.Id,
 				Y42.AktComputer.Id,
-				akteur: new Uri(Assembly.GetEntryAssembly().GetName().CodeBase).LocalPath
+				new Uri(Assembly.GetEntryAssembly().GetName().CodeBase).LocalPath
 				);
 			// Writing an empty value acknowledges the request, so the next tick does not open the
 			// settings again.
@@ -218,8 +218,8 @@ namespace RalvaVik
 					"Modul.StarteAktion",
 					Y42.AktBenutzer.Id,
 					Y42.AktComputer.Id,
-					akteur: new Uri(Assembly.GetEntryAssembly().GetName().CodeBase).LocalPath,
-					daten: ""
+					new Uri(Assembly.GetEntryAssembly().GetName().CodeBase).LocalPath,
+					"", 1
 					);
 				OeffneEinstellungen(false);
 			}
