@@ -172,7 +172,7 @@ namespace RalvaVik.HauptDialog
                 // Datum des letzten Imports
                 using (var nCMD = new NpgsqlCommand("select max(import_stand) from std.artikel_lager_r where import_kennung = @k", nc))
                 {
-                    nCMD.Parameters.AddWithValue("@k", Const.IMPORTKENNUNG);
+                    nCMD.Parameters.AddWithValue("@k", Settings.ModulKennungOptionen);
                     object datum = nCMD.ExecuteScalar();
                     // max() over no matching rows returns NULL, which arrives as DBNull, shown as
                     // "---".
@@ -208,7 +208,7 @@ namespace RalvaVik.HauptDialog
             }
             Dispatcher.Invoke(new Action(() =>
             {
-                string zaehler = Option.LeseOption("RalvaVik.ArtikelBestand", "geaendert", "0");
+                string zaehler = Option.LeseOption(Settings.ModulKennungOptionen + ".ArtikelBestand", "geaendert", "0");
                 // The stored counter is text; a non-numeric value makes Convert.ToInt64 throw.
                 artikel_geaendert.Content = Convert.ToInt64(zaehler).ToString("N0");
             }));
@@ -223,7 +223,7 @@ namespace RalvaVik.HauptDialog
             using (var c = new NpgsqlConnection(DB.ConnectionString))
             {
                 c.Open();
-                using (var cmd = new NpgsqlCommand("select id, name from fenvitec.gruppen", c))
+                using (var cmd = new NpgsqlCommand("select id, name from y42.gruppen", c))
                 {
                     using (var r = cmd.ExecuteReader())
                     {
@@ -316,6 +316,11 @@ namespace RalvaVik.HauptDialog
             using (var nc = new NpgsqlConnection(DB.ConnectionString))
             {
                 nc.Open();
+                using (var cmd = new NpgsqlCommand("delete from std.artikel_lager_r where import_kennung = @k; delete from std.lager where import_kennung = @k", nc))
+                {
+                    cmd.Parameters.AddWithValue("@k", Settings.ModulKennungOptionen);
+                    cmd.ExecuteNonQuery();
+                }
                 MessageBox.Show("Sämtliche vom RalvaVik verwaltete Daten wurde erfolgreich aus dem System gelöscht.", "Verwaltete Daten löschen", MessageBoxButton.OK, MessageBoxImage.Information);
             }
         }

@@ -3,6 +3,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using brideTor;
+using RalvaVik.WELRAVIOSettings;
 
 namespace RalvaVik.HauptDialog
 {
@@ -38,9 +39,9 @@ namespace RalvaVik.HauptDialog
 
         private void ZeigeImports()
         {
-            imp_b_g.Content = Convert.ToInt64(Option.LeseOption("RalvaVik.ArtikelBestand", "gesamt", "0")).ToString("N0");
-            imp_b_s.Content = Convert.ToInt64(Option.LeseOption("RalvaVik.ArtikelBestand", "start", "0")).ToString("N0");
-            string uhrzeit = Option.LeseOption("RalvaVik.ArtikelBestand", "zeit", "---");
+            imp_b_g.Content = Convert.ToInt64(Option.LeseOption(Settings.ModulKennungOptionen + ".ArtikelBestand", "gesamt", "0")).ToString("N0");
+            imp_b_s.Content = Convert.ToInt64(Option.LeseOption(Settings.ModulKennungOptionen + ".ArtikelBestand", "start", "0")).ToString("N0");
+            string uhrzeit = Option.LeseOption(Settings.ModulKennungOptionen + ".ArtikelBestand", "zeit", "---");
             // "---" is the default for a missing time and is shown as is; anything else must parse
             // as a date or this throws.
             if (uhrzeit != "---")

@@ -94,9 +94,9 @@ script_bestand.Text +
                     // tabs.
                     errorText = errorText.Replace("RalvaVik.Models.CsvArtikel", "CSVDaten");
                     errorText = errorText.Replace("brideTor.Models.Std.Artikel", "Y42Artikel");
-                    // Subtracting 7 maps the line back to the admin's text; changing the template
+                    // Subtracting 8 maps the line back to the admin's text; changing the template
                     // header above the inserted script changes this offset.
-                    fehler += "Zeile: " + (s.Line - 7) + " Spalte: " + s.Column + " Fehler: " + s.ErrorNumber + "\n" + errorText + "\n\n";
+                    fehler += "Zeile: " + (s.Line - 8) + " Spalte: " + s.Column + " Fehler: " + s.ErrorNumber + "\n" + errorText + "\n\n";
                 }
                 MessageBox.Show("In Ihrem Bestands-Skript wurde mindestens ein Fehler gefunden:\n\n" + fehler, "Skript-Fehler gefunden", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
