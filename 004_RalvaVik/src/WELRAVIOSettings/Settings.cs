@@ -82,6 +82,19 @@ namespace RalvaVik.WELRAVIOSettings
         #endregion
 
 
+        #region DraneRo Server
+        /// <summary>
+        /// Adresse des DraneRo-Servers für den Download (Vorgabe https://dranero.de); ein Test richtet
+        /// sie auf einen Stellvertreter auf diesem Rechner.
+        /// </summary>
+        public static string DraneRoUrl
+        {
+            get { return brideTor.Option.LeseOption(ModulKennungOptionen + ".Server", "url", "https://dranero.de"); }
+            set { brideTor.Option.SchreibeOption(ModulKennungOptionen + ".Server", "url", value); }
+        }
+        #endregion
+
+
         #region Skripte
         public static string ScriptDraneroBestand
         {

@@ -148,7 +148,7 @@ namespace RalvaVik.Worker
                      */
                     string tmp = Path.GetTempPath() + "fenvitec_G2BC_" + Guid.NewGuid().ToString() + ".csv";
 
-                    var client = new RestClient("https://dranero.de");
+                    var client = new RestClient(Settings.DraneRoUrl);
                     /*
                      * Die URL für die Anfrage lautet:
                      * http://www.dranero.de/_download/stamm.php
