@@ -1,6 +1,4 @@
 using System;
-using System.Diagnostics;
-using System.IO;
 using System.Threading;
 using System.Windows.Threading;
 using brideTor;
@@ -13,7 +11,7 @@ namespace Tests.RalvaVik
 {
     /// <summary>
     /// Der Bestandsimport von RalvaVik.exe, wie MainWindow ihn anlegt (new ImportArtikelBestand() auf einem Thread mit
-    /// laufendem Dispatcher), gegen den Stellvertreter des DraneRo-Downloads (stubs/DraneRo/stamm.py).
+    /// laufendem Dispatcher), gegen den Stellvertreter des DraneRo-Downloads (stubs/DraneRoDownload).
     /// </summary>
     [Collection("DB")]
     public class ImportArtikelBestandTests
@@ -24,10 +22,9 @@ namespace Tests.RalvaVik
         public void Import_schreibt_den_Bestand_bekannter_EANs_ins_DraneRo_Lager()
         {
             long a = NeuerArtikel("4260700000011"), b = NeuerArtikel("4260700000028");
-            string liste = Path.GetTempFileName();
             // die Zeile mit unbekannter EAN fuellt die Liste ueber die Mindestgroesse von 2 MiB Zeichen
-            File.WriteAllText(liste, Kopf + Zeile("4260700000011", "5") + Zeile("4260700000028", "3") + Zeile("4260700000035", "9", new string('x', 2 * 1024 * 1024)));
-            MitStellvertreterUndWorker(56700, liste, () =>
+            string fuellung = Zeile("4260700000035", "9", new string('x', 2 * 1024 * 1024));
+            MitStellvertreterUndWorker(56700, Kopf + Zeile("4260700000011", "5") + Zeile("4260700000028", "3") + fuellung, draneRo =>
             {
                 Warte(() => Zaehler("start") == "1" && Frei());
                 Assert.Equal(5m, Bestand(a));
@@ -36,7 +33,7 @@ namespace Tests.RalvaVik
                     "where l.import_kennung = @k and l.import_id = 'master'", ("@k", Settings.ModulKennungOptionen)));
 
                 // naechster Lauf: b fehlt in der Liste, seine Verknuepfung wird geloescht
-                File.WriteAllText(liste, Kopf + Zeile("4260700000011", "7") + Zeile("4260700000035", "9", new string('x', 2 * 1024 * 1024)));
+                draneRo.Liste = Kopf + Zeile("4260700000011", "7") + fuellung;
                 Option.LoescheOption(Settings.ModulKennungOptionen + ".ImportArtikelBestand.LetzterImport");
                 Warte(() => Zaehler("start") == "2" && Frei());
             });
@@ -51,12 +48,10 @@ namespace Tests.RalvaVik
         public void Zu_kleiner_Download_wird_abgewiesen_und_gemeldet()
         {
             long a = NeuerArtikel("4260700000042");
-            string liste = Path.GetTempFileName();
-            File.WriteAllText(liste, Kopf + Zeile("4260700000042", "4"));
             string sql = "select count(*) from y42.nachrichten where betreff = 'Problem beim Holen der Bestands-Daten von DraneRo aufgetreten' " +
                 "and nachricht like '%zu wenig Daten%'";
             long vorher = (long)Datenbank.Wert(sql);
-            MitStellvertreterUndWorker(56701, liste, () => Warte(() => (long)Datenbank.Wert(sql) > vorher && Frei()));
+            MitStellvertreterUndWorker(56701, Kopf + Zeile("4260700000042", "4"), draneRo => Warte(() => (long)Datenbank.Wert(sql) > vorher && Frei()));
             Assert.Null(Bestand(a));
             Assert.Equal("0", Zaehler("start"));
         }
@@ -104,9 +99,10 @@ namespace Tests.RalvaVik
         }
 
         /// <summary>
-        /// Richtet die Einstellungen auf den Stellvertreter aus, startet ihn und den Worker und fuehrt dann pruefung aus.
+        /// Richtet die Einstellungen auf den Stellvertreter aus, der die liste liefert, startet den Worker wie MainWindow
+        /// und fuehrt dann pruefung aus.
         /// </summary>
-        static void MitStellvertreterUndWorker(int port, string liste, Action pruefung)
+        static void MitStellvertreterUndWorker(int port, string liste, Action<DraneRoDownload.DraneRoDownload> pruefung)
         {
             Settings.WELRAVIOId = "kd-4711";
             Settings.WELRAVIOToken = "tk-0815";
@@ -115,14 +111,6 @@ namespace Tests.RalvaVik
             Settings.ScriptDraneroBestand = "bestand = int.Parse(csvDaten.AufLager);";
             Option.LoescheOption(Settings.ModulKennungOptionen + ".ImportArtikelBestand.LetzterImport");
 
-            string skript = new Uri(typeof(ImportArtikelBestandTests).Assembly.CodeBase).LocalPath;
-            while (!File.Exists(Path.Combine(skript, "stubs", "DraneRo", "stamm.py")))
-            {
-                skript = Path.GetDirectoryName(skript);
-            }
-            var server = Process.Start(new ProcessStartInfo("python3",
-                $"\"{Path.Combine(skript, "stubs", "DraneRo", "stamm.py")}\" --port {port} --datei \"{liste}\" --id kd-4711 --token tk-0815 --passwort geheim")
-                { UseShellExecute = false, RedirectStandardOutput = true });
             Dispatcher dispatcher = null;
             var thread = new Thread(() =>
             {
@@ -130,20 +118,19 @@ namespace Tests.RalvaVik
                 dispatcher = Dispatcher.CurrentDispatcher;
                 Dispatcher.Run();
             });
-            try
+            using (var draneRo = new DraneRoDownload.DraneRoDownload($"http://127.0.0.1:{port}/", "kd-4711", "tk-0815", "geheim") { Liste = liste })
             {
-                Assert.Equal("bereit", server.StandardOutput.ReadLine());
                 thread.Start();
-                pruefung();
-            }
-            finally
-            {
-                Warte(() => dispatcher != null || !thread.IsAlive);
-                dispatcher?.InvokeShutdown();
-                thread.Join();
-                server.Kill();
-                server.WaitForExit();
-                File.Delete(liste);
+                try
+                {
+                    pruefung(draneRo);
+                }
+                finally
+                {
+                    Warte(() => dispatcher != null || !thread.IsAlive);
+                    dispatcher?.InvokeShutdown();
+                    thread.Join();
+                }
             }
         }
     }
