@@ -11,15 +11,101 @@ using System.Windows.Threading;
 using brideTor;
 using System.Threading;
 using Microsoft.Win32;
+using KontrollZentrum.Worker;
 
 namespace KontrollZentrum
 {
 	public partial class MainWindow : Window
 	{
 		private readonly Mutex mutex;
+		/// <summary>
+		/// Start-up in fixed order: connect, log, single instance, reset what the last run left set,
+		/// own ping, then timers, tray icon, menus and the system-wide monitoring.
+		/// </summary>
 		public MainWindow()
 		{
 			InitializeComponent();
+
+			//Ungültigen zaltetix-Start verhindern (das Kontrollzentrum bestimmt das Datenverzeichnis selbst)
+			if (!Zaltetix.VerbindeMitSystem(true))
+			{
+				KOTools.ModulHandling.BeendeModul();
+			}
+
+			//Aktivierung evtl. eingeschaltetes SimpleLog
+			string kennung = Tools.CreateMD5(AppDomain.CurrentDomain.BaseDirectory);
+			string debugLevel = (string)Registry.GetValue("HKEY_CURRENT_USER\\Software\\JalneTor\\zaltetix\\Module\\" + kennung, "DebugLevel", null);
+			if (debugLevel == null)
+			{
+				Registry.SetValue("HKEY_CURRENT_USER\\Software\\JalneTor\\zaltetix\\Module\\" + kennung, "DebugLevel", "Exception");
+				debugLevel = "Exception";
+			}
+			SimpleLog.SetLogFile(Path.Combine(Datenverzeichnis.Pfad, "Log", Environment.MachineName, "KontrollZentrum"), null, "_" + DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
+			switch (debugLevel.ToLower())
+			{
+				case "info":
+					SimpleLog.SetLogFile(minSeverity: SimpleLog.Severity.Info);
+					break;
+				case "warning":
+					SimpleLog.SetLogFile(minSeverity: SimpleLog.Severity.Warning);
+					break;
+				case "error":
+					SimpleLog.SetLogFile(minSeverity: SimpleLog.Severity.Error);
+					break;
+				default:
+					SimpleLog.SetLogFile(minSeverity: SimpleLog.Severity.Exception);
+					break;
+			}
+			SimpleLog.Info("Loging aktiviert: level=" + debugLevel);
+
+			//Ab hier können auch unbehandelte Ausnahmen geloggt werden
+			((App)Application.Current).DispatcherUnhandledException += ((App)Application.Current).OnDispatcherUnhandledException;
+
+			//Mehrfachstart abblocken
+			mutex = new Mutex(true, "{6E0D3B57-2C1A-4F0E-9B8D-7A5C4E3F2A19}" + Tools.CreateMD5(DB.ConnectionStringOhneAuth));
+			if (mutex.WaitOne(TimeSpan.Zero, true))
+			{
+				mutex.ReleaseMutex();
+			}
+			else
+			{
+				KOTools.ModulHandling.BeendeModul();
+			}
+
+			//Zurücksetzen, was das letzte Beenden gesetzt hat (Shutdown, Restart, eigene Sperrdatei)
+			KOTools.ModulHandling.SetzeSystemZurueck();
+
+			KOTools.ModulHandling.InitialisiereModul();
+			pid = System.Diagnostics.Process.GetCurrentProcess().Id.ToString();
+			notificationManager = new NotificationManager();
+
+			dispatcherCheckModule.Tick += DispatcherCheckModule_Tick;
+			dispatcherCheckModule.Interval = new TimeSpan(0, 0, 30);
+			dispatcherCheckNachrichten.Tick += DispatcherCheckNachrichten_Tick;
+			dispatcherCheckNachrichten.Interval = new TimeSpan(0, 0, 10);
+			dispatcherCheckUpdates.Tick += DispatcherCheckUpdates_Tick;
+			dispatcherCheckUpdates.Interval = new TimeSpan(1, 0, 0);
+			dispatcherCheckAktion.Tick += DispatcherCheckAktion_Tick;
+			dispatcherCheckAktion.Interval = new TimeSpan(0, 0, 1);
+			dispatcherRaeumeAuf.Tick += DispatcherLoescheTempDaten_Tick;
+			dispatcherRaeumeAuf.Interval = new TimeSpan(0, 10, 0);
+			dispatcherMonitoreModule.Tick += DispatcherMonitoreModule_Tick;
+			dispatcherMonitoreModule.Interval = new TimeSpan(0, 1, 0);
+
+			ErstelleNotifyIcon();
+			FuelleFenster();
+
+			dispatcherCheckModule.Start();
+			dispatcherCheckNachrichten.Start();
+			dispatcherCheckUpdates.Start();
+			dispatcherCheckAktion.Start();
+			dispatcherRaeumeAuf.Start();
+			dispatcherMonitoreModule.Start();
+
+			//Systemweite Überwachung (läuft nur im ältesten Kontrollzentrum weiter)
+			new Monitoring();
+
+			Loaded += InitialisiereShutdownBlocker;
 		}
 
 		[DllImport("user32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
@@ -67,7 +153,7 @@ namespace KontrollZentrum
 			set
 			{
 				idLetzteBearbeiteteNachricht = value;
-				_ = Option.SchreibeOption("KontrollZentrum.NachrichtGelesen", AktBenutzer.Id, 0, "id", value.ToString());
+				Option.SchreibeOption("KontrollZentrum.NachrichtGelesen", AktBenutzer.Id, 0, "id", value.ToString());
 			}
 		}
 
@@ -87,10 +173,10 @@ namespace KontrollZentrum
 		protected override void OnClosing(System.ComponentModel.CancelEventArgs e)
 		{
 			dispatcherCheckModule.Stop();
-			dispatcherCheckNachrichten.Start();
-			dispatcherCheckUpdates.Start();
-			dispatcherCheckAktion.Start();
-			dispatcherRaeumeAuf.Start();
+			dispatcherCheckNachrichten.Stop();
+			dispatcherCheckUpdates.Stop();
+			dispatcherCheckAktion.Stop();
+			dispatcherRaeumeAuf.Stop();
 
 			Option.SchreibeOption("zaltetixSystem.Shutdown", AktBenutzer.Id, AktComputer.Id, "", "1");
 			ModuleBeenden dlgXX = new();
@@ -187,7 +273,7 @@ namespace KontrollZentrum
 					// The separator is appended so the hashed text matches the form of
 					// BaseDirectory, which ends in a separator. Without it, no key would match.
 					string subKey = Tools.CreateMD5(x + Path.DirectorySeparatorChar);
-					string registryMD5Exe = (string)Microsoft.Win32.Registry.GetValue(@"HKEY_CURRENT_USER\Software\Nordlicht Software\zaltetix\Module\" + subKey, "zaltetix-Kontrollzentrum", null);
+					string registryMD5Exe = (string)Microsoft.Win32.Registry.GetValue(@"HKEY_CURRENT_USER\Software\Nordwind Software\zaltetix\Module\" + subKey, "zaltetix-Kontrollzentrum", null);
 
 					// Rows whose executable is missing, or whose registry fingerprint differs, are
 					// deleted from the database on a second connection. The first connection is
@@ -268,6 +354,8 @@ namespace KontrollZentrum
 						if (Zaltetix.IstConnectorUser(false))
 						{
 							StarteProzessEinmalig(exe);
+							// Ab jetzt überwacht dieses Kontrollzentrum den Connector (DispatcherMonitoreModule_Tick, Monitoring)
+							KOTools.ModulHandling.SetzePidKontrollzentrum(Convert.ToInt32(dr["id"]), pid);
 						}
 					}
 				}
@@ -861,13 +949,9 @@ namespace KontrollZentrum
 				_ = Directory.CreateDirectory(tempVz);
 				Tools.DirectoryCopy(AppDomain.CurrentDomain.BaseDirectory, tempVz, true);
 
+				// The data directory ends with a backslash; doubled before the closing quote it stays
+				// one backslash in the argument.
 				string vz = Datenverzeichnis.Pfad;
-				// A trailing backslash is stripped because the argument format below adds one
-				// again.
-				if (vz[vz.Length - 1] == '\\')
-				{
-					vz = vz.Remove(vz.Length - 1);
-				}
 				_ = System.Diagnostics.Process.Start(Path.Combine(tempVz, "Restart.exe"), "y42 \"" + vz + "\\\" \"" + AppDomain.CurrentDomain.BaseDirectory + "\\\" restart");
 				this.Close();
 			}

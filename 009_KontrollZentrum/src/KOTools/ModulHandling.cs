@@ -1,5 +1,8 @@
 using System;
+using System.IO;
 using System.Windows;
+using brideTor;
+using Npgsql;
 using Application = System.Windows.Forms.Application;
 
 namespace KontrollZentrum.KOTools
@@ -31,6 +34,37 @@ namespace KontrollZentrum.KOTools
 
             // Ends the process in every case, whether or not the ping was running.
             Environment.Exit(0);  // dieses Programm beenden
+        }
+
+        /// <summary>
+        /// Takes back at start what this control centre set when it last ended and nothing else
+        /// resets: its zaltetixSystem.Shutdown (OnClosing), its zaltetixSystem.Restart (update,
+        /// maintenance mode, restart) and its lock files. Datenverzeichnis.InitDatenverzeichnis has
+        /// already let through only the user who wrote an existing lock.
+        /// </summary>
+        public static void SetzeSystemZurueck()
+        {
+            Option.SchreibeOption("zaltetixSystem.Shutdown", AktBenutzer.Id, AktComputer.Id, "", "0");
+            Option.SchreibeOption("zaltetixSystem.Restart", AktBenutzer.Id, AktComputer.Id, "", "0");
+            File.Delete(Path.Combine(Datenverzeichnis.Pfad, "y42.lock"));
+            File.Delete(Path.Combine(Datenverzeichnis.Pfad, "y42-wartung.lock"));
+        }
+
+        /// <summary>
+        /// Marks a connector row as started and watched by the control centre with this process id.
+        /// </summary>
+        public static void SetzePidKontrollzentrum(int idModul, string pid)
+        {
+            using (NpgsqlConnection conn = new NpgsqlConnection(DB.ConnectionString))
+            {
+                conn.Open();
+                using (NpgsqlCommand cmd = new NpgsqlCommand("update y42.module set pid_kontrollzentrum = @pid where id = @idm", conn))
+                {
+                    cmd.Parameters.AddWithValue("@pid", pid);
+                    cmd.Parameters.AddWithValue("@idm", idModul);
+                    cmd.ExecuteNonQuery();
+                }
+            }
         }
     }
 }
