@@ -6,7 +6,7 @@ using Npgsql;
 using Microsoft.Win32;
 using System.Windows.Threading;
 using brideTor;
-using ShopwareApi.v6;
+using ShopwareConnector.ShopwareApi.v6;
 using ShopwareConnector.SCSettings;
 using ShopwareConnector.HauptDialog;
 using ShopwareConnector.MsgDialoge;
@@ -115,16 +115,16 @@ namespace ShopwareConnector
       switch (loglevel.ToLower())
       {
         case "info":
-          SimpleLog.SetLogFile(logLevel: SimpleLog.Severity.Info);
+          SimpleLog.SetLogFile(minSeverity: SimpleLog.Severity.Info);
           break;
         case "warning":
-          SimpleLog.SetLogFile(logLevel: SimpleLog.Severity.Warning);
+          SimpleLog.SetLogFile(minSeverity: SimpleLog.Severity.Warning);
           break;
         case "error":
-          SimpleLog.SetLogFile(logLevel: SimpleLog.Severity.Error);
+          SimpleLog.SetLogFile(minSeverity: SimpleLog.Severity.Error);
           break;
         default:
-          SimpleLog.SetLogFile(logLevel: SimpleLog.Severity.Exception);
+          SimpleLog.SetLogFile(minSeverity: SimpleLog.Severity.Exception);
           break;
       }
       SimpleLog.Info($"Loging aktiviert: level={loglevel}", true);
@@ -340,7 +340,7 @@ namespace ShopwareConnector
                                          AktComputer.Id,
                                          new Uri(System.Reflection.Assembly.GetEntryAssembly().GetName().CodeBase).LocalPath,
                                          "",
-                                         gueltigBis: 1);
+                                         minuten: 1);
         OeffneEinstellungen();
       }
 

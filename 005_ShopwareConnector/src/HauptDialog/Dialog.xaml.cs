@@ -245,7 +245,7 @@ namespace ShopwareConnector.HauptDialog
                 // Datenquelle öffnen
                 conn.Open();
 
-                using (Npgsql.NpgsqlCommand cmd = new Npgsql.NpgsqlCommand("select id, name from fenvitec.gruppen", conn))
+                using (Npgsql.NpgsqlCommand cmd = new Npgsql.NpgsqlCommand("select id, name from y42.gruppen", conn))
                 using (Npgsql.NpgsqlDataReader reader = cmd.ExecuteReader())
                 {
                     while (reader.Read())
@@ -368,11 +368,11 @@ namespace ShopwareConnector.HauptDialog
             {
                 conn.Open();
 
-                // Only the master marketplace entry whose Pfad equals the module key is used.
+                // Only the master marketplace entry whose ImportKennung equals the module key is used.
                 brideTor.Models.Std.Marktplatz mp = conn.GetList<brideTor.Models.Std.Marktplatz>(new
                 {
-                    Pfad = SCSettings.Settings.ModulKennungOptionen,
-                    IstMaster = "master"
+                    ImportKennung = SCSettings.Settings.ModulKennungOptionen,
+                    ImportId = "master"
                 }).FirstOrDefault();
 
                 if (mp != null)

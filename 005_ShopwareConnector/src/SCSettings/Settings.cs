@@ -68,9 +68,9 @@ namespace ShopwareConnector.SCSettings
           // reads return the stored text.
           skript =
 @"// Den Warnhinweis in die Beschreibung mit aufnehmen, damit er angezeigt werden kann.
-if (!String.IsNullOrWhiteSpace(swArtikel.customFields.sytavik_y42_artikel_warnhinweis))
+if (!String.IsNullOrWhiteSpace(swArtikel.customFields.muv_y42_artikel_warnhinweis))
 {
-  swArtikel.description += ""<br><br>"" + swArtikel.customFields.sytavik_y42_artikel_warnhinweis;
+  swArtikel.description += ""<br><br>"" + swArtikel.customFields.muv_y42_artikel_warnhinweis;
 }
 ";
           Option.SchreibeOption($"{ModulKennungOptionen}.ArtikelExport.Skript", skript);

@@ -129,7 +129,7 @@ namespace ShopwareConnector.Worker
                         if (Zaltetix.TesteSystemAufShutdown()) { this.timerWorker.Stop(); return; }
                         LogMsg = "";
 
-                        Marktplatz marktplatz = Tools.ShopConnectorMarktplatz();
+                        Marktplatz marktplatz = SCTools.Tools.ShopConnectorMarktplatz();
                         // The resolver depends on the marketplace id and must be set before any
                         // SimpleCRUD GetList, Get or Insert in this run.
                         SimpleCRUD.SetTableNameResolver(new SimpleCrudResolver(marktplatz.Id));
@@ -205,6 +205,7 @@ namespace ShopwareConnector.Worker
                                 // and positions commit together, or are rolled back together, so a
                                 // failed order leaves no partial rows and is retried next run.
                                 NpgsqlTransaction transaction = connectionMain.BeginTransaction();
+                                bool gespeichert = false;
                                 try
                                 {
                                     SimpleLog.Info("Import Bestellungen: Erstelle Header für Bestellung " + order.orderNumber, true);
@@ -346,11 +347,11 @@ namespace ShopwareConnector.Worker
 
 
                                         // Handelt es sich um eine Vorbestell-Order?
-                                        if (thisOrderItem.payload.customFields.sytavik_y42_artikel_vorbestellbar)
+                                        if (thisOrderItem.payload.customFields.muv_y42_artikel_vorbestellbar)
                                         {
                                             // Setze neuen Preis aus den CustomFields
-                                            if (thisOrderItem.payload.customFields.sytavik_y42_artikel_vorbestellbar_preis != null && thisOrderItem.payload.customFields.sytavik_y42_artikel_vorbestellbar_preis > 0)
-                                                thisOrderItem.unitPrice = thisOrderItem.payload.customFields.sytavik_y42_artikel_vorbestellbar_preis.Value;
+                                            if (thisOrderItem.payload.customFields.muv_y42_artikel_vorbestellbar_preis != null && thisOrderItem.payload.customFields.muv_y42_artikel_vorbestellbar_preis > 0)
+                                                thisOrderItem.unitPrice = thisOrderItem.payload.customFields.muv_y42_artikel_vorbestellbar_preis.Value;
                                         }
 
                                         Bestellposition newPosition = new Bestellposition
@@ -385,6 +386,7 @@ namespace ShopwareConnector.Worker
                                     // Commit
                                     SimpleLog.Info("Import Bestellungen: Schreibe Bestellung " + orderDetail.orderNumber + " in DB", true);
                                     transaction.Commit();
+                                    gespeichert = true;
 
                                     // Status changes happen only after the commit, so the shop
                                     // never marks an order as being processed when it is not
@@ -401,7 +403,10 @@ namespace ShopwareConnector.Worker
                                 catch (Exception ex2)
                                 {
                                     Log(ex2.Message);
-                                    transaction.Rollback();
+                                    // After the commit only the shop's state change failed; the order
+                                    // stays stored and there is nothing to roll back.
+                                    if (!gespeichert)
+                                        transaction.Rollback();
                                 }
                             }
                         }

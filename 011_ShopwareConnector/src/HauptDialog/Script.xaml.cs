@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using ShopwareConnector.SCSettings;
 using System.CodeDom.Compiler;
-using ShopwareConnector.ShopwareApi.v5.Models.Shopware.Article;
 
 namespace ShopwareConnector.HauptDialog
 {
@@ -14,7 +13,7 @@ namespace ShopwareConnector.HauptDialog
         public Script()
         {
             Handbuch = "admin";
-            HilfeDatei = "artikel-import-skript-csv";
+            HilfeDatei = "artikel-export-skript";
             InitializeComponent();
             InitDialog();
 
@@ -39,27 +38,8 @@ namespace ShopwareConnector.HauptDialog
             {
                 // The user's text becomes the body of BearbeiteShopwareArtikel, between a fixed
                 // header and the closing "return swArtikel". The script can therefore use zaehler,
-                // y42Artikel, swArtikel and Log.
-                CSScript.Evaluator.LoadCode(@"
-            using System;
-            // Die Klasse MUSS public sein, sonst kann unsere Script-Enginge nicht darauf zugreifen!
-            public class Script
-            {
-                public ShopwareConnector.ShopwareApi.v5.Models.Shopware.Article.Article BearbeiteShopwareArtikel(int zaehler, brideTor.Models.Std.Artikel y42Artikel, ShopwareConnector.ShopwareApi.v5.Models.Shopware.Article.Article swArtikel)
-                {
-" + script_y42_sw.Text + @"
-                    return swArtikel;
-                }
-                
-                public string LogMsg {get;set;}
-                private void Log(string text)
-                {
-                    /*
-                     * Einfach nur den String zum Log hinzufügen
-                     */     
-                    LogMsg += text + ""\n\n"";
-                }
-            }");
+                // y42Artikel, swArtikel, preis, referenzPreis, lagerBestand and Log.
+                CSScript.Evaluator.LoadCode(Skripte.ExportArtikel.HEADER_ARTIKEL_EXPORT + script_y42_sw.Text + Skripte.ExportArtikel.FOOTER_ARTIKEL_EXPORT);
             }
 
             catch (csscript.CompilerException compilerException)
@@ -88,12 +68,12 @@ namespace ShopwareConnector.HauptDialog
                     // The long type names in compiler messages are shortened to the names the
                     // script author sees.
                     var t = message.ErrorText
-                              .Replace("ShopwareConnector.ShopwareApi.v5.Models.Shopware.Article.Article", "ShopwareArtikel")
+                              .Replace("ShopwareConnector.ShopwareApi.v6.Models.Shopware.Product.Product", "ShopwareArtikel")
                               .Replace("brideTor.Models.Std.Artikel", "Y42Artikel");
 
-                    // Seven wrapper lines come before the user's text, so the user's first line is
-                    // compiled as line 8. For example, compiler line 12 is reported as line 5.
-                    meldung += "Zeile: " + (message.Line-7) + " Spalte: " + message.Column + " Fehler: " + message.ErrorNumber + "\n" + t + "\n\n";
+                    // Nine wrapper lines come before the user's text, so the user's first line is
+                    // compiled as line 10. For example, compiler line 14 is reported as line 5.
+                    meldung += "Zeile: " + (message.Line-9) + " Spalte: " + message.Column + " Fehler: " + message.ErrorNumber + "\n" + t + "\n\n";
                 }
 
                 MessageBox.Show("In Ihrem Artikelexport Skript wurde mindestens ein Fehler gefunden:\n\n" + meldung, "Skript-Fehler gefunden", MessageBoxButton.OK, MessageBoxImage.Asterisk);
