@@ -100,7 +100,7 @@ namespace CSVConnector
             //Den Top-Exception-Hanlder setzen
             ((App)Application.Current).DispatcherUnhandledException += ((App)Application.Current).OnDispatcherUnhandledException;
             //Falls das System noch initialisiert werden muss, beenden
-            if (Zaltetix.InitialisierungBenoetigt())
+            if (Zaltetix.HandleSetup())
             {
                 ModulHandling.BeendeModul();
             }
@@ -284,7 +284,7 @@ namespace CSVConnector
             {
                 // Uses the same key, user, computer and executable path as the read above, so the
                 // entry that requested setup is the one rewritten before the window opens.
-                brideTor.TempDaten.SchreibeDaten("Modul.StarteAktion", brideTor.AktBenutzer.Id, brideTor.AktComputer.Id, new Uri(Assembly.GetEntryAssembly().GetName().CodeBase).LocalPath);
+                brideTor.TempDaten.SchreibeDaten("Modul.StarteAktion", brideTor.AktBenutzer.Id, brideTor.AktComputer.Id, new Uri(Assembly.GetEntryAssembly().GetName().CodeBase).LocalPath, "", 1);
                 //Einstellungsfenster aufrufen
                 OeffneEinstellungen();
             }

@@ -10,6 +10,11 @@ namespace CSVConnector.CCSettings
             get { return "zaltetix für CSV-Dateien"; }
         }
 
+        public static string ModulKennungOptionen
+        {
+            get { return "CSVConnector"; }
+        }
+
         public static bool IstInitialisiert
         {
             // Any stored value other than "1", including a missing option, reads as false.

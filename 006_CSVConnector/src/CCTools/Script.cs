@@ -37,7 +37,7 @@ namespace CSVConnector.CCTools
             // Die Klasse MUSS public sein, sonst kann unsere Script-Enginge nicht darauf zugreifen!
             public class Script
             {
-                public CSVConnector.Models.CSV.Artikel BearbeiteArtikel(int zaehler, CSVConnector.Models.CSV.Artikel csvArtikel, brideTor.Models.Artikel y42Artikel, brideTor.Models.Artikel refArtikel)
+                public CSVConnector.Models.CSV.Artikel BearbeiteArtikel(int zaehler, CSVConnector.Models.CSV.Artikel csvArtikel, brideTor.Models.Std.Artikel y42Artikel, brideTor.Models.Std.Artikel refArtikel)
                 {
 ";
         /// <summary>
@@ -65,7 +65,7 @@ namespace CSVConnector.CCTools
             // Die Klasse MUSS public sein, sonst kann unsere Script-Enginge nicht darauf zugreifen!
             public class Script
             {
-                public brideTor.Models.Artikel BearbeiteArtikel(int zaehler, brideTor.Models.Artikel artikelNeu, brideTor.Models.Artikel artikelAlt, brideTor.Models.Artikel refArtikel)
+                public brideTor.Models.Std.Artikel BearbeiteArtikel(int zaehler, brideTor.Models.Std.Artikel artikelNeu, brideTor.Models.Std.Artikel artikelAlt, brideTor.Models.Std.Artikel refArtikel)
                 {
 ";
         public const string FOOTER_ARTIKEL_Y42 = @"
@@ -87,7 +87,7 @@ namespace CSVConnector.CCTools
             // Die Klasse MUSS public sein, sonst kann unsere Script-Enginge nicht darauf zugreifen!
             public class Script
             {
-                public CSVConnector.Models.CSV.Marke BearbeiteMarke(int zaehler, CSVConnector.Models.CSV.Marke csvMarke, brideTor.Models.Marke y42Marke)
+                public CSVConnector.Models.CSV.Marke BearbeiteMarke(int zaehler, CSVConnector.Models.CSV.Marke csvMarke, brideTor.Models.Std.Marke y42Marke)
                 {
 ";
         public const string FOOTER_MARKEN_CSV = @"
@@ -110,7 +110,7 @@ namespace CSVConnector.CCTools
             // Die Klasse MUSS public sein, sonst kann unsere Script-Enginge nicht darauf zugreifen!
             public class Script
             {
-                public brideTor.Models.Marke BearbeiteMarke(int zaehler, brideTor.Models.Marke markeNeu, brideTor.Models.Marke markeAlt)
+                public brideTor.Models.Std.Marke BearbeiteMarke(int zaehler, brideTor.Models.Std.Marke markeNeu, brideTor.Models.Std.Marke markeAlt)
                 {
 ";
         public const string FOOTER_MARKEN_Y42 = @"
@@ -132,7 +132,7 @@ namespace CSVConnector.CCTools
             // Die Klasse MUSS public sein, sonst kann unsere Script-Enginge nicht darauf zugreifen!
             public class Script
             {
-                public CSVConnector.Models.CSV.Lieferant BearbeiteLieferant(int zaehler, CSVConnector.Models.CSV.Lieferant csvLieferant, brideTor.Models.Lieferant y42Lieferant)
+                public CSVConnector.Models.CSV.Lieferant BearbeiteLieferant(int zaehler, CSVConnector.Models.CSV.Lieferant csvLieferant, brideTor.Models.Std.Lieferant y42Lieferant)
                 {
 ";
         public const string FOOTER_LIEFERANTEN_CSV = @"
@@ -155,7 +155,7 @@ namespace CSVConnector.CCTools
             // Die Klasse MUSS public sein, sonst kann unsere Script-Enginge nicht darauf zugreifen!
             public class Script
             {
-                public brideTor.Models.Lieferant BearbeiteLieferant(int zaehler, brideTor.Models.Lieferant lieferantNeu, brideTor.Models.Lieferant lieferantAlt)
+                public brideTor.Models.Std.Lieferant BearbeiteLieferant(int zaehler, brideTor.Models.Std.Lieferant lieferantNeu, brideTor.Models.Std.Lieferant lieferantAlt)
                 {
 ";
         public const string FOOTER_LIEFERANTEN_Y42 = @"

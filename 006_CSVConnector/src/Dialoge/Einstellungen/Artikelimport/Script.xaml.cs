@@ -44,7 +44,7 @@ namespace CSVConnector.Dialoge.Einstellungen.Artikelimport
             // Die Klasse MUSS public sein, sonst kann unsere Script-Enginge nicht darauf zugreifen!
             public class Script
             {
-                public CSVConnector.Models.CSV.Artikel BearbeiteArtikel(int zaehler, CSVConnector.Models.CSV.Artikel csvArtikel, brideTor.Models.Artikel y42Artikel, brideTor.Models.Artikel refArtikel)
+                public CSVConnector.Models.CSV.Artikel BearbeiteArtikel(int zaehler, CSVConnector.Models.CSV.Artikel csvArtikel, brideTor.Models.Std.Artikel y42Artikel, brideTor.Models.Std.Artikel refArtikel)
                 {
 " + script_csv.Text + @"
                     return csvArtikel;
@@ -83,7 +83,7 @@ namespace CSVConnector.Dialoge.Einstellungen.Artikelimport
                 {
                     // Full type names are shortened to the names the user sees in the dialog's
                     // hint text.
-                    var error_txt = error.ErrorText.Replace("CSVConnector.Models.CSV.Artikel", "CSVArtikel").Replace("brideTor.Models.Artikel", "Y42Artikel");
+                    var error_txt = error.ErrorText.Replace("CSVConnector.Models.CSV.Artikel", "CSVArtikel").Replace("brideTor.Models.Std.Artikel", "Y42Artikel");
                     // The snippet starts on line 8 of the generated source, after the blank first
                     // line and the six wrapper lines, so subtracting 7 gives the line the user
                     // typed. For example, generated line 9 is shown as "Zeile: 2". If the wrapper
@@ -105,7 +105,7 @@ namespace CSVConnector.Dialoge.Einstellungen.Artikelimport
             // Die Klasse MUSS public sein, sonst kann unsere Script-Enginge nicht darauf zugreifen!
             public class Script
             {
-                public brideTor.Models.Artikel BearbeiteArtikel(int zaehler, brideTor.Models.Artikel artikelNeu, brideTor.Models.Artikel artikelAlt, brideTor.Models.Artikel refArtikel)
+                public brideTor.Models.Std.Artikel BearbeiteArtikel(int zaehler, brideTor.Models.Std.Artikel artikelNeu, brideTor.Models.Std.Artikel artikelAlt, brideTor.Models.Std.Artikel refArtikel)
                 {
 " + script_y42.Text + @"
                     return artikelNeu;
@@ -137,7 +137,7 @@ namespace CSVConnector.Dialoge.Einstellungen.Artikelimport
                 var error_text = "";
                 foreach (System.CodeDom.Compiler.CompilerError error in errors)
                 {
-                    var error_txt = error.ErrorText.Replace("brideTor.Models.Artikel", "Y42Artikel");
+                    var error_txt = error.ErrorText.Replace("brideTor.Models.Std.Artikel", "Y42Artikel");
                     error_text += "Zeile: " + (error.Line - 7) + " Spalte: " + error.Column + " Fehler: " + error.ErrorNumber + "\n" + error_txt + "\n\n";
                 }
 

@@ -60,7 +60,7 @@ namespace CSVConnector.Dialoge.Einstellungen.Lieferantenimport
             // Die Klasse MUSS public sein, sonst kann unsere Script-Enginge nicht darauf zugreifen!
             public class Script
             {
-                public CSVConnector.Models.CSV.Lieferant BearbeiteLieferant(int zaehler, CSVConnector.Models.CSV.Lieferant csvLieferant, brideTor.Models.Lieferant y42Lieferant)
+                public CSVConnector.Models.CSV.Lieferant BearbeiteLieferant(int zaehler, CSVConnector.Models.CSV.Lieferant csvLieferant, brideTor.Models.Std.Lieferant y42Lieferant)
                 {
 " + this.script_csv.Text + @"
                     return csvLieferant;
@@ -101,7 +101,7 @@ namespace CSVConnector.Dialoge.Einstellungen.Lieferantenimport
                 {
                     // Full type names are shortened to the names users know from the script
                     // editor.
-                    string err = error.ErrorText.Replace("CSVConnector.Models.CSV.Lieferant", "CSVLieferant").Replace("brideTor.Models.Lieferant", "Y42Lieferant");
+                    string err = error.ErrorText.Replace("CSVConnector.Models.CSV.Lieferant", "CSVLieferant").Replace("brideTor.Models.Std.Lieferant", "Y42Lieferant");
                     // Subtracting 7 removes the wrapper lines above the user code, so line 8 of
                     // the compiled source reports as line 1.
                     str += "Zeile: " + (error.Line - 7) + " Spalte: " + error.Column + " Fehler: " + error.ErrorNumber + "\n" + err + "\n\n";
@@ -122,7 +122,7 @@ namespace CSVConnector.Dialoge.Einstellungen.Lieferantenimport
             // Die Klasse MUSS public sein, sonst kann unsere Script-Enginge nicht darauf zugreifen!
             public class Script
             {
-                public brideTor.Models.Lieferant BearbeiteLieferant(int zaehler, brideTor.Models.Lieferant lieferantNeu, brideTor.Models.Lieferant lieferantAlt)
+                public brideTor.Models.Std.Lieferant BearbeiteLieferant(int zaehler, brideTor.Models.Std.Lieferant lieferantNeu, brideTor.Models.Std.Lieferant lieferantAlt)
                 {
 " + this.script_y42.Text + @"
                     return lieferantNeu;
@@ -160,7 +160,7 @@ namespace CSVConnector.Dialoge.Einstellungen.Lieferantenimport
                 {
                     // Line numbers again start 7 lines into the wrapper, the same as the first
                     // script.
-                    string err = error.ErrorText.Replace("brideTor.Models.Lieferant", "Y42Lieferant");
+                    string err = error.ErrorText.Replace("brideTor.Models.Std.Lieferant", "Y42Lieferant");
                     str += "Zeile: " + (error.Line - 7) + " Spalte: " + error.Column + " Fehler: " + error.ErrorNumber + "\n" + err + "\n\n";
                 }
                 MessageBox.Show("In Ihrem zaltetix-Lieferanten Skript wurde mindestens ein Fehler gefunden:\n\n" + str,

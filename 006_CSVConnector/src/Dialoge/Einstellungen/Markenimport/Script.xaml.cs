@@ -60,7 +60,7 @@ namespace CSVConnector.Dialoge.Einstellungen.Markenimport
             // Die Klasse MUSS public sein, sonst kann unsere Script-Enginge nicht darauf zugreifen!
             public class Script
             {
-                public CSVConnector.Models.CSV.Marke BearbeiteMarke(int zaehler, CSVConnector.Models.CSV.Marke csvMarke, brideTor.Models.Marke y42Marke)
+                public CSVConnector.Models.CSV.Marke BearbeiteMarke(int zaehler, CSVConnector.Models.CSV.Marke csvMarke, brideTor.Models.Std.Marke y42Marke)
                 {
 " + script_csv.Text + @"
                     return csvMarke;
@@ -100,7 +100,7 @@ namespace CSVConnector.Dialoge.Einstellungen.Markenimport
                 {
                     // Full type names are replaced with the short names shown in the hint text
                     // below the editor.
-                    var newError = error.ErrorText.Replace("CSVConnector.Models.CSV.Marke", "CSVMarke").Replace("brideTor.Models.Marke", "Y42Marke");
+                    var newError = error.ErrorText.Replace("CSVConnector.Models.CSV.Marke", "CSVMarke").Replace("brideTor.Models.Std.Marke", "Y42Marke");
                     // The user's script starts on line 8 of the generated code, so subtracting 7
                     // gives its line number; e.g. compiler line 9 is script line 2. Changing the
                     // wrapper above the script shifts this offset.
@@ -121,7 +121,7 @@ namespace CSVConnector.Dialoge.Einstellungen.Markenimport
             // Die Klasse MUSS public sein, sonst kann unsere Script-Enginge nicht darauf zugreifen!
             public class Script
             {
-                public brideTor.Models.Marke BearbeiteMarke(int zaehler, brideTor.Models.Marke markeNeu, brideTor.Models.Marke markeAlt)
+                public brideTor.Models.Std.Marke BearbeiteMarke(int zaehler, brideTor.Models.Std.Marke markeNeu, brideTor.Models.Std.Marke markeAlt)
                 {
 " + script_y42.Text + @"
                     return markeNeu;
@@ -155,7 +155,7 @@ namespace CSVConnector.Dialoge.Einstellungen.Markenimport
                 var errorString = "";
                 foreach (System.CodeDom.Compiler.CompilerError error in (System.CodeDom.Compiler.CompilerErrorCollection)ex.Data["Errors"])
                 {
-                    var newError = error.ErrorText.Replace("brideTor.Models.Marke", "Y42Marke");
+                    var newError = error.ErrorText.Replace("brideTor.Models.Std.Marke", "Y42Marke");
                     // Same offset of 7 as above, because this wrapper has the same number of lines
                     // before the user's script.
                     errorString += "Zeile: " + (error.Line - 7) + " Spalte: " + error.Column + " Fehler: " + error.ErrorNumber + "\n" + newError + "\n\n";
