@@ -160,7 +160,7 @@ namespace SystemDienste
             // The dialog is modal, so startup pauses here until the user closes it.
             _ = msg.ShowDialog();
 
-            using Npgsql.NpgsqlCommand command2 = new Npgsql.NpgsqlCommand("delete from y42.module where name_exe = 'DorlaBex.exe' and id_computer != @idc", connection);
+            using Npgsql.NpgsqlCommand command2 = new Npgsql.NpgsqlCommand("delete from y42.module where name_exe = 'SystemDienste.exe' and id_computer != @idc", connection);
             command2.Parameters.AddWithValue("@idc", AktComputer.Id);
             _ = command2.ExecuteNonQuery();
         }

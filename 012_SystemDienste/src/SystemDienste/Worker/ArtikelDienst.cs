@@ -956,16 +956,12 @@ namespace SystemDienste.Worker
                                     {
                                         Log("Das Automatik-Skript zum Berechnen der Automatik-Preislisten hat eine Rekursion erkannt.\n\nBitte gehen Sie in die Einstellungen der Preislistenverwaltung und entfernen Sie diese.");
                                     }
-                                    else
-                                    {
-
-                                        // limiterLoop counts only the outer passes in which the
-                                        // price scripts settled. It is passed to the scripts as
-                                        // zaehler, so scripts see the same counter value across
-                                        // inner passes.
-                                        limiterLoop++;
-                                    }
                                 }
+                                // limiterLoop counts every outer pass (also one that ends in a
+                                // recursion), so the outer loop ends after TIMERINTERVAL + 1
+                                // passes. It is passed to the scripts as zaehler, so scripts see
+                                // the same counter value across inner passes.
+                                limiterLoop++;
                             } while ((limiterLoop <= TIMERINTERVAL) && (buggerDetected));
 
                             if (buggerDetected)

@@ -93,7 +93,7 @@ namespace SystemDienste.Worker
         {
             // TryEnter never blocks. If the lock is already held elsewhere, this tick does
             // nothing, and the next tick after 5 seconds tries again.
-            if (Monitor.TryEnter(Semaphore.WorkerBilder))
+            if (Monitor.TryEnter(SDTools.Semaphore.WorkerBilder))
             {
                 try
                 {
@@ -141,7 +141,7 @@ namespace SystemDienste.Worker
                 }
                 finally
                 {
-                    Monitor.Exit(Semaphore.WorkerBilder);
+                    Monitor.Exit(SDTools.Semaphore.WorkerBilder);
                 }
             }
         }
@@ -162,7 +162,7 @@ namespace SystemDienste.Worker
                         Nachricht.SendeNachrichtAnGruppe(null, "Systemdienste", "ad", "Problem beim Überprüfen der Artikelbilder auf Änderungen aufgetreten", "Der von Ihnen in der Stammdatenverwaltung angegebene Stamm-Ordner für Ihre Artikelbilder konnte nicht gefunden werden.\n\nBitte überprüfen Sie diese Angabe bzw. ob dieser Ordner erreichbar ist.\n\nBitte kümmern Sie sich zeitnah um dieses Problem, da die System-Dienste aktuell NICHT in der Lage sind Artikel-Bilder zu beachten.Dies wirkt sich auch auf Schnittstellen zu anderen Sytemen aus.");
                         // This flag keeps the missing-folder message from being sent again on
                         // every run while the flag is still set.
-                        TempDaten.SchreibeDaten("SystemDienste.Artikelbilder.Fehler", "root_nicht_vorhanden", 60);
+                        TempDaten.SchreibeDaten("SystemDienste.Artikelbilder.Fehler", "root_nicht_vorhanden", "1", 60);
                     }
                     return;
                 }
@@ -442,7 +442,7 @@ namespace SystemDienste.Worker
                                             SimpleLog.Info("Datensatz in DB geändert", true);
                                         }
                                         //Layout der Artikelverwaltung anstoßen
-                                        using (NpgsqlCommand cmd = new NpgsqlCommand("update std.artikel set stand_daten = fenvitec.utc_now() where id = @id", connectionMain))
+                                        using (NpgsqlCommand cmd = new NpgsqlCommand("update std.artikel set stand_daten = y42.utc_now() where id = @id", connectionMain))
                                         {
                                             cmd.Parameters.AddWithValue("@id", artikelId);
                                             cmd.ExecuteNonQuery();
@@ -484,7 +484,7 @@ namespace SystemDienste.Worker
                     cmdDeleteImageRecord.Parameters["@pfad"].Value = cmdFilesDB["datei_pfad"];
                     cmdDeleteImageRecord.ExecuteNonQuery();
                     //Layout der Artikelverwaltung anstoßen
-                    using (NpgsqlCommand cmd = new NpgsqlCommand("update std.artikel set stand_daten = fenvitec.utc_now() where id = @id", connectionTools))
+                    using (NpgsqlCommand cmd = new NpgsqlCommand("update std.artikel set stand_daten = y42.utc_now() where id = @id", connectionTools))
                     {
                         cmd.Parameters.AddWithValue("@id", cmdFilesDB["id_artikel"]);
                         cmd.ExecuteNonQuery();
