@@ -881,6 +881,7 @@ namespace SystemDienste.Worker
                                                         scripterPreislisten[l.Id].ReferenzPreise = Referenzpreise_Neu;
                                                         scripterPreislisten[l.Id].Bestaende = bestaende_Neu;
                                                         scripterPreislisten[l.Id].Rabatte = Rabatte;
+                                                        scripterPreislisten[l.Id].Bestellungen = offeneBestellungen;
                                                         decimal? pr = null;
                                                         // Preis aus dem Preis-Dictionary holen, DAMIT wir vergleichen können, ob sich der Preis geändert hat!
                                                         if ((Preise_Neu[l.Id] != null) && (Preise_Neu[l.Id].ContainsKey(anzahl)))
