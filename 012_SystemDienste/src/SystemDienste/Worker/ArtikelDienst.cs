@@ -881,6 +881,7 @@ namespace SystemDienste.Worker
                                                         scripterPreislisten[l.Id].ReferenzPreise = Referenzpreise_Neu;
                                                         scripterPreislisten[l.Id].Bestaende = bestaende_Neu;
                                                         scripterPreislisten[l.Id].Rabatte = Rabatte;
+                                                        scripterPreislisten[l.Id].Bestellungen = offeneBestellungen;
                                                         decimal? pr = null;
                                                         // Preis aus dem Preis-Dictionary holen, DAMIT wir vergleichen können, ob sich der Preis geändert hat!
                                                         if ((Preise_Neu[l.Id] != null) && (Preise_Neu[l.Id].ContainsKey(anzahl)))
@@ -956,16 +957,12 @@ namespace SystemDienste.Worker
                                     {
                                         Log("Das Automatik-Skript zum Berechnen der Automatik-Preislisten hat eine Rekursion erkannt.\n\nBitte gehen Sie in die Einstellungen der Preislistenverwaltung und entfernen Sie diese.");
                                     }
-                                    else
-                                    {
-
-                                        // limiterLoop counts only the outer passes in which the
-                                        // price scripts settled. It is passed to the scripts as
-                                        // zaehler, so scripts see the same counter value across
-                                        // inner passes.
-                                        limiterLoop++;
-                                    }
                                 }
+                                // limiterLoop counts every outer pass (also one that ends in a
+                                // recursion), so the outer loop ends after TIMERINTERVAL + 1
+                                // passes. It is passed to the scripts as zaehler, so scripts see
+                                // the same counter value across inner passes.
+                                limiterLoop++;
                             } while ((limiterLoop <= TIMERINTERVAL) && (buggerDetected));
 
                             if (buggerDetected)
