@@ -160,9 +160,11 @@ namespace brideTor
             return land == null ? iso2 : land.ISO3;
         }
 
+        private static readonly List<CountryCodes> laender = new Laender_Tools().CountryCodes;
+
         private static CountryCodes SucheLand(string iso2)
         {
-            return new Laender_Tools().CountryCodes.FirstOrDefault(l => string.Equals(l.ISO2, iso2?.Trim(), StringComparison.OrdinalIgnoreCase));
+            return laender.FirstOrDefault(l => string.Equals(l.ISO2, iso2?.Trim(), StringComparison.OrdinalIgnoreCase));
         }
     }
 }

@@ -150,8 +150,10 @@ namespace ShopwareConnector.Worker
                         // Artikel mit einem Fehler in der letzten Stunde warten.
                         string tabelleMatching = "mpm.marktplaetze_matching_" + marktplatz.Id.ToString("00000");
                         List<Eintrag> liste;
+                        bool istBrutto;
                         using (var connection = new NpgsqlConnection(DB.ConnectionString))
                         {
+                            istBrutto = connection.Get<Preisliste>(marktplatz.PreislisteId).IstBrutto == 1;
                             liste = connection.Query<Eintrag>($@"select a.id, p.preis, p.referenzpreis, l.bestand, h.bestand as bestandhaendler
                                   from std.artikel a
                                   join lateral (select preis, referenzpreis from std.artikel_preislisten_r where id_artikel = a.id and id_preisliste = @idp order by anzahl limit 1) p on p.preis is not null
@@ -178,7 +180,7 @@ namespace ShopwareConnector.Worker
                                 status.Stop();
                                 return;
                             }
-                            if (ExportiereArtikel(eintrag, marktplatz, System.Threading.Interlocked.Increment(ref zaehler), artikelSkript, kategorieSkript))
+                            if (ExportiereArtikel(eintrag, marktplatz, istBrutto, System.Threading.Interlocked.Increment(ref zaehler), artikelSkript, kategorieSkript))
                                 System.Threading.Interlocked.Increment(ref uebertragen);
                         });
 
@@ -219,7 +221,7 @@ namespace ShopwareConnector.Worker
         /// matching row back. A failure is logged and counted in the matching row, so the article
         /// waits an hour or until "Fehlerhafte Artikel sofort übertragen". Returns true when sent.
         /// </summary>
-        private bool ExportiereArtikel(Eintrag eintrag, Marktplatz marktplatz, int zaehler, dynamic artikelSkript, dynamic kategorieSkript)
+        private bool ExportiereArtikel(Eintrag eintrag, Marktplatz marktplatz, bool istBrutto, int zaehler, dynamic artikelSkript, dynamic kategorieSkript)
         {
             using (var connection = new NpgsqlConnection(DB.ConnectionString))
             {
@@ -231,7 +233,6 @@ namespace ShopwareConnector.Worker
                 {
                     Marke marke = artikel.MarkeId == null ? null : connection.Get<Marke>(artikel.MarkeId);
                     Lieferant hauptLieferant = artikel.HauptlieferantId == null ? null : connection.Get<Lieferant>(artikel.HauptlieferantId);
-                    bool istBrutto = connection.Get<Preisliste>(marktplatz.PreislisteId).IstBrutto == 1;
                     decimal steuersatz = artikel.Steuersatz;
 
                     Product swArtikel = new Product
