@@ -151,10 +151,13 @@ namespace Tests.KontrollZentrum
             PropertyInfo pfad = typeof(Datenverzeichnis).GetProperty("Pfad");
             object alterPfad = pfad.GetValue(null);
             pfad.SetValue(null, Datenbank.Datenverzeichnis);
+            int andererBenutzer = AktBenutzer.Id + 1000;
             try
             {
                 Option.SchreibeOption("zaltetixSystem.Shutdown", AktBenutzer.Id, AktComputer.Id, "", "1");
                 Option.SchreibeOption("zaltetixSystem.Restart", AktBenutzer.Id, AktComputer.Id, "", "2");
+                // Wartungsmodus des Admins (y42.lock): Zaltetix.SystemBeenden hat dem anderen Benutzer 1 gesetzt
+                Option.SchreibeOption("zaltetixSystem.Restart", andererBenutzer, AktComputer.Id, "", "1");
                 File.WriteAllText(Path.Combine(Datenbank.Datenverzeichnis, "y42.lock"), AktBenutzer.BenutzerName);
                 File.WriteAllText(Path.Combine(Datenbank.Datenverzeichnis, "y42-wartung.lock"), AktBenutzer.BenutzerName);
 
@@ -162,11 +165,14 @@ namespace Tests.KontrollZentrum
 
                 Assert.False(Zaltetix.TesteSystemAufShutdown());
                 Assert.Equal("0", Option.LeseOption("zaltetixSystem.Restart", AktBenutzer.Id, AktComputer.Id, "", null));
+                // Ende des Wartungsmodus: das Restart.exe des anderen Benutzers darf dessen Kontrollzentrum starten
+                Assert.Equal("0", Option.LeseOption("zaltetixSystem.Restart", andererBenutzer, AktComputer.Id, "", null));
                 Assert.False(File.Exists(Path.Combine(Datenbank.Datenverzeichnis, "y42.lock")));
                 Assert.False(File.Exists(Path.Combine(Datenbank.Datenverzeichnis, "y42-wartung.lock")));
             }
             finally
             {
+                Option.LoescheOption("zaltetixSystem.Restart", andererBenutzer, AktComputer.Id, "");
                 pfad.SetValue(null, alterPfad);
             }
         }

@@ -118,6 +118,12 @@ namespace Tests.brideTor
         }
 
         [Fact]
+        public void Lizenzaktivierung_ohne_Lizenzserver_gibt_leer_zurueck()
+        {
+            Assert.Equal("", Lizenz.AktiviereLizenz("AYTST-0000", Lizenz.Installationskennung, true));
+        }
+
+        [Fact]
         public void Versionsdatei_und_Updatepruefung()
         {
             Dictionary<string, ModulVersionInfo> info = Update.BerechneVersionsInfo("\"Test.exe\";\"1.2.0\";\"/zaltetix/test.exe\"\nkaputt\n");

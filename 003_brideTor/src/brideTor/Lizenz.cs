@@ -429,6 +429,8 @@ namespace brideTor
             try
             {
                 IRestResponse response = client.Execute(rq);
+                if (response.ResponseStatus != ResponseStatus.Completed) // Lizenzserver nicht erreichbar
+                    return "";
                 var c = JsonConvert.DeserializeAnonymousType(response.Content, new { nummer = "" });
                 string neueLizenzNummer = c.nummer;
                 return neueLizenzNummer;

@@ -40,12 +40,27 @@ namespace KontrollZentrum.KOTools
         /// Takes back at start what this control centre set when it last ended and nothing else
         /// resets: its zaltetixSystem.Shutdown (OnClosing), its zaltetixSystem.Restart (update,
         /// maintenance mode, restart) and its lock files. Datenverzeichnis.InitDatenverzeichnis has
-        /// already let through only the user who wrote an existing lock.
+        /// already let through only the user who wrote an existing lock. Its own y42.lock means the
+        /// end of maintenance mode: as after a system update, every user's zaltetixSystem.Restart goes
+        /// back to 0, so that their Restart.exe starts their control centre again.
         /// </summary>
         public static void SetzeSystemZurueck()
         {
             Option.SchreibeOption("zaltetixSystem.Shutdown", AktBenutzer.Id, AktComputer.Id, "", "0");
             Option.SchreibeOption("zaltetixSystem.Restart", AktBenutzer.Id, AktComputer.Id, "", "0");
+            if (File.Exists(Path.Combine(Datenverzeichnis.Pfad, "y42.lock")))
+            {
+                using (NpgsqlConnection conn = new NpgsqlConnection(DB.ConnectionString))
+                {
+                    conn.Open();
+                    using (NpgsqlCommand cmd = new NpgsqlCommand("update y42.optionen set wert = @wert where schluessel = @key", conn))
+                    {
+                        cmd.Parameters.AddWithValue("@wert", "0");
+                        cmd.Parameters.AddWithValue("@key", "zaltetixSystem.Restart");
+                        cmd.ExecuteNonQuery();
+                    }
+                }
+            }
             File.Delete(Path.Combine(Datenverzeichnis.Pfad, "y42.lock"));
             File.Delete(Path.Combine(Datenverzeichnis.Pfad, "y42-wartung.lock"));
         }
