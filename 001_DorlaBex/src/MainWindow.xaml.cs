@@ -122,6 +122,9 @@ namespace DorlaBex
 				ModulHandling.BeendeModul();
 			}
 
+			//Existenz einer gültigen Lizenz prüfen (setzt Edition und ReadOnlyModus)
+			Lizenz.TesteLizenz(Settings.ModulName, "AYBCX");
+
 			//Second Connector?
 			TesteZweiterConnector();
 
@@ -141,11 +144,15 @@ namespace DorlaBex
 			dpc.Interval = new TimeSpan(0, 0, 1); //jede Sekunde
 			dpc.Start();
 
-			//Inbetriebnahme des zaltetix-ArtikelWorker's als Hintergrundprozess
-			new ImportArtikel();
+			//Worker nur, wenn nicht im ReadOnlyModus
+			if (!Lizenz.ReadOnlyModus)
+			{
+				//Inbetriebnahme des zaltetix-ArtikelWorker's als Hintergrundprozess
+				new ImportArtikel();
 
-			//Inbetriebnahme des zaltetix-BestellungenWorker's als Hintergrundprozess
-			new ExportBestellungen();
+				//Inbetriebnahme des zaltetix-BestellungenWorker's als Hintergrundprozess
+				new ExportBestellungen();
+			}
 		}
 
 		#endregion

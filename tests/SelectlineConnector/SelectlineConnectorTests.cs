@@ -47,6 +47,7 @@ namespace Tests.SelectlineConnector
         /// <summary>
         /// Wie ImportiereSelectlineArtikel je Artikel: Marke, Lieferant mit Hauptmarke, Artikel, Verknüpfungen mit Lieferant,
         /// Master-Preisliste und Master-Lager; zwei Läufe, danach löscht DelDaten alles, was nicht zum letzten Lauf gehört.
+        /// Lieferanten ohne Herstellernummer teilen sich in allen Läufen dieselbe Marke "~#~1~#~".
         /// </summary>
         [Fact]
         public void Artikelimport_legt_Lieferant_Marke_und_Verknuepfungen_an_und_raeumt_alte_Staende_ab()
@@ -61,6 +62,7 @@ namespace Tests.SelectlineConnector
                 var slArtikel = new Artikel { ART_ID = 4711, Artikelnummer = "SLT-4711", Lieferantennummer = "SLT-L1", Lieferantenname = "Testlieferant" };
                 Std.Artikel y42Artikel = null;
                 DateTime datenStand = DateTime.MinValue;
+                var hauptmarken = new List<long?>();
                 for (int lauf = 0; lauf < 2; lauf++)
                 {
                     datenStand = DateTime.UtcNow.AddSeconds(lauf);
@@ -74,6 +76,8 @@ namespace Tests.SelectlineConnector
                     y42Artikel.MarkeId = (long)Rufe(import, "HandleHersteller", slArtikel.Herstellernummer, datenStand, null);
                     var lieferant = (Std.Lieferant)Rufe(import, "SpeichereLieferantUndMarke", slArtikel, datenStand);
                     y42Artikel.HauptlieferantId = lieferant.Id;
+                    hauptmarken.Add(lieferant.HauptmarkeId);
+                    hauptmarken.Add(((Std.Lieferant)Rufe(import, "SpeichereLieferantUndMarke", new Artikel { ART_ID = 4713, Lieferantennummer = "SLT-L2", Lieferantenname = "Zweitlieferant" }, datenStand)).HauptmarkeId);
                     if (y42Artikel.Id > 0)
                     {
                         main.Update(y42Artikel);
@@ -98,6 +102,8 @@ namespace Tests.SelectlineConnector
                     Assert.Equal(0L, Datenbank.Wert("select count(*) from std." + tabelle + " where import_kennung = @k and import_stand != @s", ("@k", Kennung), ("@s", datenStand)));
                 }
 
+                Assert.Single(hauptmarken.Distinct());
+                Assert.Equal(1L, Datenbank.Wert("select count(*) from std.marken where import_kennung = @k and import_id = '~#~1~#~'", ("@k", Kennung)));
                 Assert.Equal("Eigenmarke", Datenbank.Wert("select m.name from std.artikel a join std.marken m on m.id = a.marke_id where a.id = @id", ("@id", y42Artikel.Id)));
                 Assert.Equal("Testlieferant", Datenbank.Wert("select l.name from std.lieferanten l join std.marken m on m.id = l.hauptmarke_id " +
                     "where l.import_kennung = @k and l.import_id = 'SLT-L1' and m.import_id = '~#~1~#~'", ("@k", Kennung)));

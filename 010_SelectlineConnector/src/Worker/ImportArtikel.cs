@@ -883,13 +883,6 @@ namespace SelectlineConnector.Worker
             dbLieferant.Name = selectlineLieferantenname;
             dbLieferant.Bemerkung = "Vom Selectline Connector angelegter Lieferant";
 
-            // Bestimmung der Marken-ID für die spezifische Lieferantenmarke.
-            var dbMarke = connectionTools.GetList<brideTor.Models.Std.Marke>(new { import_kennung = Settings.ModulKennungOptionen, import_id = "~#~" + artikel.Herstellernummer + "~#~" }).FirstOrDefault();
-            if (dbMarke == null)
-            {
-                dbMarke = new brideTor.Models.Std.Marke();
-            }
-
             // Ohne Herstellernummer wird die Eigenmarke (ID 1) als Marke genommen
             string marke = artikel.Herstellernummer;
             string markeName = artikel.Herstellername;
@@ -897,6 +890,13 @@ namespace SelectlineConnector.Worker
             {
                 marke = "1";
                 markeName = "LORLALIN";
+            }
+
+            // Bestimmung der Marken-ID für die spezifische Lieferantenmarke.
+            var dbMarke = connectionTools.GetList<brideTor.Models.Std.Marke>(new { import_kennung = Settings.ModulKennungOptionen, import_id = "~#~" + marke + "~#~" }).FirstOrDefault();
+            if (dbMarke == null)
+            {
+                dbMarke = new brideTor.Models.Std.Marke();
             }
 
             dbMarke.Bemerkung = "Vom Selectline Connector angelegte Marke des Lieferanten " + artikel.Lieferantenname;
