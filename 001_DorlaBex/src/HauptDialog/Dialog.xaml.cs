@@ -73,8 +73,7 @@ namespace DorlaBex.HauptDialog
             if (!AktBenutzer.IstAdmin)
             {
                 // Non-admins see neither settings nor administration. The initialisation check
-                // below runs afterwards and sets tab_Admin and tab_Info again, so its result wins
-                // for those two tabs.
+                // below runs afterwards and can only hide tab_Admin, never show it to them.
                 tab_Einstellungen.Visibility = Visibility.Collapsed;
                 tab_Admin.Visibility = Visibility.Collapsed;
             }
@@ -94,7 +93,7 @@ namespace DorlaBex.HauptDialog
             }
             else
             {
-                tab_Admin.Visibility = Visibility.Visible;
+                tab_Admin.Visibility = AktBenutzer.IstAdmin ? Visibility.Visible : Visibility.Collapsed;
                 tab_Info.Visibility = Visibility.Visible;
             }
 
