@@ -44,6 +44,8 @@ namespace WartungsModul
 
         private void OnDispatcherUnhandledException(object sender, DispatcherUnhandledExceptionEventArgs e)
         {
+            System.Diagnostics.Trace.TraceError(e.Exception.ToString());
+            MessageBox.Show("Ein unerwarteter Fehler ist aufgetreten:" + Environment.NewLine + e.Exception.Message, "Fehler", MessageBoxButton.OK, MessageBoxImage.Error);
             e.Handled = true;
         }
     }
