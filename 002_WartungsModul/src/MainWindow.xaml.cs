@@ -175,11 +175,16 @@ namespace WartungsModul
                     }
                 }
             }
-            catch { }
+            catch { throw; }
         }
         private void BackgroundWorkerUpdateComputer_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             bitteWartenComputer.Hide();
+            if (e.Error != null)
+            {
+                MessageBox.Show("Leider ist beim Aktualisieren folgender Fehler aufgetreten.\n" + e.Error.Message + "\n\nBitte versuchen Sie es zu einem späteren Zeitpunkt erneut.", "Fehler beim Update", MessageBoxButton.OK, MessageBoxImage.Error);
+                Environment.Exit(0);
+            }
             if (mitSystem)
             {
                 Process my_process = Process.Start(Path.Combine(instOrdner, "WartungsModul.exe"), "y42 \"" + Datenverzeichnis.Pfad + "\\\" \"" + instOrdner.TrimEnd('\\') + "\\\\\" " + "update-db");
