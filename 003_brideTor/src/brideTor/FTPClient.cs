@@ -96,6 +96,7 @@ namespace brideTor
         {
             if (this.typ == FTPClientTyp.FTP)
             {
+                FileStream localFileStream = null;
                 try
                 {
                     BeginFTP(this.host + "/" + remoteFile);
@@ -103,7 +104,7 @@ namespace brideTor
 
                     ftpResponse = (FtpWebResponse)ftpRequest.GetResponse();
                     ftpStream = ftpResponse.GetResponseStream();
-                    FileStream localFileStream = new FileStream(localFile, FileMode.Create);
+                    localFileStream = new FileStream(localFile, FileMode.Create);
 
                     byte[] byteBuffer = new byte[bufferSize];
                     int bytesRead = ftpStream.Read(byteBuffer, 0, bufferSize);
@@ -134,6 +135,15 @@ namespace brideTor
 
                     throw;
                 }
+                finally
+                {
+                    if (localFileStream != null)
+                        localFileStream.Close();
+                    if (ftpStream != null)
+                        ftpStream.Close();
+                    if (ftpResponse != null)
+                        ftpResponse.Close();
+                }
                 return;
             }
             else
@@ -152,13 +162,14 @@ namespace brideTor
         {
             if (this.typ == FTPClientTyp.FTP)
             {
+                FileStream localFileStream = null;
                 try
                 {
                     BeginFTP(this.host + "/" + remoteFile);
                     ftpRequest.Method = WebRequestMethods.Ftp.UploadFile;
 
                     ftpStream = ftpRequest.GetRequestStream();
-                    FileStream localFileStream = new FileStream(localFile, FileMode.Open);
+                    localFileStream = new FileStream(localFile, FileMode.Open);
 
                     byte[] byteBuffer = new byte[bufferSize];
                     int bytesSent = localFileStream.Read(byteBuffer, 0, bufferSize);
@@ -185,6 +196,13 @@ namespace brideTor
                 {
 
                     throw;
+                }
+                finally
+                {
+                    if (localFileStream != null)
+                        localFileStream.Close();
+                    if (ftpStream != null)
+                        ftpStream.Close();
                 }
                 return;
             }
@@ -311,7 +329,7 @@ namespace brideTor
                     string datetime = null;
                     try
                     {
-                        datetime = sr.ReadToEnd();
+                        datetime = ftpResponse.LastModified.ToString();
                     }
                     catch
                     {
@@ -359,7 +377,7 @@ namespace brideTor
 
 
                     StreamReader sr = new StreamReader(ftpStream);
-                    string fileInfo = null;
+                    string fileInfo = ftpResponse.ContentLength.ToString();
                     try
                     {
                         while (sr.Peek() != -1)
