@@ -77,7 +77,7 @@ namespace brideTor {
                 }
 
                 var response = client.Get(request);
-                if (!String.IsNullOrWhiteSpace(response.ErrorMessage)) {
+                if (!String.IsNullOrWhiteSpace(response.ErrorMessage) || !response.IsSuccessful) {
                     return "";
                 }
                 return response.Content;
