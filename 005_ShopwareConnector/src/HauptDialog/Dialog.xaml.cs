@@ -42,8 +42,8 @@ namespace ShopwareConnector.HauptDialog
                 tab_Admin.Visibility = System.Windows.Visibility.Visible;
             }
 
-            // This block runs after the admin check, so its value for tab_Admin is the one that
-            // holds. Until setup is finished, only the settings tab can be visible.
+            // This block runs after the admin check and can only hide tab_Admin, never show it to
+            // a non-admin. Until setup is finished, only the settings tab can be visible.
             if (!SCSettings.Settings.IstInitialisiert)
             {
                 tab_Admin.Visibility = System.Windows.Visibility.Collapsed;
@@ -51,7 +51,7 @@ namespace ShopwareConnector.HauptDialog
             }
             else
             {
-                tab_Admin.Visibility = System.Windows.Visibility.Visible;
+                tab_Admin.Visibility = AktBenutzer.IstAdmin ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
                 tab_Info.Visibility = System.Windows.Visibility.Visible;
             }
 
