@@ -171,6 +171,22 @@ namespace Tests.ShopwareConnector
             Assert.DoesNotContain(neu, x => x.StartsWith("POST /api/_action/media"));
         }
 
+        /// <summary>
+        /// Wie "Shop verbinden" nach einer falsch eingegebenen Adresse: jeder Client fragt seinen eigenen Shop nach der
+        /// API-Wurzel, der zweite erreicht das Plugin also unter "/api".
+        /// </summary>
+        [Fact]
+        public void Ein_Client_fragt_seinen_eigenen_Shop_nach_der_API_Wurzel()
+        {
+            new ApiClient(shop.Url + "/shop", "SWIA-Test", "geheim");
+            int anfragen = shop.Anfragen.Count;
+            var client = new ApiClient(shop.Url, "SWIA-Test", "geheim");
+
+            Assert.Contains("GET /api/currency", shop.Anfragen.Skip(anfragen));
+            client.PingResource.Add();
+            Assert.Equal("POST /api/y42/ping", shop.Anfragen.Last());
+        }
+
         [Fact]
         public void Abgewiesene_Zugangsdaten_werden_den_Administratoren_gemeldet()
         {

@@ -74,8 +74,7 @@ namespace ShopwareConnector.ShopwareApi.v6
             // a double slash.
             Url = url.TrimEnd('/');
 
-			// api_root is static, so only the first ApiClient in the process probes it. Later
-			// instances reuse the result, even for a different shop URL.
+			// api_root belongs to this instance, so every ApiClient probes its own shop URL.
 			if (api_root == "")
             {
                 var rc = new RestClient(Url)
@@ -475,6 +474,6 @@ namespace ShopwareConnector.ShopwareApi.v6
         /// <summary>
         /// Den API-Bezeichner für die App-API ermitteln, Parameter für den Konstruktor
         /// </summary>
-        private static string api_root = "";
+        private string api_root = "";
     }
 }
