@@ -5,7 +5,7 @@ using System.Collections.Generic;
 namespace ShopwareConnector.ShopwareApi.v6.Resources.Shopware {
     public class MediaFolder : BaseResource<Models.Shopware.MediaFolder.MediaFolder> {
         public MediaFolder(ApiClient client) : base(client) { 
-            this.resourceUrl = "media-default-folder";
+            this.resourceUrl = "media-folder";
         }
 
         /// <summary>
