@@ -132,12 +132,13 @@ namespace CSVConnector.Dialoge.HauptDialog
         void ZeigeLaufzeit()
         {
             // Adding the elapsed time to DateTime.MinValue (1 January of year 1, 00:00:00) turns
-            // it into calendar fields. Year and month therefore start at 1, hence the "- 1".
+            // it into calendar fields. Year, month and day therefore start at 1, hence the "- 1".
             // Example: 90 seconds elapsed gives 0001-01-01 00:01:30, which becomes 0 years, 0
-            // months, 0 h, 1 min, 30 s.
+            // months, 0 days, 0 h, 1 min, 30 s.
             DateTime tmpDateTime = DateTime.MinValue + (DateTime.UtcNow - Start);
             int jahr = tmpDateTime.Year - 1;
             int monat = tmpDateTime.Month - 1;
+            int tage = tmpDateTime.Day - 1;
             int stunden = tmpDateTime.Hour;
             int minuten = tmpDateTime.Minute;
             int sekunden = tmpDateTime.Second;
@@ -156,6 +157,11 @@ namespace CSVConnector.Dialoge.HauptDialog
             if (monat > 0 | idOk)
             {
                 anzeigeString += monat + " Monat" + (monat != 1 ? "e " : " ");
+                idOk = true;
+            }
+            if (tage > 0 | idOk)
+            {
+                anzeigeString += tage + " Tag" + (tage != 1 ? "e " : " ");
                 idOk = true;
             }
             if (stunden > 0 | idOk)
