@@ -45,7 +45,7 @@ namespace CSVConnector.Dialoge.HauptDialog
             }
             else
             {
-                tab_Admin.Visibility = Visibility.Visible;
+                if (AktBenutzer.IstAdmin) tab_Admin.Visibility = Visibility.Visible;
                 tab_Info.Visibility = Visibility.Visible;
             }
             // The combo box must be filled before InitEinstellungen, which selects the saved group
