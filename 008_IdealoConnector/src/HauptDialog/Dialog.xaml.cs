@@ -207,12 +207,18 @@ namespace IdealoConnector.HauptDialog {
           Authenticator = new HttpBasicAuthenticator(client_id.Text, client_pw)
         };
         var test_request2 = new RestRequest("/api/v2/oauth/token", Method.POST);
-        var auth = JsonConvert.DeserializeObject<Auth>(tst.Execute(test_request2).Content);
-        if (auth.access_token == null) {
+        Auth auth;
+        try {
+          auth = JsonConvert.DeserializeObject<Auth>(tst.Execute(test_request2).Content);
+        }
+        catch (Exception) {
+          auth = null;
+        }
+        if (auth == null || auth.access_token == null) {
           string fehler;
           // Matches the exact error title from the API to tell an invalid client id apart from
           // other failures.
-          if (auth.title == "Basic Auth Header has to contain a valid client id.") {
+          if (auth != null && auth.title == "Basic Auth Header has to contain a valid client id.") {
             fehler = "Die angegebene Client-ID ist nicht gültig!";
           }
           else {
