@@ -75,6 +75,13 @@ namespace Tests.IdealoConnector
                 Settings.ClientPasswort = "falsch";
                 EinDurchlauf(worker);
                 Assert.Equal(1L, Datenbank.Wert("select count(*) from y42.nachrichten where absender = 'Connector für idealo' and nachricht like '%Zugangsdaten sind ungültig%'"));
+
+                // idealo nicht erreichbar: der Fehler des Laufs geht als Nachricht hinaus
+                const string AbrufFehler = "select count(*) from y42.nachrichten where absender = 'Connector für idealo' and betreff = 'Problem beim Abruf der Bestellungen aufgetreten'";
+                long vorher = (long)Datenbank.Wert(AbrufFehler);
+                Option.SchreibeOption(Settings.ModulKennungOptionen + ".APIAdresse", "http://127.0.0.1:57101");
+                EinDurchlauf(worker);
+                Assert.Equal(vorher + 1, Datenbank.Wert(AbrufFehler));
             }
         }
     }

@@ -241,6 +241,9 @@ namespace IdealoConnector.Worker {
             }
           }
         }
+        catch (Exception ex) {
+          Log(ex.Message);
+        }
         finally {
           // All entries collected during this run go out to the group as a single message.
           SendeLogWennNotwendig();
