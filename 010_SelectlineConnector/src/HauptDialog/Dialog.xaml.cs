@@ -46,15 +46,14 @@ namespace SelectlineConnector.HauptDialog
                 tab_Einstellungen.Visibility = tab_Admin.Visibility = Visibility.Visible;
             }
 
-            // This runs after the admin check, so it has the final say over the visibility of
-            // tab_Admin.
+            // This runs after the admin check, so it can only hide tab_Admin, never show it.
             if (!Settings.IstInitialisiert)
             {
                 tab_Admin.Visibility = tab_Info.Visibility = Visibility.Collapsed;
             }
             else
             {
-                tab_Admin.Visibility = tab_Info.Visibility = Visibility.Visible;
+                tab_Info.Visibility = Visibility.Visible;
             }
 
             // This must come before InitEinstellungen, which can only select the stored recipient
