@@ -86,11 +86,11 @@ namespace SelectlineConnector.Worker
 
                         OffeneBestellungenBeachten = Settings.OffeneBestellungenBeachten;
 
-                        ImportiereSelectlineArtikel(Settings.Mandant);
-                        // LogMsg is cleared only when AktualisiereBestellStatus returns true; on
-                        // false the collected messages are still sent in the finally block.
-                        if (!AktualisiereBestellStatus()) return;
                         LogMsg = "";
+                        ImportiereSelectlineArtikel(Settings.Mandant);
+                        // LogMsg is cleared at the start of each run; the collected messages are
+                        // sent in the finally block.
+                        if (!AktualisiereBestellStatus()) return;
                     }
                     finally
                     {
