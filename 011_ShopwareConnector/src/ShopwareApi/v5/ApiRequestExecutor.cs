@@ -6,9 +6,9 @@ namespace ShopwareConnector.ShopwareApi.v5
     public class ApiRequestExecutor
     {
         /// <summary>
-        /// Returns null when the transport fails, that is, when ErrorException is set. Otherwise it
-        /// deserializes whatever content arrived, so callers must check both for null and for
-        /// success.
+        /// Returns null when the transport fails, that is, when ErrorException is set, or when the
+        /// content that arrived cannot be read as JSON. Otherwise it deserializes that content, so
+        /// callers must check both for null and for success.
         /// </summary>
         public ApiResponse<TResponse> Execute<TResponse>(IRestClient client, ApiRequest apiRequest)
         {
@@ -33,7 +33,14 @@ namespace ShopwareConnector.ShopwareApi.v5
             if (response.ErrorException == null)
             {
                 string responseString = response.Content;
-                return ConvertResponseStringToObject<TResponse>(responseString);
+                try
+                {
+                    return ConvertResponseStringToObject<TResponse>(responseString);
+                }
+                catch (JsonException)
+                {
+                    return null;
+                }
             }
 
             return null;
