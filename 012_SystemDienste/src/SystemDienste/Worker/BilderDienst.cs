@@ -399,8 +399,24 @@ namespace SystemDienste.Worker
                                             // suffix, replacing any earlier file of that name. The
                                             // extension filter then excludes it from future scans,
                                             // and it is reported once through Log.
-                                            File.Delete(file + "_kein_bild");
-                                            File.Move(file, file + "_kein_bild");
+                                            try
+                                            {
+                                                using (File.Open(file, FileMode.Open, FileAccess.Read, FileShare.None)) { }
+                                            }
+                                            catch (IOException)
+                                            {
+                                                continue;
+                                            }
+                                            try
+                                            {
+                                                File.Delete(file + "_kein_bild");
+                                                File.Move(file, file + "_kein_bild");
+                                            }
+                                            catch (Exception exMove)
+                                            {
+                                                SimpleLog.Log(exMove, true);
+                                                continue;
+                                            }
                                             Log("Problem beim Überprüfen der Bild-Datei " + file + " aufgetreten\nBei dieser Datei handelt es sich nicht um eine gültige Bilder-Datei. Sie wurde deshalb in " + file + "_kein_bild umbenannt.\n" + ex.Message);
                                             continue;
                                         }
