@@ -48,7 +48,7 @@ namespace GenerischerConnectorFuerShops.HauptDialog
             else
             {
                 tab_Info.Visibility = Visibility.Visible;
-                tab_Admin.Visibility = Visibility.Visible;
+                tab_Admin.Visibility = AktBenutzer.IstAdmin ? Visibility.Visible : Visibility.Collapsed;
             }
 
             HoleEmpfaenger();

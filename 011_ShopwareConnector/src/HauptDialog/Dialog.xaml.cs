@@ -45,13 +45,11 @@ namespace ShopwareConnector.HauptDialog
                 tab_Admin.Visibility = Visibility.Visible;
             }
 
-            // This runs after the admin check and overrides it: before initialisation only the
-            // settings tab can remain visible, even for administrators, and once initialised the
-            // admin tab is shown regardless of the user's rights, which is why every admin handler
-            // checks IstAdmin again.
+            // This runs after the admin check and can only hide the admin tab: before
+            // initialisation only the settings tab can remain visible, even for administrators.
             if (SCSettings.Settings.IstInitialisiert)
             {
-                tab_Admin.Visibility = Visibility.Visible;
+                tab_Admin.Visibility = AktBenutzer.IstAdmin ? Visibility.Visible : Visibility.Collapsed;
                 tab_Info.Visibility = Visibility.Visible;
             }
             else

@@ -53,7 +53,7 @@ namespace CSVConnector.Dialoge.HauptDialog
                 tab_Admin.Visibility = Visibility.Visible;
             }
 
-            // This runs after the admin check and overrides it for the Admin tab. Until setup is
+            // This runs after the admin check and can only hide the Admin tab. Until setup is
             // finished, only the Einstellungen tab can remain visible, and only for admins.
             if (!CSVConnector.CCSettings.Allgemein.IstInitialisiert)
             {
@@ -62,7 +62,7 @@ namespace CSVConnector.Dialoge.HauptDialog
             }
             else
             {
-                tab_Admin.Visibility = Visibility.Visible;
+                tab_Admin.Visibility = AktBenutzer.IstAdmin ? Visibility.Visible : Visibility.Collapsed;
                 tab_Info.Visibility = Visibility.Visible;
             }
 
