@@ -156,7 +156,7 @@ namespace Tests.brideTor
             Assert.False(Tools.IstGTINKorrekt(null));
             Assert.True(Tools.SindDictionariesGleich(new Dictionary<int, decimal> { [1] = 2m }, new Dictionary<int, decimal> { [1] = 2m }));
             Assert.False(Tools.SindDictionariesGleich(new Dictionary<int, decimal> { [1] = 2m }, null));
-            Assert.Equal("Österreich", Tools.LanederBezeichnungMitCountryCode("AT"));
+            Assert.Equal("Österreich", Tools.LaenderBezeichnungMitCountryCode("AT"));
             Assert.Equal("AUT", Tools.CountryISO2Convert("at"));
 
             string datei = Path.GetTempFileName();

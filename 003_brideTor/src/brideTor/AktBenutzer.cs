@@ -76,8 +76,8 @@ namespace brideTor
                     using (var cmd = new NpgsqlCommand("select id from y42.benutzer where benutzername = @user", conn))
                     {
                         cmd.Parameters.AddWithValue("@user", BenutzerName);
-                        Object hnp = cmd.ExecuteScalar();
-                        if (hnp == null)
+                        Object gefundeneId = cmd.ExecuteScalar();
+                        if (gefundeneId == null)
                         {
                             // benutzer neu anlegen
                             using (var cmd1 = new NpgsqlCommand("insert into y42.benutzer (benutzername) VALUES(@user) returning id ", conn))
@@ -106,7 +106,7 @@ namespace brideTor
                                 return neueBenutzerId;
                             }
                         }
-                        return Convert.ToInt32(hnp);
+                        return Convert.ToInt32(gefundeneId);
                     }
                 }
             }

@@ -22,13 +22,13 @@ namespace brideTor
                         using (var cmd = new NpgsqlCommand("select id from y42.computer where name = @name", conn))
                         {
                             cmd.Parameters.AddWithValue("@name", Environment.MachineName);
-                            object hnp = cmd.ExecuteScalar();
-                            if (hnp == null)
+                            object gefundeneId = cmd.ExecuteScalar();
+                            if (gefundeneId == null)
                             {
                                 cmd.CommandText = "insert into y42.computer (name) values (@name) returning id";
-                                hnp = cmd.ExecuteScalar();
+                                gefundeneId = cmd.ExecuteScalar();
                             }
-                            id = Convert.ToInt32(hnp);
+                            id = Convert.ToInt32(gefundeneId);
                         }
                     }
                 }

@@ -36,10 +36,10 @@ namespace brideTor
         {
             // The encoder is chosen from the MIME type guessed from the file extension; an unknown
             // extension returns false.
-            ImageCodecInfo jpgEncoder = GetEncoder(System.Web.MimeMapping.GetMimeMapping(dateiname));
+            ImageCodecInfo encoder = GetEncoder(System.Web.MimeMapping.GetMimeMapping(dateiname));
 
             // bail if we can't find the encoder.
-            if (jpgEncoder == null)
+            if (encoder == null)
             {
                 return false;
             }
@@ -57,7 +57,7 @@ namespace brideTor
                 myEncoderParameters.Param[0] = myEncoderParameter;
                 try
                 {
-                    bild.Save(dateiname, jpgEncoder, myEncoderParameters);
+                    bild.Save(dateiname, encoder, myEncoderParameters);
                     return true;
                 }
                 catch

@@ -75,9 +75,9 @@ namespace brideTor
             try
             {
                 // Check if we can find/write/delete file in datapath
-                String tstFile = System.IO.Path.Combine(datenPfad, Guid.NewGuid().ToString() + ".~tst");
-                File.WriteAllText(tstFile, "~~~");
-                File.Delete(tstFile);
+                String testDatei = System.IO.Path.Combine(datenPfad, Guid.NewGuid().ToString() + ".~tst");
+                File.WriteAllText(testDatei, "~~~");
+                File.Delete(testDatei);
             }
             catch
             {
@@ -107,17 +107,17 @@ namespace brideTor
             {
                 // The lock file holds the domain and user name of whoever holds it; a match,
                 // compared case-insensitively, lets that user through.
-                string lock360 = File.ReadAllText(lockDatei);
+                string lockInhaber = File.ReadAllText(lockDatei);
 
-                if (lock360.ToLower() != (Environment.UserDomainName + "\\" + Environment.UserName).ToLower())
+                if (lockInhaber.ToLower() != (Environment.UserDomainName + "\\" + Environment.UserName).ToLower())
                 {
                     var args = Environment.GetCommandLineArgs();
                     if (args.Length > 1)
                     {
-                        String ew1 = args[1];
+                        String startArgument = args[1];
                         // Under these start arguments the process exits quietly without showing
                         // the dialog.
-                        if (ew1 == "Y42INIT" || ew1 == "Y42UNINST")
+                        if (startArgument == "Y42INIT" || startArgument == "Y42UNINST")
                         {
                             Environment.Exit(0);
                         }
@@ -125,9 +125,9 @@ namespace brideTor
 
                     var gesperrtDialog = new SystemGesperrt();
                     gesperrtDialog.textblock_admin.Text = "";
-                    if (!String.IsNullOrWhiteSpace(lock360))
+                    if (!String.IsNullOrWhiteSpace(lockInhaber))
                     {
-                        gesperrtDialog.textblock_admin.Text = "Name des Admin: " + lock360;
+                        gesperrtDialog.textblock_admin.Text = "Name des Admin: " + lockInhaber;
                     }
                     gesperrtDialog.ShowDialog();
                     Environment.Exit(0);

@@ -100,7 +100,7 @@ namespace brideTor
         /// </summary>
         List<Int32> HoleBenutzer()
         {
-            var hnp = new List<Int32>();
+            var ids = new List<Int32>();
             try
             {
                 using (var conn = new NpgsqlConnection(DB.ConnectionString))
@@ -130,7 +130,7 @@ namespace brideTor
                         {
                             while (reader.Read())
                             {
-                                hnp.Add(Convert.ToInt32(reader["id"].ToString()));
+                                ids.Add(Convert.ToInt32(reader["id"].ToString()));
                             }
                         }
                     }
@@ -140,7 +140,7 @@ namespace brideTor
             {
                 SimpleLog.Log(ex);
             }
-            return hnp;
+            return ids;
         }
 
         #endregion

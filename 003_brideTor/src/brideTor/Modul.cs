@@ -12,7 +12,7 @@ namespace brideTor
     {
         public static Boolean IstInstalliert(String kennung)
         {
-            int hnp = 0;
+            int anzahl = 0;
             try
             {
                 using (var conn = new NpgsqlConnection(DB.ConnectionString))
@@ -23,7 +23,7 @@ namespace brideTor
                         // The key gets ".exe" appended; ILIKE makes the match case-insensitive,
                         // and any % or _ in the key act as wildcards.
                         cmd.Parameters.AddWithValue("@modul", kennung + ".exe");
-                        hnp = Convert.ToInt32(cmd.ExecuteScalar());
+                        anzahl = Convert.ToInt32(cmd.ExecuteScalar());
                     }
                 }
             }
@@ -31,7 +31,7 @@ namespace brideTor
             {
                 // error ocucrranced
             }
-            return hnp > 0;
+            return anzahl > 0;
         }
 
         public static Int32 AnzahlAktiv(String kennung)

@@ -148,7 +148,7 @@ namespace brideTor
         /// <summary>
         /// Deutsche Bezeichnung des Landes zum ISO2-Code; der Code selbst, wenn er unbekannt ist.
         /// </summary>
-        public static string LanederBezeichnungMitCountryCode(string iso2)
+        public static string LaenderBezeichnungMitCountryCode(string iso2)
         {
             CountryCodes land = SucheLand(iso2);
             return land == null ? iso2 : land.Bezeichnung;

@@ -197,8 +197,8 @@ namespace brideTor {
                         PGcmd.Parameters.AddWithValue("@idb", AktBenutzer.Id);
                         PGcmd.Parameters.AddWithValue("@exe", exe);
                         PGcmd.Parameters.AddWithValue("@pfad", pfad);
-                        int index = Convert.ToInt32(PGcmd.ExecuteScalar());
-                        if(arg1 == "Y42INIT" && index != 1) {
+                        int vorhanden = Convert.ToInt32(PGcmd.ExecuteScalar());
+                        if(arg1 == "Y42INIT" && vorhanden != 1) {
                             using (NpgsqlCommand PGcmd2 = new NpgsqlCommand(@"insert into y42.module (id_computer, id_benutzer, name_exe, pfad_exe, ping, version) VALUES(@idc, @idb, @exe, @pfad, (y42.utc_now() + interval '-1 month'), @ver)", PGconn)) {
                                 PGcmd2.Parameters.AddWithValue("@idc", AktComputer.Id);
                                 PGcmd2.Parameters.AddWithValue("@idb", AktBenutzer.Id);
@@ -208,7 +208,7 @@ namespace brideTor {
                                 PGcmd2.ExecuteNonQuery();
                             }
                         }
-                        if(arg1 == "Y42UNINST" && index == 1) {
+                        if(arg1 == "Y42UNINST" && vorhanden == 1) {
                             using (NpgsqlCommand PGcmd2 = new NpgsqlCommand(@"delete from y42.module where id_computer = @idc AND name_exe = @exe AND pfad_exe = @pfad", PGconn)) {
                                 PGcmd2.Parameters.AddWithValue("@idc", AktComputer.Id);
                                 PGcmd2.Parameters.AddWithValue("@exe", exe);
@@ -306,9 +306,9 @@ namespace brideTor {
                     }
                 }
             }
-            MsgDialoge.SystemBeenden sb = new MsgDialoge.SystemBeenden(ignoreOwn);
+            MsgDialoge.SystemBeenden dialog = new MsgDialoge.SystemBeenden(ignoreOwn);
             try {
-                sb.ShowDialog();
+                dialog.ShowDialog();
             } catch {
             }
         }

@@ -164,7 +164,7 @@ namespace IdealoConnector.Worker {
                 Hausnummer = "",
                 Plz = best.billingAddress.postalCode,
                 Stadt = best.billingAddress.city,
-                Land = brideTor.Tools.LanederBezeichnungMitCountryCode(best.billingAddress.countryCode),
+                Land = brideTor.Tools.LaenderBezeichnungMitCountryCode(best.billingAddress.countryCode),
                 LandIso3 = brideTor.Tools.CountryISO2Convert(best.billingAddress.countryCode),
               };
               re.Id = Convert.ToInt32(connectionMain.Insert(re, trans));
@@ -180,7 +180,7 @@ namespace IdealoConnector.Worker {
                 Hausnummer = "",
                 Plz = best.shippingAddress.postalCode,
                 Stadt = best.shippingAddress.city,
-                Land = brideTor.Tools.LanederBezeichnungMitCountryCode(best.shippingAddress.countryCode),
+                Land = brideTor.Tools.LaenderBezeichnungMitCountryCode(best.shippingAddress.countryCode),
                 LandIso3 = brideTor.Tools.CountryISO2Convert(best.shippingAddress.countryCode),
               };
               // A separate delivery address is stored only when an address field differs from the
