@@ -31,14 +31,14 @@ namespace WartungsModul
             string[] args = Environment.GetCommandLineArgs();
             string pfad = args[2];
             instOrdner = args[3];
-            string so = args[4];
+            string aktion = args[4];
 
             if (!Zaltetix.VerbindeWartungsModul(pfad))
             {
                 Environment.Exit(0);
             }
 
-            switch (so)
+            switch (aktion)
             {
                 case "update-db":
                     AktionUpdateDB();

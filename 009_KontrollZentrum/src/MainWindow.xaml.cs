@@ -179,10 +179,10 @@ namespace KontrollZentrum
 			dispatcherRaeumeAuf.Stop();
 
 			Option.SchreibeOption("zaltetixSystem.Shutdown", AktBenutzer.Id, AktComputer.Id, "", "1");
-			ModuleBeenden dlgXX = new();
+			ModuleBeenden moduleBeendenDlg = new();
 			try
 			{
-				dlgXX.ShowDialog();
+				moduleBeendenDlg.ShowDialog();
 			}
 			catch { }
 			try
@@ -269,10 +269,10 @@ namespace KontrollZentrum
 				string md5Exe = Tools.CreateMD5(AppDomain.CurrentDomain.BaseDirectory);
 				while (dr.Read())
 				{
-					string x = dr["pfad_exe"].ToString();
+					string pfadExe = dr["pfad_exe"].ToString();
 					// The separator is appended so the hashed text matches the form of
 					// BaseDirectory, which ends in a separator. Without it, no key would match.
-					string subKey = Tools.CreateMD5(x + Path.DirectorySeparatorChar);
+					string subKey = Tools.CreateMD5(pfadExe + Path.DirectorySeparatorChar);
 					string registryMD5Exe = (string)Microsoft.Win32.Registry.GetValue(@"HKEY_CURRENT_USER\Software\Nordwind Software\zaltetix\Module\" + subKey, "zaltetix-Kontrollzentrum", null);
 
 					// Rows whose executable is missing, or whose registry fingerprint differs, are

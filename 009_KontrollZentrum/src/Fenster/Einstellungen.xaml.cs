@@ -17,7 +17,7 @@ namespace KontrollZentrum.Fenster
             Handbuch = "admin";
             HilfeDatei = "einstellungen";
 
-            alterWert = Convert.ToInt32(KOSettings.KOStettings.CPUFaktor);
+            alterWert = KOSettings.KOStettings.CPUFaktor;
 
             InitializeComponent();
 

@@ -61,7 +61,7 @@ namespace KontrollZentrum.Fenster
                             }
                         }
 
-                        row["version"] = tempVersion.ToString().Remove(tempVersion.ToString().LastIndexOf("."));
+                        row["version"] = tempVersion.Remove(tempVersion.LastIndexOf("."));
                     }
                 }
 
