@@ -6,9 +6,9 @@ using System.Windows;
 using WELRAVIO = RalvaVik.Worker;
 using WPF = System.Windows;
 using Y42 = brideTor;
-using Y42t = brideTor.TempDaten;
-using Y42d = brideTor.Update;
-using Y42s = brideTor.SimpleLog;
+using TempDaten = brideTor.TempDaten;
+using Update = brideTor.Update;
+using SimpleLog = brideTor.SimpleLog;
 using Microsoft.Win32;
 using Npgsql;
 using System.Data;
@@ -52,26 +52,26 @@ namespace RalvaVik
 								  "DebugLevel", "Exception");
 				Debuglevel = "Exception";
 			}
-			Y42s.SetLogFile(
+			SimpleLog.SetLogFile(
 				logDir: Path.Combine(Y42.Datenverzeichnis.Pfad, "Log", Environment.MachineName, "RalvaVik"),
 				postfix: $"_{DateTimeOffset.UtcNow.ToUnixTimeMilliseconds().ToString()}");
 			switch (Debuglevel.ToLower())
 			{
 				case "info":
-					Y42s.SetLogFile(minSeverity: Y42s.Severity.Info);
+					SimpleLog.SetLogFile(minSeverity: SimpleLog.Severity.Info);
 					break;
 				case "warning":
-					Y42s.SetLogFile(minSeverity: Y42s.Severity.Warning);
+					SimpleLog.SetLogFile(minSeverity: SimpleLog.Severity.Warning);
 					break;
 				case "error":
-					Y42s.SetLogFile(minSeverity: Y42s.Severity.Error);
+					SimpleLog.SetLogFile(minSeverity: SimpleLog.Severity.Error);
 					break;
 				// Unknown or mistyped levels fall back to Exception.
 				default:
-					Y42s.SetLogFile(minSeverity: Y42s.Severity.Exception);
+					SimpleLog.SetLogFile(minSeverity: SimpleLog.Severity.Exception);
 					break;
 			}
-			Y42s.Info($"Loging aktiviert: level={Debuglevel}");
+			SimpleLog.Info($"Loging aktiviert: level={Debuglevel}");
 			var app = (App)WPF.Application.Current;
 			app.DispatcherUnhandledException += app.OnDispatcherUnhandledException;
 
@@ -83,8 +83,8 @@ namespace RalvaVik
 			// Prüfen, ob Modul schon aus anderem Ordner/bzw. unter anderm PC-Namen läuft
 			string pfad2 = Assembly.GetEntryAssembly().GetName().CodeBase;
 			var absoluterPfad = new Uri(pfad2).LocalPath;
-			var prgName = Y42.Tools.CreateMD5(absoluterPfad.ToString());
-			this.mutex = new Mutex(initiallyOwned: true, name: prgName);
+			var mutexName = Y42.Tools.CreateMD5(absoluterPfad.ToString());
+			this.mutex = new Mutex(initiallyOwned: true, name: mutexName);
 			// A zero timeout fails at once while another process with the same executable path
 			// holds the mutex.
 			if (!this.mutex.WaitOne(timeout: TimeSpan.Zero, exitContext: true))
@@ -100,8 +100,8 @@ namespace RalvaVik
 			}
 			
 			// Torronex-System: prüfen, ob Updates vorhanden
-			Y42s.Info("Überprüfe auf Updates");
-			if (Y42d.ModulBenoetigtUpdate())
+			SimpleLog.Info("Überprüfe auf Updates");
+			if (Update.ModulBenoetigtUpdate())
 			{
 				var resultYN = MessageBox.Show("Das zaltetix-System auf Ihrem Computer ist veraltet.\n\n" +
 											   "Soll es aktualisiert werden?",
@@ -112,7 +112,7 @@ namespace RalvaVik
 				{
 					ModulHandling.BeendeModul();
 				}
-				Y42d.StarteComputerUpdate();
+				Update.StarteComputerUpdate();
 				ModulHandling.BeendeModul();
 			}
 
@@ -203,7 +203,7 @@ namespace RalvaVik
 		}
 		private void DispatcherCheckAktion_Tick(object sender, EventArgs e)
 		{
-			var auftrag = Y42t.LeseDaten(
+			var auftrag = TempDaten.LeseDaten(
 				"Modul.StarteAktion",
 				Y42.AktBenutzer.Id,
 				Y42.AktComputer.Id,
@@ -214,7 +214,7 @@ namespace RalvaVik
 			if (auftrag == "setup")
 			{
 				// Anforderung quittieren!
-				Y42t.SchreibeDaten(
+				TempDaten.SchreibeDaten(
 					"Modul.StarteAktion",
 					Y42.AktBenutzer.Id,
 					Y42.AktComputer.Id,
@@ -264,11 +264,11 @@ namespace RalvaVik
 					{
 						while (readerInit.Read())
 						{
-							string q = readerInit["schluessel"].ToString();
-							Y42.Option.SchreibeOption(q.Replace("RalvaVik.", "RalvaVik." + Y42.AktModul.Kennung + "."),
+							string schluessel = readerInit["schluessel"].ToString();
+							Y42.Option.SchreibeOption(schluessel.Replace("RalvaVik.", "RalvaVik." + Y42.AktModul.Kennung + "."),
 															readerInit["parameter"].ToString(),
 															readerInit["wert"].ToString());
-							Y42.Option.LoescheOption(q, readerInit["parameter"].ToString());
+							Y42.Option.LoescheOption(schluessel, readerInit["parameter"].ToString());
 						}
 					}
 				}

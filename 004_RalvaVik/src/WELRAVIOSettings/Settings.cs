@@ -162,7 +162,7 @@ namespace RalvaVik.WELRAVIOSettings
             {
                 // Only writes through this setter are clamped to at least 1; the getter returns
                 // any stored integer unchanged.
-                if (value < 1) value = 1; // 1 Minute muss klappen
+                if (value < 1) value = 1; // 1 Sekunde muss klappen
                 brideTor.Option.SchreibeOption(ModulKennungOptionen + ".Timer.ImportArtikel", value.ToString());
             }
         }

@@ -161,34 +161,34 @@ namespace RalvaVik.Worker
 
                     // The checks below run in order and each later match overwrites the message,
                     // so the last failing check decides the text sent.
-                    string hatFehler = "";
+                    string fehlerMeldung = "";
                     try
                     {
                         IRestResponse response = client.Execute(request);
 
                         if (response.StatusCode != System.Net.HttpStatusCode.OK)
                         {
-                            hatFehler = response.StatusDescription;
+                            fehlerMeldung = response.StatusDescription;
                         }
 
                         if (response.ErrorException != null)
                         {
-                            hatFehler = response.ErrorMessage;
+                            fehlerMeldung = response.ErrorMessage;
                         }
 
                         // 2097152 = 2 × 1024 × 1024; Length counts characters, not bytes. A null
                         // Content throws here and ends in the catch with the generic message.
                         if (response.Content.Length < 2097152) // 2 MB
                         {
-                            hatFehler = "Die empfangenen Daten sind leider fehlerhaft (zu wenig Daten)";
+                            fehlerMeldung = "Die empfangenen Daten sind leider fehlerhaft (zu wenig Daten)";
                         }
 
                         if (string.IsNullOrWhiteSpace(response.Content))
                         {
-                            hatFehler = "Es konnten keine Daten empfangen werden. Sind Ihre Zugangsdaten korrekt?";
+                            fehlerMeldung = "Es konnten keine Daten empfangen werden. Sind Ihre Zugangsdaten korrekt?";
                         }
 
-                        if (string.IsNullOrWhiteSpace(hatFehler))
+                        if (string.IsNullOrWhiteSpace(fehlerMeldung))
                         {
                             // The file is written only when no check failed, so on the error path
                             // there is no temporary file to delete.
@@ -197,12 +197,12 @@ namespace RalvaVik.Worker
                     }
                     catch
                     {
-                        hatFehler = "Es konnten keine Daten empfangen werden. Sind Ihre Zugangsdaten korrekt?";
+                        fehlerMeldung = "Es konnten keine Daten empfangen werden. Sind Ihre Zugangsdaten korrekt?";
                     }
 
 
 
-                    if (string.IsNullOrWhiteSpace(hatFehler) == false)
+                    if (string.IsNullOrWhiteSpace(fehlerMeldung) == false)
                     {
 
                     
@@ -217,7 +217,7 @@ namespace RalvaVik.Worker
                                 Settings.EmpfaengerBenachrichtigungen,
                                 "Problem beim Holen der Bestands-Daten von DraneRo aufgetreten",
                                 "Beim Versuch, die Bestands-Daten von DraneRo zu ermitteln ist ein Fehler aufgetreten.\n\n" +
-                                hatFehler , true
+                                fehlerMeldung , true
                             );
                             TempDaten.SchreibeDaten(Settings.ModulKennungOptionen + ".ImportiereArtikelBestand.Fehler", "daten_holen", "1", 60);
                         }
@@ -310,7 +310,7 @@ namespace RalvaVik.Worker
 
                         // The counter passed to the script starts at 1 and grows only for rows
                         // matched to an article, so it is not the file line number.
-                        int zaehlerZeilen = 1;
+                        int zaehlerArtikel = 1;
                         while (csv.Read())
                         {
                             if (Zaltetix.TesteSystemAufShutdown())
@@ -336,7 +336,7 @@ namespace RalvaVik.Worker
                                     // by its Log helper end up in the message sent at the end of
                                     // the run.
                                     art.LogMsg = LogMsg;
-                                    bestand = art.BerechneBestand(zaehlerZeilen, csvArtikel, dbArtikel);
+                                    bestand = art.BerechneBestand(zaehlerArtikel, csvArtikel, dbArtikel);
                                     LogMsg = art.LogMsg;
                                 }
                                 catch(Exception ex)
@@ -353,7 +353,7 @@ namespace RalvaVik.Worker
                                 VerknuepfeArtikelMitLager(bestand, dbArtikel, idLager, dbDatenStand);
 
                                 Zaltetix.TesteSystemAufShutdown();
-                                zaehlerZeilen++;
+                                zaehlerArtikel++;
                             }
                         }
                         #endregion C S V - D a t e n   s c h l e i f e n
@@ -443,11 +443,11 @@ namespace RalvaVik.Worker
         /// </summary>
         private long DraneRoLagerId()
         {
-            bool neuLagerErzeugen = false;
+            bool lagerSpeichern = false;
             Lager lg = connectionTools.GetList<Lager>(new { import_kennung = Settings.ModulKennungOptionen, import_id = "master" }).FirstOrDefault();
             if (lg == null)
             {
-                neuLagerErzeugen = true;
+                lagerSpeichern = true;
                 lg = new Lager()
                 {
                     HatAutomatik = 0,
@@ -461,11 +461,11 @@ namespace RalvaVik.Worker
             // The automation flag is forced back to 0 and stored whenever it was found set.
             if (lg.HatAutomatik == 1)
             {
-                neuLagerErzeugen = true;
+                lagerSpeichern = true;
                 lg.HatAutomatik = 0;
             }
 
-            if (neuLagerErzeugen)
+            if (lagerSpeichern)
             {
                 // Id 0 means the record has not been stored yet.
                 if (lg.Id == 0)
