@@ -132,7 +132,7 @@ namespace CSVConnector
                 ModulHandling.BeendeModul();
             }
 
-            // wird hier zwingend benötigt, dass wieder eine Instanz des Moduls gestartet werden kann, siehe ticket 57500
+            // wird hier zwingend benötigt, dass wieder eine Instanz des Moduls gestartet werden kann
             brideTor.Lizenz.TesteLizenz(CSVConnector.CCSettings.Allgemein.ModulName, "AYCCX");
 
             // die beiden folgenden Tests werden nur gemacht, wenn kein Updateintanz gestartet wurde und wenn eine Lizenz vorhanden ist.

@@ -648,7 +648,7 @@ namespace CSVConnector.CCSettings
         /// Holds the Id of the group that receives notifications; the getter never hands back an id
         /// whose group has no name, it swaps in the admin group's Id instead.
         /// </summary>
-        public static int EmpfaengerBenchrichtigungen
+        public static int EmpfaengerBenachrichtigungen
         {
             set
             {

@@ -8,7 +8,7 @@ namespace CSVConnector.CCSettings
     /// </summary>
     internal class Monitoring
     {
-        public static int EmpfaengerBenchrichtigungen
+        public static int EmpfaengerBenachrichtigungen
         {
             get
             {

@@ -123,7 +123,7 @@ namespace CSVConnector.Worker
 		{
 			string datei = ImportMarken.ImportDatei;
 
-			if( DateiImportieren( "MarkenImport", datei, ImportMarken.MinGroesseDatei, ImportMarken.DateiStandLetzterImport) == false)
+			if( IstDateiImportierbar( "MarkenImport", datei, ImportMarken.MinGroesseDatei, ImportMarken.DateiStandLetzterImport) == false)
 			{
 				return;
 			}
@@ -235,7 +235,7 @@ namespace CSVConnector.Worker
 		{
 			string datei = ImportLieferanten.ImportDatei;
 
-			if( DateiImportieren( "LieferantenImport", datei, ImportLieferanten.MinGroesseDatei, ImportLieferanten.DateiStandLetzterImport) == false)
+			if( IstDateiImportierbar( "LieferantenImport", datei, ImportLieferanten.MinGroesseDatei, ImportLieferanten.DateiStandLetzterImport) == false)
 			{
 				return;
 			}
@@ -347,7 +347,7 @@ namespace CSVConnector.Worker
 		{
 			string datei = ImportArtikel.ImportDatei;
 
-			if( DateiImportieren( "ArtikelImport", datei, ImportArtikel.MinGroesseDatei, ImportArtikel.DateiStandLetzterImport) == false)
+			if( IstDateiImportierbar( "ArtikelImport", datei, ImportArtikel.MinGroesseDatei, ImportArtikel.DateiStandLetzterImport) == false)
 			{
 				return;
 			}
@@ -545,11 +545,11 @@ namespace CSVConnector.Worker
 		}
 		#endregion ImportiereArtikel
 
-		#region DateiImportieren
+		#region IstDateiImportierbar
 		/// <summary>
 		/// Prüft, ob die Datei vorhanden, frei, neuer als beim letzten Import und groß genug ist
 		/// </summary>
-		private bool DateiImportieren( string import, string datei, int minGroesse, DateTime standLetzterImport)
+		private bool IstDateiImportierbar( string import, string datei, int minGroesse, DateTime standLetzterImport)
 		{
 			if( File.Exists( datei) == false || Tools.IsFileLocked( datei) || DateiStand( datei) <= standLetzterImport)
 			{
@@ -565,7 +565,7 @@ namespace CSVConnector.Worker
 
 			return true;
 		}
-		#endregion DateiImportieren
+		#endregion IstDateiImportierbar
 
 		#region DateiStand
 		/// <summary>
@@ -896,11 +896,11 @@ namespace CSVConnector.Worker
 		/// <summary>
 		/// Konvertiert Verschiedene Wahrheitswerte
 		/// </summary>
-		/// <param name="nr">J oder 1 wird als 1 extrahiert, alles andere als 0</param>
+		/// <param name="wert">J oder 1 wird als 1 extrahiert, alles andere als 0</param>
 		/// <returns>1 oder 0</returns>
-		private int HandleBool( string nr)
+		private int HandleBool( string wert)
 		{
-			switch( nr?.Trim().ToUpper())
+			switch( wert?.Trim().ToUpper())
 			{
 				case "J":
 				case "1":
@@ -933,7 +933,7 @@ namespace CSVConnector.Worker
 				Nachricht.SendeNachrichtAnGruppe(
 					null,
 					Allgemein.ModulName,
-					Monitoring.EmpfaengerBenchrichtigungen,
+					Monitoring.EmpfaengerBenachrichtigungen,
 					"Problem beim CSV-Import aufgetreten",
 					text,
 					true);
@@ -954,7 +954,7 @@ namespace CSVConnector.Worker
 				Nachricht.SendeNachrichtAnGruppe(
 					null,
 					Allgemein.ModulName,
-					Monitoring.EmpfaengerBenchrichtigungen,
+					Monitoring.EmpfaengerBenachrichtigungen,
 					"Problem beim Import aufgetreten",
 					"Beim Versuch, den Import auszuführen, sind folgende Probleme aufgetreten:\n\n" + LogMsg,
 					true);

@@ -144,37 +144,37 @@ namespace CSVConnector.Dialoge.HauptDialog
             int sekunden = tmpDateTime.Second;
 
             string anzeigeString = "";
-            bool idOk = false;
+            bool dazu = false;
 
-            // idOk makes every smaller unit show once a larger one has appeared, even when it is
+            // dazu makes every smaller unit show once a larger one has appeared, even when it is
             // zero. Example: 1 h 0 min 5 s shows "1 Stunde 0 Minuten 5 Sekunden". Before the first
             // full second the string stays empty.
-            if (jahr > 0 | idOk)
+            if (jahr > 0 | dazu)
             {
                 anzeigeString += jahr + " Jahr" + (jahr != 1 ? "e " : " ");
-                idOk = true;
+                dazu = true;
             }
-            if (monat > 0 | idOk)
+            if (monat > 0 | dazu)
             {
                 anzeigeString += monat + " Monat" + (monat != 1 ? "e " : " ");
-                idOk = true;
+                dazu = true;
             }
-            if (tage > 0 | idOk)
+            if (tage > 0 | dazu)
             {
                 anzeigeString += tage + " Tag" + (tage != 1 ? "e " : " ");
-                idOk = true;
+                dazu = true;
             }
-            if (stunden > 0 | idOk)
+            if (stunden > 0 | dazu)
             {
                 anzeigeString += stunden + " Stunde" + (stunden != 1 ? "n " : " ");
-                idOk = true;
+                dazu = true;
             }
-            if (minuten > 0 | idOk)
+            if (minuten > 0 | dazu)
             {
                 anzeigeString += minuten + " Minute" + (minuten != 1 ? "n " : " ");
-                idOk = true;
+                dazu = true;
             }
-            if (sekunden > 0 | idOk)
+            if (sekunden > 0 | dazu)
             {
                 anzeigeString += sekunden + " Sekunde" + (sekunden != 1 ? "n " : " ");
             }
@@ -256,7 +256,7 @@ namespace CSVConnector.Dialoge.HauptDialog
         /// </summary>
         void InitEinstellungen()
         {
-            int tag = CCSettings.Monitoring.EmpfaengerBenchrichtigungen;
+            int tag = CCSettings.Monitoring.EmpfaengerBenachrichtigungen;
             foreach (ComboBoxItem o in empfaenger_benachrichtigungen.Items)
             {
                 // Tag holds a boxed int, so the ids are compared as strings rather than with == on
@@ -331,7 +331,7 @@ namespace CSVConnector.Dialoge.HauptDialog
             }
 
             // Einstellungen übernehmen
-            CCSettings.Monitoring.EmpfaengerBenchrichtigungen = (int)(empfaenger_benachrichtigungen.SelectedItem as ComboBoxItem).Tag;
+            CCSettings.Monitoring.EmpfaengerBenachrichtigungen = (int)(empfaenger_benachrichtigungen.SelectedItem as ComboBoxItem).Tag;
             CCSettings.Monitoring.StartNachMinuten = (int)start_monitoring_min.Value;
             CCSettings.Monitoring.DatenAlterMinuten = (int)monitoring_min.Value;
             CCSettings.Monitoring.MinArtikel = (int)min_artikel.Value;

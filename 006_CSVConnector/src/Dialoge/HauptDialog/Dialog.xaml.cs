@@ -109,13 +109,13 @@ namespace CSVConnector.Dialoge.HauptDialog
             // Once a larger unit has been written, every smaller unit follows it even when zero.
             // Example: 1 h 0 min 5 s gives "1 Stunde 0 Minuten 5 Sekunden ". Zero elapsed time
             // gives an empty string.
-            bool hatEscape = false;
-            if (jahre > 0 | hatEscape) { zeit += jahre.ToString() + " Jahr" + (jahre != 1 ? "e " : " "); hatEscape = true; }
-            if (monate > 0 | hatEscape) { zeit += monate.ToString() + " Monat" + (monate != 1 ? "e " : " "); hatEscape = true; }
-            if (tage > 0 | hatEscape) { zeit += tage.ToString() + " Tag" + (tage != 1 ? "e " : " "); hatEscape = true; }
-            if (stunden > 0 | hatEscape) { zeit += stunden.ToString() + " Stunde" + (stunden != 1 ? "n " : " "); hatEscape = true; }
-            if (minuten > 0 | hatEscape) { zeit += minuten.ToString() + " Minute" + (minuten != 1 ? "n " : " "); hatEscape = true; }
-            if (sekunden > 0 | hatEscape) { zeit += sekunden.ToString() + " Sekunde" + (sekunden != 1 ? "n " : " "); }
+            bool dazu = false;
+            if (jahre > 0 | dazu) { zeit += jahre.ToString() + " Jahr" + (jahre != 1 ? "e " : " "); dazu = true; }
+            if (monate > 0 | dazu) { zeit += monate.ToString() + " Monat" + (monate != 1 ? "e " : " "); dazu = true; }
+            if (tage > 0 | dazu) { zeit += tage.ToString() + " Tag" + (tage != 1 ? "e " : " "); dazu = true; }
+            if (stunden > 0 | dazu) { zeit += stunden.ToString() + " Stunde" + (stunden != 1 ? "n " : " "); dazu = true; }
+            if (minuten > 0 | dazu) { zeit += minuten.ToString() + " Minute" + (minuten != 1 ? "n " : " "); dazu = true; }
+            if (sekunden > 0 | dazu) { zeit += sekunden.ToString() + " Sekunde" + (sekunden != 1 ? "n " : " "); }
 
             aktiv_seit.Content = zeit;
         }
@@ -189,7 +189,7 @@ namespace CSVConnector.Dialoge.HauptDialog
 
         private void InitEinstellungen()
         {
-            int gruppeId = Monitoring.EmpfaengerBenchrichtigungen;
+            int gruppeId = Monitoring.EmpfaengerBenachrichtigungen;
             foreach (ComboBoxItem item in empfaenger_benachrichtigungen.Items)
             {
                 // Ids are compared as strings. With duplicate ids, the last match wins.
@@ -283,7 +283,7 @@ namespace CSVConnector.Dialoge.HauptDialog
             }
 
             // Tag holds a boxed int from HoleEmpfaenger, so the direct cast holds.
-            Monitoring.EmpfaengerBenchrichtigungen = (int)(empfaenger_benachrichtigungen.SelectedItem as ComboBoxItem).Tag;
+            Monitoring.EmpfaengerBenachrichtigungen = (int)(empfaenger_benachrichtigungen.SelectedItem as ComboBoxItem).Tag;
             // The long values are cast unchecked, so values beyond int range wrap.
             Monitoring.StartNachMinuten = (int)start_monitoring_min.Value;
             Monitoring.DatenAlterMinuten = (int)monitoring_min.Value;

@@ -55,10 +55,10 @@ namespace CSVConnector.Dialoge.HauptDialog
                     // keep their previous values.
                     try
                     {
-                        Int32 ifcount = Convert.ToInt32(cmd.ExecuteScalar());
+                        Int32 anzahl = Convert.ToInt32(cmd.ExecuteScalar());
                         // N0 follows the current culture, e.g. 12345 shows as 12.345 under German
                         // settings.
-                        anz_marken.Content = ifcount.ToString("N0");
+                        anz_marken.Content = anzahl.ToString("N0");
                     }
                     catch
                     {
@@ -71,8 +71,8 @@ namespace CSVConnector.Dialoge.HauptDialog
                     cmd.Parameters.AddWithValue("kennung", (object)Allgemein.ModulKennungOptionen ?? DBNull.Value);
                     try
                     {
-                        Int32 ifcount = Convert.ToInt32(cmd.ExecuteScalar());
-                        anz_lieferanten.Content = ifcount.ToString("N0");
+                        Int32 anzahl = Convert.ToInt32(cmd.ExecuteScalar());
+                        anz_lieferanten.Content = anzahl.ToString("N0");
                     }
                     catch
                     {
@@ -85,8 +85,8 @@ namespace CSVConnector.Dialoge.HauptDialog
                     cmd.Parameters.AddWithValue("kennung", (object)Allgemein.ModulKennungOptionen ?? DBNull.Value);
                     try
                     {
-                        Int32 ifcount = Convert.ToInt32(cmd.ExecuteScalar());
-                        anz_artikel.Content = ifcount.ToString("N0");
+                        Int32 anzahl = Convert.ToInt32(cmd.ExecuteScalar());
+                        anz_artikel.Content = anzahl.ToString("N0");
                     }
                     catch
                     {

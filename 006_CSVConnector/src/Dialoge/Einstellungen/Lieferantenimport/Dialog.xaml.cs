@@ -76,7 +76,7 @@ namespace CSVConnector.Dialoge.Einstellungen.Lieferantenimport
             string header = this.kopfZeile;
             // Stays empty when no header is known, leaving each dropdown with only the placeholder
             // entry.
-            ArrayList sa = new ArrayList();
+            ArrayList spalten = new ArrayList();
             if (!String.IsNullOrWhiteSpace(header))
             {
                 using (var reader = new StringReader(header))
@@ -89,27 +89,27 @@ namespace CSVConnector.Dialoge.Einstellungen.Lieferantenimport
                     csv.ReadHeader();
 
                     // Header names keep their file order; duplicates appear as separate entries.
-                    sa = new ArrayList(csv.Context.HeaderRecord);
+                    spalten = new ArrayList(csv.Context.HeaderRecord);
                 }
             }
 
             // Each saved field name is matched against the new header, so a renamed column falls
             // back to the placeholder.
-            this.FuelleDropDown(this.liste.comboBox_Kennung, sa, CCSettings.ImportLieferanten.FeldImportKennung);
-            this.FuelleDropDown(this.liste.comboBox_Name, sa, CCSettings.ImportLieferanten.FeldName);
+            this.FuelleDropDown(this.liste.comboBox_Kennung, spalten, CCSettings.ImportLieferanten.FeldImportKennung);
+            this.FuelleDropDown(this.liste.comboBox_Name, spalten, CCSettings.ImportLieferanten.FeldName);
 
-            this.FuelleDropDown(this.liste.comboBox_KennungMarke, sa, CCSettings.ImportLieferanten.FeldKennungMarke);
+            this.FuelleDropDown(this.liste.comboBox_KennungMarke, spalten, CCSettings.ImportLieferanten.FeldKennungMarke);
 
-            this.FuelleDropDown(this.liste.comboBox_FreiFeld1, sa, CCSettings.ImportLieferanten.FeldFreifeld1);
-            this.FuelleDropDown(this.liste.comboBox_FreiFeld2, sa, CCSettings.ImportLieferanten.FeldFreifeld2);
-            this.FuelleDropDown(this.liste.comboBox_FreiFeld3, sa, CCSettings.ImportLieferanten.FeldFreifeld3);
-            this.FuelleDropDown(this.liste.comboBox_FreiFeld4, sa, CCSettings.ImportLieferanten.FeldFreifeld4);
-            this.FuelleDropDown(this.liste.comboBox_FreiFeld5, sa, CCSettings.ImportLieferanten.FeldFreifeld5);
-            this.FuelleDropDown(this.liste.comboBox_FreiFeld6, sa, CCSettings.ImportLieferanten.FeldFreifeld6);
-            this.FuelleDropDown(this.liste.comboBox_FreiFeld7, sa, CCSettings.ImportLieferanten.FeldFreifeld7);
-            this.FuelleDropDown(this.liste.comboBox_FreiFeld8, sa, CCSettings.ImportLieferanten.FeldFreifeld8);
-            this.FuelleDropDown(this.liste.comboBox_FreiFeld9, sa, CCSettings.ImportLieferanten.FeldFreifeld9);
-            this.FuelleDropDown(this.liste.comboBox_FreiFeld10, sa, CCSettings.ImportLieferanten.FeldFreifeld10);
+            this.FuelleDropDown(this.liste.comboBox_FreiFeld1, spalten, CCSettings.ImportLieferanten.FeldFreifeld1);
+            this.FuelleDropDown(this.liste.comboBox_FreiFeld2, spalten, CCSettings.ImportLieferanten.FeldFreifeld2);
+            this.FuelleDropDown(this.liste.comboBox_FreiFeld3, spalten, CCSettings.ImportLieferanten.FeldFreifeld3);
+            this.FuelleDropDown(this.liste.comboBox_FreiFeld4, spalten, CCSettings.ImportLieferanten.FeldFreifeld4);
+            this.FuelleDropDown(this.liste.comboBox_FreiFeld5, spalten, CCSettings.ImportLieferanten.FeldFreifeld5);
+            this.FuelleDropDown(this.liste.comboBox_FreiFeld6, spalten, CCSettings.ImportLieferanten.FeldFreifeld6);
+            this.FuelleDropDown(this.liste.comboBox_FreiFeld7, spalten, CCSettings.ImportLieferanten.FeldFreifeld7);
+            this.FuelleDropDown(this.liste.comboBox_FreiFeld8, spalten, CCSettings.ImportLieferanten.FeldFreifeld8);
+            this.FuelleDropDown(this.liste.comboBox_FreiFeld9, spalten, CCSettings.ImportLieferanten.FeldFreifeld9);
+            this.FuelleDropDown(this.liste.comboBox_FreiFeld10, spalten, CCSettings.ImportLieferanten.FeldFreifeld10);
 
 
         }
@@ -205,11 +205,11 @@ namespace CSVConnector.Dialoge.Einstellungen.Lieferantenimport
             };
 
             // Reopens at the previous file's folder when one is known.
-            string dn = this.dateiName;
-            if ((!string.IsNullOrWhiteSpace(dn)))
+            string datei = this.dateiName;
+            if ((!string.IsNullOrWhiteSpace(datei)))
             {
-                oDlg.InitialDirectory = Path.GetDirectoryName(dn);
-                oDlg.FileName = dn;
+                oDlg.InitialDirectory = Path.GetDirectoryName(datei);
+                oDlg.FileName = datei;
             }
 
             if (oDlg.ShowDialog() == System.Windows.Forms.DialogResult.OK)
