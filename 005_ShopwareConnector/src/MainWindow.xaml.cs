@@ -373,8 +373,8 @@ namespace ShopwareConnector
       // Hat der Benutzer alle Module in ein Verzeichnis kopiert und die URL gelöscht
       // dann haben wir ein Problem.
 
-      string MD5Modulverzeichnis = new Uri(Assembly.GetEntryAssembly().GetName().CodeBase).LocalPath;
-      string URL = Option.LeseOption("ShopwareConnector.URL", 0, AktComputer.Id, MD5Modulverzeichnis);
+      string exePfad = new Uri(Assembly.GetEntryAssembly().GetName().CodeBase).LocalPath;
+      string URL = Option.LeseOption("ShopwareConnector.URL", 0, AktComputer.Id, exePfad);
       if (URL == null)
       {
         return; // Nix machen
@@ -382,7 +382,7 @@ namespace ShopwareConnector
 
       // Dann kopiere sie ...
       Option.SchreibeOption(SCSettings.Settings.ModulKennungOptionen + ".URL", URL);
-      Option.LoescheOption("ShopwareConnector.URL", 0, AktComputer.Id, MD5Modulverzeichnis);
+      Option.LoescheOption("ShopwareConnector.URL", 0, AktComputer.Id, exePfad);
       using (NpgsqlConnection Conn = new NpgsqlConnection(DB.ConnectionString))
       {
         Conn.Open();

@@ -207,8 +207,8 @@ namespace IdealoConnector
                 // Throws when nothing is selected, so the combo box must contain at least one
                 // group.
                 Settings.EmpfaengerBenachrichtigungen = (int)(empfaenger_benachrichtigungen.SelectedItem as ComboBoxItem).Tag;
-                // The control enforces a minimum of 1 minute, but an empty field gives a null
-                // Value, which converts to 0.
+                // The setter stores at least 1 second; an empty field gives a null Value, which
+                // converts to 0.
                 Settings.TimerImportBestellungen = Convert.ToInt32(timer_bestellimport.Value); 
                 // Vor dem Umstellen der Einstellungen noch die Zugangsdaten prüfen
                 // Wichtig, damit beim ersten Start auch der Installationshelfer zuverlässig funktioniert

@@ -29,11 +29,11 @@ namespace IdealoConnector
             // The registry key is per install folder, so each install keeps its own DebugLevel. A
             // missing value is written as "Exception" so it can be edited later.
             var basedir = Tools.CreateMD5(AppDomain.CurrentDomain.BaseDirectory);
-            var _log = (string)Registry.GetValue(@"HKEY_CURRENT_USER\Software\JalneTor\zaltetix\Module\" + basedir, "DebugLevel", null);
-            if (_log == null)
+            var debugLevel = (string)Registry.GetValue(@"HKEY_CURRENT_USER\Software\JalneTor\zaltetix\Module\" + basedir, "DebugLevel", null);
+            if (debugLevel == null)
             {
                 Registry.SetValue(@"HKEY_CURRENT_USER\Software\JalneTor\zaltetix\Module\" + basedir, "DebugLevel", "Exception");
-                    _log = "Exception";
+                    debugLevel = "Exception";
             }
 
             // Logs are kept per machine, and the Unix-milliseconds postfix gives each start its
@@ -41,7 +41,7 @@ namespace IdealoConnector
             SimpleLog.SetLogFile(System.IO.Path.Combine(Datenverzeichnis.Pfad, "Log", System.Environment.MachineName, "idealoConnector"), postfix: "_" + DateTimeOffset.UtcNow.ToUnixTimeMilliseconds());
 
             // Any unknown level falls back to Exception.
-            switch (_log.ToLower())
+            switch (debugLevel.ToLower())
             {
                 case "info":
                     SimpleLog.SetLogFile(minSeverity: SimpleLog.Severity.Info);
@@ -57,7 +57,7 @@ namespace IdealoConnector
                     break;
 
             }
-            SimpleLog.Info("Loging aktiviert: level=" + _log);
+            SimpleLog.Info("Loging aktiviert: level=" + debugLevel);
             ((App)Application.Current).DispatcherUnhandledException += ((App)Application.Current).OnDispatcherUnhandledException;
 
 
@@ -185,8 +185,8 @@ namespace IdealoConnector
             {
 
 
-                var by_will = new MsgDialoge.Willkommen();
-                by_will.ShowDialog();
+                var willkommenDlg = new MsgDialoge.Willkommen();
+                willkommenDlg.ShowDialog();
 
                 if (!AktBenutzer.IstAdmin)
                 {
@@ -285,9 +285,9 @@ namespace IdealoConnector
                 }
 
                 var sql_import_marktplatz = "update std.marktplaetze set import_kennung = 'idealoConnector." + Convert.ToInt32(AktModul.Kennung) + "' where import_kennung ILIKE 'idealoConnector'";
-                using (var cmd_import_bestellungen = new NpgsqlCommand(sql_import_marktplatz, conn))
+                using (var cmd_import_marktplatz = new NpgsqlCommand(sql_import_marktplatz, conn))
                 {
-                    cmd_import_bestellungen.ExecuteNonQuery();
+                    cmd_import_marktplatz.ExecuteNonQuery();
                 }
 
                 var sql_import_lager = "update std.lager  set import_kennung = 'idealoConnector." + Convert.ToInt32(AktModul.Kennung) + "' where import_kennung ILIKE 'idealoConnector'";

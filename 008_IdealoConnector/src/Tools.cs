@@ -22,13 +22,13 @@
             {
                 using (NpgsqlConnection conn = new NpgsqlConnection(DB.ConnectionString))
                 {
-                    var neu = false;
+                    var marktplatzAnpassen = false;
                     // Marktplatz holen
                     var marktplatz = conn
                         .GetList<brideTor.Models.Std.Marktplatz>(new { ImportKennung = Const.MARKTPLATZKENNUNG, ImportId = "master" }).FirstOrDefault();
                     if (marktplatz == null)
                     {
-                        neu = true;
+                        marktplatzAnpassen = true;
                         marktplatz = new brideTor.Models.Std.Marktplatz
                         {
                             ImportKennung = Const.MARKTPLATZKENNUNG,
@@ -57,14 +57,14 @@
                                             "Marktplatz frei bearbeien und ihm ein anderes Lager zuordnen."
                             };
                             marktplatz.LagerId = (long)conn.Insert(standardlager);
-                            neu = true;
+                            marktplatzAnpassen = true;
                         }
                         else
                         {
                             marktplatz.LagerId = standardlager.Id;
                             // Marks the record dirty because the warehouse id changed, even when
                             // an existing warehouse was reused.
-                            neu = true;
+                            marktplatzAnpassen = true;
                         }
                     }
 
@@ -86,18 +86,18 @@
                                             "Marktplatz frei bearbeien und ihm eine andere Preisliste zuordnen."
                             };
                             marktplatz.PreislisteId = (long)conn.Insert(standardPreisliste);
-                            neu = true;
+                            marktplatzAnpassen = true;
                         }
                         else
                         {
                             marktplatz.PreislisteId = standardPreisliste.Id;
-                            neu = true;
+                            marktplatzAnpassen = true;
                         }
                     }
 
                     // Written only when something changed, so a user's manual edits to an intact
                     // record are never overwritten.
-                    if (neu)
+                    if (marktplatzAnpassen)
                     {
                         // Id 0 means the record was created in this call and must be inserted;
                         // otherwise only the repaired references are updated.

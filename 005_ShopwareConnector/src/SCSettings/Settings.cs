@@ -174,7 +174,7 @@ if (!String.IsNullOrWhiteSpace(swArtikel.customFields.muv_y42_artikel_warnhinwei
     #region Timer für Aktualisierungen
     /// <summary>
     /// Setter und Getter für den Timer zum Aktualisieren der Artikel - 
-    /// muss in Minuten angegeben werden.
+    /// muss in Sekunden angegeben werden.
     /// </summary>
     public static int TimerExportArtikel
     {
@@ -184,7 +184,7 @@ if (!String.IsNullOrWhiteSpace(swArtikel.customFields.muv_y42_artikel_warnhinwei
         string sIntervall = Option.LeseOption($"{ModulKennungOptionen}.Timer.ExportArtikel", "120");
         try
         {
-          // Non-numeric text falls back to 120 minutes, but stored values below 1 are returned
+          // Non-numeric text falls back to 120 seconds, but stored values below 1 are returned
           // unchanged.
           Intervall = Convert.ToInt32(sIntervall);
         }
@@ -194,7 +194,7 @@ if (!String.IsNullOrWhiteSpace(swArtikel.customFields.muv_y42_artikel_warnhinwei
       }
       set
       {
-        // Values of 1 or less are stored as 1 minute.
+        // Values of 1 or less are stored as 1 second.
         if (value <= 1) value = 1;
         Option.SchreibeOption($"{ModulKennungOptionen}.Timer.ExportArtikel",
                               value.ToString());
@@ -202,7 +202,7 @@ if (!String.IsNullOrWhiteSpace(swArtikel.customFields.muv_y42_artikel_warnhinwei
     }
     /// <summary>
     /// Setter und Getter für den Timer zum Aktualisieren der Bestellungen - 
-    /// muss in Minuten angegeben werden.
+    /// muss in Sekunden angegeben werden.
     /// </summary>
     public static int TimerImportBestellungen
     {
@@ -212,7 +212,7 @@ if (!String.IsNullOrWhiteSpace(swArtikel.customFields.muv_y42_artikel_warnhinwei
         string sIntervall = Option.LeseOption($"{ModulKennungOptionen}.Timer.ImportBestellungen", "300");
         try
         {
-          // Non-numeric text falls back to 300 minutes.
+          // Non-numeric text falls back to 300 seconds.
           Intervall = Convert.ToInt32(sIntervall);
         }
         catch { Intervall = 300; }

@@ -206,13 +206,13 @@ namespace ShopwareConnector.SCTools
             }
 
             var aktKennung = Option.LeseOption("zaltetixSystem.Kennung", null);
-            var aktGuid = Path.GetDirectoryName(new Uri(Assembly.GetEntryAssembly().GetName().CodeBase).LocalPath);
+            var aktProgrammverzeichnis = Path.GetDirectoryName(new Uri(Assembly.GetEntryAssembly().GetName().CodeBase).LocalPath);
             var aktBenutzer = AktBenutzer.Id;
-            var akt = AktComputer.Id;
+            var aktComputer = AktComputer.Id;
 
             // MD5 of the Kennung option, program directory, user id and computer id joined by "|".
             // The same install under another user or computer therefore yields a different value.
-            var aktSumme = brideTor.Tools.CreateMD5(aktKennung + "|" + aktGuid + "|" + aktBenutzer.ToString() + "|" + akt.ToString());
+            var aktSumme = brideTor.Tools.CreateMD5(aktKennung + "|" + aktProgrammverzeichnis + "|" + aktBenutzer.ToString() + "|" + aktComputer.ToString());
 
             // A non-empty, different kennung means another system registered with the shop. The
             // dialog ends the program unless the user confirms with OK.
@@ -275,11 +275,11 @@ namespace ShopwareConnector.SCTools
                 {
                     // A table name cannot be a query parameter, so it is interpolated. The value
                     // comes from a numeric id, formatted as in SimpleCrudResolver, in schema mpm.
-                    var abfrageMpm = "mpm.marktplaetze_matching_" + marktplatz.Id.ToString("00000");
+                    var tabelleMatching = "mpm.marktplaetze_matching_" + marktplatz.Id.ToString("00000");
 
                     // Only rows of type 'artikel' are touched. The stand is set back to 1990-01-01
                     // and every zusatzinfo becomes '?'.
-                    using (var cm = new Npgsql.NpgsqlCommand($"update {abfrageMpm} set zaltetix_stand = '1990-01-01', zusatzinfo_1 = '?', zusatzinfo_2 = '?', zusatzinfo_3 = '?', zusatzinfo_4 = '?', zusatzinfo_5 = '?' where id_marktplatz = @idm and zaltetix_typ = 'artikel'", cn))
+                    using (var cm = new Npgsql.NpgsqlCommand($"update {tabelleMatching} set zaltetix_stand = '1990-01-01', zusatzinfo_1 = '?', zusatzinfo_2 = '?', zusatzinfo_3 = '?', zusatzinfo_4 = '?', zusatzinfo_5 = '?' where id_marktplatz = @idm and zaltetix_typ = 'artikel'", cn))
                     {
                         cm.Parameters.AddWithValue("@idm", marktplatz.Id);
 

@@ -426,8 +426,8 @@ namespace ShopwareConnector.Worker
 
         private string HerstellerId(string name)
         {
-            return Cache("HerstellerId", name, () => apiClientMain.ProductManufacurerResource.Search(Filter("name", name))?.FirstOrDefault()?.id
-                                                     ?? apiClientMain.ProductManufacurerResource.Add(new ShopwareApi.v6.Models.Shopware.ProductManufacturer.ProductManufacturer { name = name }));
+            return Cache("HerstellerId", name, () => apiClientMain.ProductManufacturerResource.Search(Filter("name", name))?.FirstOrDefault()?.id
+                                                     ?? apiClientMain.ProductManufacturerResource.Add(new ShopwareApi.v6.Models.Shopware.ProductManufacturer.ProductManufacturer { name = name }));
         }
 
         private string EinheitId(string kurzzeichen)

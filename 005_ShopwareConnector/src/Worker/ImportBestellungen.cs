@@ -224,7 +224,7 @@ namespace ShopwareConnector.Worker
                                         Status_WWS = 0,
                                         MarktplatzIdKunde = orderDetail.orderCustomer.customerId,
                                         MarktplatzKundennummer = orderDetail.orderCustomer.customerNumber,
-                                        MarktplatzBestelltAm = Convert.ToDateTime(orderDetail.orderDateTime),
+                                        MarktplatzBestelltAm = orderDetail.orderDateTime,
                                         MarktplatzBestellnummer = orderDetail.orderNumber,
                                         ZaltetixBestellnummer = "SW" + marktplatz.Id + "-" + orderDetail.orderNumber,
                                         Waehrung = currency.isoCode,

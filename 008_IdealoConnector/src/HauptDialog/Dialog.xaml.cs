@@ -203,13 +203,13 @@ namespace IdealoConnector.HauptDialog {
       if (client_id.Text.Trim().Length > 0 | client_passwort.Text.Trim().Length > 0) {
         // With the password box empty, the stored password is tested together with the new id.
         var client_pw = client_passwort.Text.Trim().Length > 0 ? client_passwort.Text : Settings.ClientPasswort;
-        var tst = new RestClient((Settings.APIAdresse)) {
+        var anmeldeClient = new RestClient((Settings.APIAdresse)) {
           Authenticator = new HttpBasicAuthenticator(client_id.Text, client_pw)
         };
-        var test_request2 = new RestRequest("/api/v2/oauth/token", Method.POST);
+        var tokenAnfrage = new RestRequest("/api/v2/oauth/token", Method.POST);
         Auth auth;
         try {
-          auth = JsonConvert.DeserializeObject<Auth>(tst.Execute(test_request2).Content);
+          auth = JsonConvert.DeserializeObject<Auth>(anmeldeClient.Execute(tokenAnfrage).Content);
         }
         catch (Exception) {
           auth = null;

@@ -87,11 +87,11 @@ namespace IdealoConnector.Worker {
           connectionTools.Open();
           LogMsg = "";
           var marktplatz = ITools.Tools.IdealoConnectorMarktplatz();
-          var tst = new RestClient((Settings.APIAdresse)) {
+          var anmeldeClient = new RestClient((Settings.APIAdresse)) {
             Authenticator = new HttpBasicAuthenticator(Settings.ClientId, Settings.ClientPasswort)
           };
-          var test_request2 = new RestRequest("/api/v2/oauth/token", Method.POST);
-          var auth = JsonConvert.DeserializeObject<Auth>(tst.Execute(test_request2).Content);
+          var tokenAnfrage = new RestRequest("/api/v2/oauth/token", Method.POST);
+          var auth = JsonConvert.DeserializeObject<Auth>(anmeldeClient.Execute(tokenAnfrage).Content);
           RestClient client;
           RestRequest request;
           if (auth.access_token == null) {
@@ -130,7 +130,7 @@ namespace IdealoConnector.Worker {
               var kopf = new brideTor.Models.Std.Bestellung {
                 ImportKennung = Settings.ModulKennungOptionen,
                 ImportId = best.idealoOrderId,
-                ImportStand = Convert.ToDateTime(best.created),
+                ImportStand = best.created,
                 IdMarktplatz = marktplatz.Id,
                 Status_MP = 0,
                 Status_MP_geaendertAm = jetzt,
@@ -140,7 +140,7 @@ namespace IdealoConnector.Worker {
                 PortoBezahltAm_WWS = jetzt,
                 MarktplatzIdKunde = null,
                 MarktplatzKundennummer = null,
-                MarktplatzBestelltAm = Convert.ToDateTime(best.created),
+                MarktplatzBestelltAm = best.created,
                 MarktplatzBestellnummer = best.idealoOrderId,
                 ZaltetixBestellnummer = "ID" + best.idealoOrderId,
                 Waehrung = best.currency,
@@ -149,10 +149,10 @@ namespace IdealoConnector.Worker {
                 ZahlungZusatz = null,
                 ZahlungTransaktionskennung = best.payment.transactionId,
                 Kommentar = null,
-                Portokosten = Convert.ToDecimal(best.shippingCosts),
+                Portokosten = best.shippingCosts,
                 Versandart = best.fulfillment.method
               };
-              var re = new Adresse {
+              var rechnungsadresse = new Adresse {
                 Anrede = Anrede(best.billingAddress.salutation),
                 Vorname = best.billingAddress.firstName,
                 Nachname = best.billingAddress.lastName,
@@ -167,9 +167,9 @@ namespace IdealoConnector.Worker {
                 Land = brideTor.Tools.LaenderBezeichnungMitCountryCode(best.billingAddress.countryCode),
                 LandIso3 = brideTor.Tools.CountryISO2Convert(best.billingAddress.countryCode),
               };
-              re.Id = Convert.ToInt32(connectionMain.Insert(re, trans));
-              kopf.IdRechnungsadresse = re.Id;
-              var le = new Adresse {
+              rechnungsadresse.Id = Convert.ToInt32(connectionMain.Insert(rechnungsadresse, trans));
+              kopf.IdRechnungsadresse = rechnungsadresse.Id;
+              var lieferadresse = new Adresse {
                 Anrede = Anrede(best.shippingAddress.salutation),
                 Vorname = best.shippingAddress.firstName,
                 Nachname = best.shippingAddress.lastName,
@@ -186,24 +186,24 @@ namespace IdealoConnector.Worker {
               // A separate delivery address is stored only when an address field differs from the
               // billing address; EMail and Telefon are not compared. Otherwise IdLieferadresse
               // stays unset.
-              if (le.Anrede!=re.Anrede || le.Vorname!=re.Vorname || le.Nachname!=re.Nachname || le.Firma!=re.Firma || le.Zusatz!=re.Zusatz || le.Strasse!=re.Strasse || le.Hausnummer!=re.Hausnummer || le.Plz!=re.Plz || le.Stadt!=re.Stadt || le.Land!=re.Land || le.LandIso3!=re.LandIso3) {
-                le.Id = Convert.ToInt32(connectionMain.Insert(le, trans));
-                kopf.IdLieferadresse = le.Id;
+              if (lieferadresse.Anrede!=rechnungsadresse.Anrede || lieferadresse.Vorname!=rechnungsadresse.Vorname || lieferadresse.Nachname!=rechnungsadresse.Nachname || lieferadresse.Firma!=rechnungsadresse.Firma || lieferadresse.Zusatz!=rechnungsadresse.Zusatz || lieferadresse.Strasse!=rechnungsadresse.Strasse || lieferadresse.Hausnummer!=rechnungsadresse.Hausnummer || lieferadresse.Plz!=rechnungsadresse.Plz || lieferadresse.Stadt!=rechnungsadresse.Stadt || lieferadresse.Land!=rechnungsadresse.Land || lieferadresse.LandIso3!=rechnungsadresse.LandIso3) {
+                lieferadresse.Id = Convert.ToInt32(connectionMain.Insert(lieferadresse, trans));
+                kopf.IdLieferadresse = lieferadresse.Id;
               }
               // The header is inserted after the addresses because it holds their ids, and before
               // the positions because they need kopf.Id.
               kopf.Id = Convert.ToInt32(connectionMain.Insert(kopf, trans));
               foreach (var pos in best.lineItems) {
-                long pos_id = 0;
+                long artikelId = 0;
                 try {
-                  // A SKU that is not a number leaves pos_id at 0, which is then looked up as id
+                  // A SKU that is not a number leaves artikelId at 0, which is then looked up as id
                   // 0.
-                  pos_id = Convert.ToInt64(pos.sku);
+                  artikelId = Convert.ToInt64(pos.sku);
                 }
                 catch { }
                 // Articles and brands are read over connectionTools, outside the order
                 // transaction.
-                var artikel = connectionTools.Get<brideTor.Models.Std.Artikel>(pos_id);
+                var artikel = connectionTools.Get<brideTor.Models.Std.Artikel>(artikelId);
                 if (artikel == null) {
                   // A missing article is only logged. The order is still committed without this
                   // position.
@@ -224,7 +224,7 @@ namespace IdealoConnector.Worker {
                   ArtikelNummer = artikel.Artikelnummer,
                   ArtikelBezeichnung = artikel.Bezeichnung,
                   Anzahl = pos.quantity,
-                  Preis = Convert.ToDecimal(pos.price),
+                  Preis = pos.price,
                   MwStId = artikel.SteuersatzKennung,
                   MwSatz = artikel.Steuersatz,
                   InWWSExportiertAm = null,

@@ -77,14 +77,14 @@ namespace ShopwareConnector.ShopwareApi.v6
 			// api_root belongs to this instance, so every ApiClient probes its own shop URL.
 			if (api_root == "")
             {
-                var rc = new RestClient(Url)
+                var pruefClient = new RestClient(Url)
                 {
                     UserAgent = "zaltetix" // Ja, das muss sein, Shopware lässt sonst alle Stecknadeln ziehen!
                 };
 				// This request carries no token. A 401 selects "/api". Any other status, including
 				// 0 from a failed connection, selects "/api/v3".
 				var request1 = new RestRequest("/api/currency", Method.GET);
-				if (rc.Execute(request1).StatusCode == System.Net.HttpStatusCode.Unauthorized) // Authentication bestimmt api root
+				if (pruefClient.Execute(request1).StatusCode == System.Net.HttpStatusCode.Unauthorized) // Authentication bestimmt api root
 				{
 					api_root = "/api";
 				}
@@ -300,7 +300,7 @@ namespace ShopwareConnector.ShopwareApi.v6
             }
         }
 
-        public ProductManufacturer ProductManufacurerResource
+        public ProductManufacturer ProductManufacturerResource
         {
             get
             {
@@ -403,7 +403,7 @@ namespace ShopwareConnector.ShopwareApi.v6
             }
         }
 
-        public StateMachineState StateMachineStateRecource
+        public StateMachineState StateMachineStateResource
         {
             get
             {

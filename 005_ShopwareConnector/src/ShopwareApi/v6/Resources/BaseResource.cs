@@ -378,10 +378,9 @@ namespace ShopwareConnector.ShopwareApi.v6.Resources
         }
 
 		/// <summary>
-		/// The type parameter named Type hides System.Type inside this method. JSON nulls are
-		/// skipped, so those members keep their defaults.
+		/// JSON nulls are skipped, so those members keep their defaults.
 		/// </summary>
-		protected Type ConvertResponseStringToObject<Type>(string responseString)
+		protected T ConvertResponseStringToObject<T>(string responseString)
 		{
             try
             {
@@ -393,7 +392,7 @@ namespace ShopwareConnector.ShopwareApi.v6.Resources
                     Converters = { new IgnoreUnexpectedArraysConverter(resolver) }
                 };
 
-                return JsonConvert.DeserializeObject<Type>(responseString, jsonSetting);
+                return JsonConvert.DeserializeObject<T>(responseString, jsonSetting);
             }
             catch (Exception ex)
             {

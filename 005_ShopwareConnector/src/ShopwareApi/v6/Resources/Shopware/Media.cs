@@ -44,9 +44,9 @@ namespace ShopwareConnector.ShopwareApi.v6.Resources.Shopware {
                 ""total-count-mode"":1
             }";
 
-            List<Models.Shopware.Media.Media> sieregebnis = Search(q);
-            if (sieregebnis != null && sieregebnis.Count > 0) {
-                return sieregebnis[0];
+            List<Models.Shopware.Media.Media> suchergebnis = Search(q);
+            if (suchergebnis != null && suchergebnis.Count > 0) {
+                return suchergebnis[0];
             }
             return null;
         }

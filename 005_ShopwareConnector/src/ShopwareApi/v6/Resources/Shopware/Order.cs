@@ -47,18 +47,18 @@ namespace ShopwareConnector.ShopwareApi.v6.Resources.Shopware {
         /// "process" and "complete" are the transition names sent to the order's state action.
         /// </summary>
         public Models.Shopware.StateMachineState.StateMachineState SetzeStatusAufInBearbeitung(string orderId) {
-            return SetzeStatusAufXXX(orderId, "process");
+            return SetzeStatus(orderId, "process");
         }
 
         public Models.Shopware.StateMachineState.StateMachineState SetzeStatusAufAbgeschlossen(string orderId) {
-            return SetzeStatusAufXXX(orderId, "complete");
+            return SetzeStatus(orderId, "complete");
         }
 
         /// <summary>
         /// A blank order id returns null without an API call. sendMail is false and no documents
         /// are attached, so the change triggers no mail.
         /// </summary>
-        private Models.Shopware.StateMachineState.StateMachineState SetzeStatusAufXXX(string orderId, string status) {
+        private Models.Shopware.StateMachineState.StateMachineState SetzeStatus(string orderId, string status) {
             if (string.IsNullOrWhiteSpace(orderId)) {
                 return null;
             }

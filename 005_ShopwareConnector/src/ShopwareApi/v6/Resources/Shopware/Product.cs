@@ -20,9 +20,9 @@ namespace ShopwareConnector.ShopwareApi.v6.Resources.Shopware {
               ]
             }";
 
-            List<Models.Shopware.Product.Product> sieregebnis = Search(q);
-            if (sieregebnis != null && sieregebnis.Count > 0) {
-                return sieregebnis[0];
+            List<Models.Shopware.Product.Product> suchergebnis = Search(q);
+            if (suchergebnis != null && suchergebnis.Count > 0) {
+                return suchergebnis[0];
             }
             return null;
         }
