@@ -171,12 +171,12 @@ namespace DorlaBex.Worker
                         // distinct yields each order once, even if several of its positions are
                         // still open. Only positions of this module count, as only those are
                         // exported and stamped below.
-                        using (NpgsqlCommand ncArtikel = new NpgsqlCommand("select distinct b.id from std.bestellungen b, std.bestellpositionen bp where b.id = bp.id_bestellung and bp.in_wws_exportiert_am IS NULL and bp.artikel_import_kennung = @aik", connectionMain))
+                        using (NpgsqlCommand cmdBestellungen = new NpgsqlCommand("select distinct b.id from std.bestellungen b, std.bestellpositionen bp where b.id = bp.id_bestellung and bp.in_wws_exportiert_am IS NULL and bp.artikel_import_kennung = @aik", connectionMain))
                         {
-                            ncArtikel.Parameters.AddWithValue("@aik", BCSettings.ModulKennungOptionen);
-                            NpgsqlDataReader nr = ncArtikel.ExecuteReader();
+                            cmdBestellungen.Parameters.AddWithValue("@aik", BCSettings.ModulKennungOptionen);
+                            NpgsqlDataReader leser = cmdBestellungen.ExecuteReader();
                             int zaehler = 0;
-                            while (nr.Read())
+                            while (leser.Read())
                             {
                                 // On shutdown the timer is stopped so no further run is started.
                                 // The order being read is left unexported and will be picked up on
@@ -190,7 +190,7 @@ namespace DorlaBex.Worker
                                 // XML and only then has its positions stamped. If an exception
                                 // escapes before the stamp, the order stays open and is exported
                                 // again on the next run, overwriting its file.
-                                DorlaBexModels.ShopControl3Bestellung bestellung = connectionTools.Get<DorlaBexModels.ShopControl3Bestellung>(nr["id"]);
+                                DorlaBexModels.ShopControl3Bestellung bestellung = connectionTools.Get<DorlaBexModels.ShopControl3Bestellung>(leser["id"]);
 
                                 // Die Adressen bekommen.
                                 if (bestellung.IdRechnungsadresse != null)
@@ -239,7 +239,7 @@ namespace DorlaBex.Worker
                                 }
 
                             }
-                            nr.Close();
+                            leser.Close();
                         }
                         #pragma warning restore CS8179
                     }

@@ -940,13 +940,13 @@ namespace DorlaBex.Worker
 		#region GarrolinLagerId
 		private Int64 GarrolinLagerId()
 		{
-			bool daten = false;
+			bool speichern = false;
 
 			Lager dbLager = connectionTools.GetList<Lager>( new { import_kennung = Settings.ModulKennungOptionen, import_id = "master"}).FirstOrDefault();
 				
 			if( dbLager == null)
 			{
-				daten = true;
+				speichern = true;
 				
 				dbLager = new Lager
 				{
@@ -959,11 +959,11 @@ namespace DorlaBex.Worker
 			
 			if( dbLager.HatAutomatik == 1)
 			{
-				daten = true;
+				speichern = true;
 				dbLager.HatAutomatik = 0;
 			}
 
-			if( daten)
+			if( speichern)
 			{
 				if( dbLager.Id == 0)
 				{
@@ -1234,14 +1234,14 @@ namespace DorlaBex.Worker
 		/// <summary>
 		/// Konvertiert Verschiedene Wahrheitswerte
 		/// </summary>
-		/// <param name="nr">J oder 1 wird als 1 extrahiert. N oder 0 als 0</param>
+		/// <param name="wert">J oder 1 wird als 1 extrahiert. N oder 0 als 0</param>
 		/// <returns>1 oder 0</returns>
-		private int HandleBool( string nr)
+		private int HandleBool( string wert)
 		{
 			// Any value other than J/N/1/0 becomes 0. A null value would throw here, but CsvTrim
 			// always returns a string.
-			nr = nr.ToUpper();
-			switch( nr)
+			wert = wert.ToUpper();
+			switch( wert)
 			{
 				case "J":
 					return 1;
@@ -1339,7 +1339,7 @@ namespace DorlaBex.Worker
 		/// <param name="datenStand">aktueller Zeitstempel</param>
 		private void VerknuepfeArtikelMitLieferant( CsvArtikel csvArt, Artikel dbArt, Lieferant dbLief, DateTime datenStand)
 		{
-			bool daten = false;
+			bool speichern = false;
 
 			ArtikelLieferantR r = connectionTools.GetList<ArtikelLieferantR>( new { id_artikel = dbArt.Id, id_lieferant = dbLief.Id}).FirstOrDefault();
 			   
@@ -1355,7 +1355,7 @@ namespace DorlaBex.Worker
 					ArtikelNummerLieferant = csvArt.ArtikelNummer
 				};
 					   
-				daten = true;
+				speichern = true;
 				   
 			}
 			else
@@ -1363,12 +1363,12 @@ namespace DorlaBex.Worker
 				// Links that were not created by this module are neither refreshed nor taken over.
 				if( r.ImportKennung == Settings.ModulKennungOptionen)
                 {
-					daten = true;
+					speichern = true;
 					r.ImportStand = datenStand;
                 }
             }
 			   
-			if( daten)
+			if( speichern)
 			{
 				if( r.Id == 0)
 				{

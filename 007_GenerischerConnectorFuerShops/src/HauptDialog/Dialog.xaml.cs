@@ -91,33 +91,33 @@ namespace GenerischerConnectorFuerShops.HauptDialog
             var ts = (DateTime.MinValue + (DateTime.UtcNow - Start));
             int jahre = ts.Year - 1, monate = ts.Month - 1, tage = ts.Day - 1, std = ts.Hour, minuten = ts.Minute, sekunden = ts.Second;
             string txt = "";
-            bool first = false;
-            if (jahre > 0 | first)
+            bool dazu = false;
+            if (jahre > 0 | dazu)
             {
                 txt += jahre + " Jahr" + (jahre != 1 ? "e " : " ");
-                first = true;
+                dazu = true;
             }
-            if (monate > 0 | first)
+            if (monate > 0 | dazu)
             {
                 txt += monate + " Monat" + (monate != 1 ? "e " : " ");
-                first = true;
+                dazu = true;
             };
-            if (tage > 0 | first)
+            if (tage > 0 | dazu)
             {
                 txt += tage + " Tag" + (tage != 1 ? "e " : " ");
-                first = true;
+                dazu = true;
             };
-            if (std > 0 | first)
+            if (std > 0 | dazu)
             {
                 txt += std + " Stunde" + (std != 1 ? "n " : " ");
-                first = true;
+                dazu = true;
             };
-            if (minuten > 0 | first)
+            if (minuten > 0 | dazu)
             {
                 txt += minuten + " Minute" + (minuten != 1 ? "n " : " ");
-                first = true;
+                dazu = true;
             };
-            if (sekunden > 0 | first)
+            if (sekunden > 0 | dazu)
             {
                 txt += sekunden + " Sekunde" + (sekunden != 1 ? "n " : " ");
             };
@@ -159,10 +159,10 @@ namespace GenerischerConnectorFuerShops.HauptDialog
 
         private void InitEinstellungen()
         {
-            var e = LorreTia.Settings.EmpfaengerBenachrichtigungen;
+            var empfaenger = LorreTia.Settings.EmpfaengerBenachrichtigungen;
             foreach (ComboBoxItem ci in empfaenger_benachrichtigungen.Items)
             {
-                if (ci.Tag.ToString() == e.ToString())
+                if (ci.Tag.ToString() == empfaenger.ToString())
                     { empfaenger_benachrichtigungen.SelectedItem = ci; break; }
             }
 
@@ -254,7 +254,7 @@ namespace GenerischerConnectorFuerShops.HauptDialog
 
                     using (var session = new Session())
                     {
-                        if (artikeldaten_protokoll_ == 3 || artikeldaten_protokoll_ == 1000 || artikeldaten_protokoll_ == 1001)
+                        if (artikeldaten_protokoll_ == FTPTools.SFTP || artikeldaten_protokoll_ == FTPTools.AUTO_SICHER || artikeldaten_protokoll_ == FTPTools.AUTO_UNSICHER)
                         {
                             try
                             {
@@ -262,7 +262,7 @@ namespace GenerischerConnectorFuerShops.HauptDialog
                                 if (session.Opened)
                                 {
                                     session.Close();
-                                    artikeldaten_protokoll_ = 3;
+                                    artikeldaten_protokoll_ = FTPTools.SFTP;
                                     artikeldaten_port_ = s_sftp.PortNumber;
                                 }
                                 else throw new Exception();
@@ -270,11 +270,11 @@ namespace GenerischerConnectorFuerShops.HauptDialog
                             catch (Exception caught)
                             {
                                 error = caught.Message;
-                                if (artikeldaten_protokoll_ == 3)
-                                    artikeldaten_protokoll_ = 0;
+                                if (artikeldaten_protokoll_ == FTPTools.SFTP)
+                                    artikeldaten_protokoll_ = FTPTools.UNKNOWN;
                             }
                         }
-                        if (artikeldaten_protokoll_ == 2 || artikeldaten_protokoll_ == 1000 || artikeldaten_protokoll_ == 1001)
+                        if (artikeldaten_protokoll_ == FTPTools.FTPS || artikeldaten_protokoll_ == FTPTools.AUTO_SICHER || artikeldaten_protokoll_ == FTPTools.AUTO_UNSICHER)
                         {
                             try
                             {
@@ -282,7 +282,7 @@ namespace GenerischerConnectorFuerShops.HauptDialog
                                 if (session.Opened)
                                 {
                                     session.Close();
-                                    artikeldaten_protokoll_ = 2;
+                                    artikeldaten_protokoll_ = FTPTools.FTPS;
                                     artikeldaten_port_ = s_ftps.PortNumber;
                                 }
                                 else throw new Exception();
@@ -290,11 +290,11 @@ namespace GenerischerConnectorFuerShops.HauptDialog
                             catch (Exception caught)
                             {
                                 error = caught.Message;
-                                if (artikeldaten_protokoll_ == 2 || artikeldaten_protokoll_ == 1000)
-                                    artikeldaten_protokoll_ = 0;
+                                if (artikeldaten_protokoll_ == FTPTools.FTPS || artikeldaten_protokoll_ == FTPTools.AUTO_SICHER)
+                                    artikeldaten_protokoll_ = FTPTools.UNKNOWN;
                             }
                         }
-                        if (artikeldaten_protokoll_ == 1 || artikeldaten_protokoll_ == 1001)
+                        if (artikeldaten_protokoll_ == FTPTools.FTP || artikeldaten_protokoll_ == FTPTools.AUTO_UNSICHER)
                         {
                             try
                             {
@@ -302,7 +302,7 @@ namespace GenerischerConnectorFuerShops.HauptDialog
                                 if (session.Opened)
                                 {
                                     session.Close();
-                                    artikeldaten_protokoll_ = 1;
+                                    artikeldaten_protokoll_ = FTPTools.FTP;
                                     artikeldaten_port_ = s_ftp.PortNumber;
                                 }
                                 else throw new Exception();
@@ -310,12 +310,12 @@ namespace GenerischerConnectorFuerShops.HauptDialog
                             catch (Exception caught)
                             {
                                 error = caught.Message;
-                                artikeldaten_protokoll_ = 0;
+                                artikeldaten_protokoll_ = FTPTools.UNKNOWN;
                             }
                         }
                     }
 
-                    if (artikeldaten_protokoll_ == 0)
+                    if (artikeldaten_protokoll_ == FTPTools.UNKNOWN)
                     {
                         MessageBox.Show("Beim Versuch, mit den eingegebenen Zugangsdaten eine Verbindung zu dem FTP-SERVER aufzubauen ist ein Fehler aufgetreten.\n\nBitte überprüfen Sie Ihre Einstellungen\n\n" + error, "Fehler beim Verbindungsaufbau", MessageBoxButton.OK, MessageBoxImage.Error);
                         SetzeFocus(1, artikeldaten_host);
@@ -374,7 +374,7 @@ namespace GenerischerConnectorFuerShops.HauptDialog
 
                     using (var session = new Session())
                     {
-                        if (bestelldaten_protokoll_ == 3 || bestelldaten_protokoll_ == 1000 || bestelldaten_protokoll_ == 1001)
+                        if (bestelldaten_protokoll_ == FTPTools.SFTP || bestelldaten_protokoll_ == FTPTools.AUTO_SICHER || bestelldaten_protokoll_ == FTPTools.AUTO_UNSICHER)
                         {
                             try
                             {
@@ -382,18 +382,18 @@ namespace GenerischerConnectorFuerShops.HauptDialog
                                 if (session.Opened)
                                 {
                                     session.Close();
-                                    bestelldaten_protokoll_ = 3;
+                                    bestelldaten_protokoll_ = FTPTools.SFTP;
                                     bestelldaten_port_ = s_sftp.PortNumber;
                                 }
                                 else throw new Exception();
                             }
                             catch
                             {
-                                if (bestelldaten_protokoll_ == 3)
-                                    bestelldaten_protokoll_ = 0;
+                                if (bestelldaten_protokoll_ == FTPTools.SFTP)
+                                    bestelldaten_protokoll_ = FTPTools.UNKNOWN;
                             }
                         }
-                        if (bestelldaten_protokoll_ == 2 || bestelldaten_protokoll_ == 1000 || bestelldaten_protokoll_ == 1001)
+                        if (bestelldaten_protokoll_ == FTPTools.FTPS || bestelldaten_protokoll_ == FTPTools.AUTO_SICHER || bestelldaten_protokoll_ == FTPTools.AUTO_UNSICHER)
                         {
                             try
                             {
@@ -401,18 +401,18 @@ namespace GenerischerConnectorFuerShops.HauptDialog
                                 if (session.Opened)
                                 {
                                     session.Close();
-                                    bestelldaten_protokoll_ = 2;
+                                    bestelldaten_protokoll_ = FTPTools.FTPS;
                                     bestelldaten_port_ = s_ftps.PortNumber;
                                 }
                                 else throw new Exception();
                             }
                             catch
                             {
-                                if (bestelldaten_protokoll_ == 2 || bestelldaten_protokoll_ == 1000)
-                                    bestelldaten_protokoll_ = 0;
+                                if (bestelldaten_protokoll_ == FTPTools.FTPS || bestelldaten_protokoll_ == FTPTools.AUTO_SICHER)
+                                    bestelldaten_protokoll_ = FTPTools.UNKNOWN;
                             }
                         }
-                        if (bestelldaten_protokoll_ == 1 || bestelldaten_protokoll_ == 1001)
+                        if (bestelldaten_protokoll_ == FTPTools.FTP || bestelldaten_protokoll_ == FTPTools.AUTO_UNSICHER)
                         {
                             try
                             {
@@ -420,19 +420,19 @@ namespace GenerischerConnectorFuerShops.HauptDialog
                                 if (session.Opened)
                                 {
                                     session.Close();
-                                    bestelldaten_protokoll_ = 1;
+                                    bestelldaten_protokoll_ = FTPTools.FTP;
                                     bestelldaten_port_ = s_ftp.PortNumber;
                                 }
                                 else throw new Exception();
                             }
                             catch
                             {
-                                bestelldaten_protokoll_ = 0;
+                                bestelldaten_protokoll_ = FTPTools.UNKNOWN;
                             }
                         }
                     }
 
-                    if (bestelldaten_protokoll_ == 0)
+                    if (bestelldaten_protokoll_ == FTPTools.UNKNOWN)
                     {
                         MessageBox.Show("Beim Versuch, mit den eingegebenen Zugangsdaten eine Verbindung zu Ihrem Internet-Server aufzubauen ist ein Fehler aufgetreten.\n\nBitte überprüfen Sie Ihre Einstellungen", "Fehler beim Verbindungsaufbau", MessageBoxButton.OK, MessageBoxImage.Error);
                         SetzeFocus(1, bestelldaten_host);

@@ -143,15 +143,15 @@ namespace GenerischerConnectorFuerShops.Worker
                                 {
                                     switch (Settings.ArtikelFTPTyp)
                                     {
-                                        case 1:
+                                        case FTPTools.FTP:
                                             sessionOptions.Protocol = Protocol.Ftp;
                                             sessionOptions.FtpSecure = FtpSecure.None;
                                             break;
-                                        case 2:
+                                        case FTPTools.FTPS:
                                             sessionOptions.Protocol = Protocol.Ftp;
                                             sessionOptions.FtpSecure = FtpSecure.Explicit;
                                             break;
-                                        case 3:
+                                        case FTPTools.SFTP:
                                             sessionOptions.Protocol = Protocol.Sftp;
                                             sessionOptions.GiveUpSecurityAndAcceptAnySshHostKey = true;
                                             break;

@@ -95,15 +95,15 @@ namespace GenerischerConnectorFuerShops.Worker
 
                                 switch (Settings.BestellungFTPTyp)
                                 {
-                                    case 1:
+                                    case FTPTools.FTP:
                                         sessionOptions.Protocol = Protocol.Ftp;
                                         sessionOptions.FtpSecure = FtpSecure.None;
                                         break;
-                                    case 2:
+                                    case FTPTools.FTPS:
                                         sessionOptions.Protocol = Protocol.Ftp;
                                         sessionOptions.FtpSecure = FtpSecure.Explicit;
                                         break;
-                                    case 3:
+                                    case FTPTools.SFTP:
                                         sessionOptions.Protocol = Protocol.Sftp;
                                         sessionOptions.GiveUpSecurityAndAcceptAnySshHostKey = true;
                                         break;
@@ -247,32 +247,32 @@ namespace GenerischerConnectorFuerShops.Worker
 
                                                 // Liefer-Addresse
 
-                                                XmlNode adressNode = order.SelectSingleNode("ShippingAddress");
+                                                XmlNode lieferAdressNode = order.SelectSingleNode("ShippingAddress");
 
-                                                deliver.Firma = adressNode.SelectSingleNode("Company") != null ? adressNode.SelectSingleNode("Company").InnerText.Trim() : null;
-                                                deliver.Anrede = adressNode.SelectSingleNode("Title") != null ? adressNode.SelectSingleNode("Title").InnerText.Trim() : null;
-                                                deliver.Vorname = adressNode.SelectSingleNode("FirstName") != null ? adressNode.SelectSingleNode("FirstName").InnerText.Trim() : null;
-                                                deliver.Nachname = adressNode.SelectSingleNode("LastName") != null ? adressNode.SelectSingleNode("LastName").InnerText.Trim() : null;
-                                                deliver.Strasse = adressNode.SelectSingleNode("Street") != null ? adressNode.SelectSingleNode("Street").InnerText.Trim() : null;
-                                                deliver.Plz = adressNode.SelectSingleNode("Zip") != null ? adressNode.SelectSingleNode("Zip").InnerText.Trim() : null;
-                                                deliver.Stadt = adressNode.SelectSingleNode("City") != null ? adressNode.SelectSingleNode("City").InnerText.Trim() : null;
-                                                deliver.Land = adressNode.SelectSingleNode("Country") != null ? adressNode.SelectSingleNode("Country").InnerText.Trim() : null;
-                                                deliver.EMail = adressNode.SelectSingleNode("Email") != null ? adressNode.SelectSingleNode("Email").InnerText.Trim() : null;
-                                                deliver.Telefon = adressNode.SelectSingleNode("Phone") != null ? adressNode.SelectSingleNode("Phone").InnerText.Trim() : null;
+                                                deliver.Firma = lieferAdressNode.SelectSingleNode("Company") != null ? lieferAdressNode.SelectSingleNode("Company").InnerText.Trim() : null;
+                                                deliver.Anrede = lieferAdressNode.SelectSingleNode("Title") != null ? lieferAdressNode.SelectSingleNode("Title").InnerText.Trim() : null;
+                                                deliver.Vorname = lieferAdressNode.SelectSingleNode("FirstName") != null ? lieferAdressNode.SelectSingleNode("FirstName").InnerText.Trim() : null;
+                                                deliver.Nachname = lieferAdressNode.SelectSingleNode("LastName") != null ? lieferAdressNode.SelectSingleNode("LastName").InnerText.Trim() : null;
+                                                deliver.Strasse = lieferAdressNode.SelectSingleNode("Street") != null ? lieferAdressNode.SelectSingleNode("Street").InnerText.Trim() : null;
+                                                deliver.Plz = lieferAdressNode.SelectSingleNode("Zip") != null ? lieferAdressNode.SelectSingleNode("Zip").InnerText.Trim() : null;
+                                                deliver.Stadt = lieferAdressNode.SelectSingleNode("City") != null ? lieferAdressNode.SelectSingleNode("City").InnerText.Trim() : null;
+                                                deliver.Land = lieferAdressNode.SelectSingleNode("Country") != null ? lieferAdressNode.SelectSingleNode("Country").InnerText.Trim() : null;
+                                                deliver.EMail = lieferAdressNode.SelectSingleNode("Email") != null ? lieferAdressNode.SelectSingleNode("Email").InnerText.Trim() : null;
+                                                deliver.Telefon = lieferAdressNode.SelectSingleNode("Phone") != null ? lieferAdressNode.SelectSingleNode("Phone").InnerText.Trim() : null;
 
                                                 // Rechnungs-Addresse
-                                                XmlNode adressNode2 = order.SelectSingleNode("BillingAddress");
+                                                XmlNode rechnungsAdressNode = order.SelectSingleNode("BillingAddress");
 
-                                                billing.Firma = adressNode2.SelectSingleNode("Company") != null ? adressNode2.SelectSingleNode("Company").InnerText.Trim() : null;
-                                                billing.Anrede = adressNode2.SelectSingleNode("Title") != null ? adressNode2.SelectSingleNode("Title").InnerText.Trim() : null;
-                                                billing.Vorname = adressNode2.SelectSingleNode("FirstName") != null ? adressNode2.SelectSingleNode("FirstName").InnerText.Trim() : null;
-                                                billing.Nachname = adressNode2.SelectSingleNode("LastName") != null ? adressNode2.SelectSingleNode("LastName").InnerText.Trim() : null;
-                                                billing.Strasse = adressNode2.SelectSingleNode("Street") != null ? adressNode2.SelectSingleNode("Street").InnerText.Trim() : null;
-                                                billing.Plz = adressNode2.SelectSingleNode("Zip") != null ? adressNode2.SelectSingleNode("Zip").InnerText.Trim() : null;
-                                                billing.Stadt = adressNode2.SelectSingleNode("City") != null ? adressNode2.SelectSingleNode("City").InnerText.Trim() : null;
-                                                billing.Land = adressNode2.SelectSingleNode("Country") != null ? adressNode2.SelectSingleNode("Country").InnerText.Trim() : null;
-                                                billing.EMail = adressNode2.SelectSingleNode("Email") != null ? adressNode2.SelectSingleNode("Email").InnerText.Trim() : null;
-                                                billing.Telefon = adressNode2.SelectSingleNode("Phone") != null ? adressNode2.SelectSingleNode("Phone").InnerText.Trim() : null;
+                                                billing.Firma = rechnungsAdressNode.SelectSingleNode("Company") != null ? rechnungsAdressNode.SelectSingleNode("Company").InnerText.Trim() : null;
+                                                billing.Anrede = rechnungsAdressNode.SelectSingleNode("Title") != null ? rechnungsAdressNode.SelectSingleNode("Title").InnerText.Trim() : null;
+                                                billing.Vorname = rechnungsAdressNode.SelectSingleNode("FirstName") != null ? rechnungsAdressNode.SelectSingleNode("FirstName").InnerText.Trim() : null;
+                                                billing.Nachname = rechnungsAdressNode.SelectSingleNode("LastName") != null ? rechnungsAdressNode.SelectSingleNode("LastName").InnerText.Trim() : null;
+                                                billing.Strasse = rechnungsAdressNode.SelectSingleNode("Street") != null ? rechnungsAdressNode.SelectSingleNode("Street").InnerText.Trim() : null;
+                                                billing.Plz = rechnungsAdressNode.SelectSingleNode("Zip") != null ? rechnungsAdressNode.SelectSingleNode("Zip").InnerText.Trim() : null;
+                                                billing.Stadt = rechnungsAdressNode.SelectSingleNode("City") != null ? rechnungsAdressNode.SelectSingleNode("City").InnerText.Trim() : null;
+                                                billing.Land = rechnungsAdressNode.SelectSingleNode("Country") != null ? rechnungsAdressNode.SelectSingleNode("Country").InnerText.Trim() : null;
+                                                billing.EMail = rechnungsAdressNode.SelectSingleNode("Email") != null ? rechnungsAdressNode.SelectSingleNode("Email").InnerText.Trim() : null;
+                                                billing.Telefon = rechnungsAdressNode.SelectSingleNode("Phone") != null ? rechnungsAdressNode.SelectSingleNode("Phone").InnerText.Trim() : null;
                                                 // ##########################
 
                                                 // ////////////////////////////
