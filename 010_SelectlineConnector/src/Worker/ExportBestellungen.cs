@@ -56,10 +56,10 @@ namespace SelectlineConnector.Worker
 
                 try
                 {
-                    DateTime lastImport = DateTime.Parse(brideTor.Option.LeseOption($"{Settings.ModulKennungOptionen}.ExportBestellungen.LetzterImport", "31-12-1970 00:00:00"));
+                    DateTime letzterExport = DateTime.Parse(brideTor.Option.LeseOption($"{Settings.ModulKennungOptionen}.ExportBestellungen.LetzterImport", "31-12-1970 00:00:00"));
                     // The run is throttled by a stored UTC timestamp on top of the 5-second timer.
                     // A value that cannot be parsed makes every run return in the catch below.
-                    if (lastImport.AddSeconds(Settings.TimerExportBestellungen) > DateTime.UtcNow)
+                    if (letzterExport.AddSeconds(Settings.TimerExportBestellungen) > DateTime.UtcNow)
                     {
                         return;
                     }

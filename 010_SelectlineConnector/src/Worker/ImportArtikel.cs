@@ -501,7 +501,7 @@ namespace SelectlineConnector.Worker
                                     System.IO.Directory.CreateDirectory(Option.LeseOption("StammdatenVerwaltung.Einstellungen.Bilder", "root", "") + "\\" + y42Lieferant.Kennung);
                                 }
 
-                                string filename = (Option.LeseOption("StammdatenVerwaltung.Einstellungen.Bilder", "root", "") + "\\" + y42Lieferant.Kennung + "\\" + ueberpruefeDateinamen(y42Artikel.Artikelnummer) + "_" + bildId + ".jpg");
+                                string filename = (Option.LeseOption("StammdatenVerwaltung.Einstellungen.Bilder", "root", "") + "\\" + y42Lieferant.Kennung + "\\" + BereinigeDateinamen(y42Artikel.Artikelnummer) + "_" + bildId + ".jpg");
 
                                 // Bild nur neu schreiben, wenn es noch nicht vorhanden ist oder sich vom vorhandenen unterscheidet
                                 bool bildneuErzeugen = true;
@@ -605,7 +605,7 @@ namespace SelectlineConnector.Worker
         /// </summary>
         /// <param name="dateiname"></param>
         /// <returns></returns>
-        public string ueberpruefeDateinamen(string dateiname)
+        public string BereinigeDateinamen(string dateiname)
         {
             dateiname = dateiname.Replace('/', '_');
             dateiname = dateiname.Replace('\\', '_');
@@ -664,12 +664,12 @@ namespace SelectlineConnector.Worker
         /// <returns>Die Lager-ID des Master-Lagers wird mit dem Import synchronisiert, der anderen Lager bleiben als Sperrlager vollkommen unberührt vom Import.</returns>
         private long SelectlineLagerId()
         {
-            var neuesLager = false;
+            var lagerSpeichern = false;
             var lager = connectionTools.GetList<brideTor.Models.Std.Lager>(new { import_kennung = Settings.ModulKennungOptionen, import_id = "master" }).FirstOrDefault();
 
             if (lager == null)
             {
-                neuesLager = true;
+                lagerSpeichern = true;
                 lager = new brideTor.Models.Std.Lager()
                 {
                     ImportKennung = Settings.ModulKennungOptionen,
@@ -682,10 +682,10 @@ namespace SelectlineConnector.Worker
             // existed.
             if (lager.HatAutomatik == 1)
             {
-                neuesLager = true;
+                lagerSpeichern = true;
                 lager.HatAutomatik = 0;
             }
-            if (neuesLager)
+            if (lagerSpeichern)
             {
                 if (lager.Id == 0)
                 {
@@ -736,7 +736,7 @@ namespace SelectlineConnector.Worker
              brideTor.Models.Std.Lieferant dbLief, 
             DateTime datenStand)
         {
-            var alterArtikelLieferantZusammenhang = false;
+            var speichern = false;
             var neuerArtikelLieferantZusammenhang =
             connectionTools.GetList<brideTor.Models.Std.ArtikelLieferantR>(new { IdArtikel = dbArt.Id, IdLieferant = dbLief.Id }).FirstOrDefault();
             if (neuerArtikelLieferantZusammenhang == null)
@@ -750,14 +750,14 @@ namespace SelectlineConnector.Worker
                     IdLieferant = dbLief.Id,
                     ArtikelNummerLieferant = artikel.Artikelnummer,
                 };
-                alterArtikelLieferantZusammenhang = true;
+                speichern = true;
             }
             else if (neuerArtikelLieferantZusammenhang.ImportKennung == Settings.ModulKennungOptionen)
             {
-                alterArtikelLieferantZusammenhang = true;
+                speichern = true;
                 neuerArtikelLieferantZusammenhang.ImportStand = datenStand;
             }
-            if (alterArtikelLieferantZusammenhang)
+            if (speichern)
             {
                 if (neuerArtikelLieferantZusammenhang.Id == 0)
                 {

@@ -188,14 +188,14 @@ namespace SystemDienste.Worker
                     var ids = con.Query<long>("SELECT id FROM std.artikel WHERE check_systemdienst != 'neu_berechnen'").AsList();
                     int i = 0;
                     string s = "";
-                    int chux = 1000;
+                    int blockGroesse = 1000;
                     foreach (var id in ids)
                     {
                         i++;
                         // The chunk is flushed before the current id is appended. Each chunk
                         // therefore holds 999 ids at most, and the first chunk holds ids 1 to 999.
                         // The rest is flushed after the loop.
-                        if ((i % chux) == 0)
+                        if ((i % blockGroesse) == 0)
                         {
                             using (var sbu = new NpgsqlCommand("UPDATE std.artikel SET check_systemdienst = 'neu_berechnen' where (check_systemdienst != 'neu_berechnen') AND (id in (" + s + "))", con))
                             {
@@ -794,7 +794,7 @@ namespace SystemDienste.Worker
                             // Dies aber so oft, bis sich das gewünschte Ergebnis ab einem gewissen Limit,
                             // nicht mehr ändert.
                             int limiterLoop = 0;
-                            bool buggerDetected = false;
+                            bool geaendert = false;
                             // There are three nested fixed-point loops. The inner loops rerun all
                             // automatic warehouse scripts, and then all price-list scripts, until
                             // no value changes. The outer loop repeats both while either one
@@ -803,13 +803,13 @@ namespace SystemDienste.Worker
                             // read each other's results, so the order of evaluation is not fixed.
                             do
                             {
-                                buggerDetected = false;
+                                geaendert = false;
                                 int limiter2 = 0;
-                                bool buggerDetected2 = false;
+                                bool bestaendeGeaendert = false;
                                 do
                                 {
                                     // Gegen Endlossschleife
-                                    buggerDetected2 = false;
+                                    bestaendeGeaendert = false;
                                     foreach (var l in listLager)
                                     {
                                         // This runs only for scripts that were compiled above
@@ -837,8 +837,8 @@ namespace SystemDienste.Worker
                                                     // Der neue Bestand wird bei der nächsten Loop auch hier gelesen
                                                     // und greift auch für Artikel, die von diesem Artikel abhängig sind!
                                                     bestaende_Neu[l.Id] = neuerBestand;
-                                                    buggerDetected = true;
-                                                    buggerDetected2 = true;
+                                                    geaendert = true;
+                                                    bestaendeGeaendert = true;
                                                 }
                                                 // Das LogMsg liegt im Scripter und muss von uns wieder mit zurück genommen werden
                                                 LogMsg = scripterLager[l.Id].LogMsg;
@@ -850,8 +850,8 @@ namespace SystemDienste.Worker
                                         }
                                     }
                                     limiter2++;
-                                } while ((limiter2 <= TIMERINTERVAL) && (buggerDetected2));
-                                if (buggerDetected2)
+                                } while ((limiter2 <= TIMERINTERVAL) && (bestaendeGeaendert));
+                                if (bestaendeGeaendert)
                                 {
                                     Log("Das Automatik-Skript zum Berechnen der Automatik-Lager hat eine Rekursion erkannt.\n\nBitte gehen Sie in die Einstellungen der Lagerverwaltung und entfernen Sie diese.");
                                 }
@@ -859,11 +859,11 @@ namespace SystemDienste.Worker
                                 {
                                     // Dann für Preislisten
                                     int limiter1 = 0;
-                                    bool buggerDetected1 = false;
+                                    bool preiseGeaendert = false;
                                     do
                                     {
                                         // Gegen Endlossschleife
-                                        buggerDetected1 = false;
+                                        preiseGeaendert = false;
                                         foreach (var l in listPreisliste)
                                         {
                                             if ((l.HatAutomatik != 0) && (!String.IsNullOrWhiteSpace(l.Script)))
@@ -939,8 +939,8 @@ namespace SystemDienste.Worker
                                                             {
                                                                 Referenzpreise_Neu[l.Id].Add(anzahl, neuerReferenzPreis);
                                                             }
-                                                            buggerDetected = true;
-                                                            buggerDetected1 = true;
+                                                            geaendert = true;
+                                                            preiseGeaendert = true;
                                                         }
                                                         LogMsg = scripterPreislisten[l.Id].LogMsg;
                                                     }
@@ -952,8 +952,8 @@ namespace SystemDienste.Worker
                                             }
                                         }
                                         limiter1++;
-                                    } while ((limiter1 <= TIMERINTERVAL) && (buggerDetected1));
-                                    if (buggerDetected1)
+                                    } while ((limiter1 <= TIMERINTERVAL) && (preiseGeaendert));
+                                    if (preiseGeaendert)
                                     {
                                         Log("Das Automatik-Skript zum Berechnen der Automatik-Preislisten hat eine Rekursion erkannt.\n\nBitte gehen Sie in die Einstellungen der Preislistenverwaltung und entfernen Sie diese.");
                                     }
@@ -963,9 +963,9 @@ namespace SystemDienste.Worker
                                 // passes. It is passed to the scripts as zaehler, so scripts see
                                 // the same counter value across inner passes.
                                 limiterLoop++;
-                            } while ((limiterLoop <= TIMERINTERVAL) && (buggerDetected));
+                            } while ((limiterLoop <= TIMERINTERVAL) && (geaendert));
 
-                            if (buggerDetected)
+                            if (geaendert)
                             {
                                 Log("Das Automatik-Skript zum Berechnen der Automatik-Lager hat eine Rekursion erkannt.\n\nBitte gehen Sie in die Einstellungen der Lagerverwaltung und entfernen Sie diese.");
                             }

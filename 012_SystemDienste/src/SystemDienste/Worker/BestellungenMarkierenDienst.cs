@@ -137,8 +137,8 @@ namespace SystemDienste.Worker
                         // uses the current culture; an unparseable value returns every time and
                         // the work never runs. The new time is stored before the work starts, so a
                         // failing run still waits 900 s (15 min).
-                        DateTime result = DateTime.Parse(Option.LeseOption("Systemdienste.BestellungMarkieren.LetzterLauf", "31-12-1970 00:00:00"));
-                        if (result.AddSeconds(900) > DateTime.UtcNow)
+                        DateTime letzterLauf = DateTime.Parse(Option.LeseOption("Systemdienste.BestellungMarkieren.LetzterLauf", "31-12-1970 00:00:00"));
+                        if (letzterLauf.AddSeconds(900) > DateTime.UtcNow)
                         {
                             return; // Nicht ausführen.. letzer lauf ist 15 Minuten her
                         }

@@ -235,11 +235,11 @@ namespace SystemDienste.Worker
                                 cmdImageExists.Parameters["@pfad"].Value = file;
                                 NpgsqlDataReader rowImageExists = cmdImageExists.ExecuteReader();
                                 DateTime? dbTruncatedDateiDatum = null;
-                                long? dbDateiGroesse = null;
+                                long? dbArtikelId = null;
                                 int iDateiGroesse = 0;
                                 if (rowImageExists.Read())
                                 {
-                                    dbDateiGroesse = Convert.ToInt32(rowImageExists["id_artikel"]);
+                                    dbArtikelId = Convert.ToInt32(rowImageExists["id_artikel"]);
                                     dbTruncatedDateiDatum = Convert.ToDateTime(rowImageExists["datei_datum"]);
                                     iDateiGroesse = Convert.ToInt32(rowImageExists["datei_groesse"]);
                                 }
@@ -255,7 +255,7 @@ namespace SystemDienste.Worker
                                 //Wenn keine ArtikelId gefunden --> Datei wird ggf. aus DB gelöscht
                                 if (artikelId == null)
                                 {
-                                    if (dbDateiGroesse != null)
+                                    if (dbArtikelId != null)
                                     {
                                         if (l.ImportId == "19")
                                         {
@@ -493,21 +493,21 @@ namespace SystemDienste.Worker
                 // file that was not seen, and it is deleted and its article marked changed. This
                 // step reads on connectionMain and writes on connectionTools, so the open reader
                 // does not block the deletes.
-                NpgsqlDataReader cmdFilesDB = new NpgsqlCommand("SELECT id_artikel, datei_pfad FROM std.artikel_bilder WHERE bearbeitet = 0", connectionMain).ExecuteReader();
-                while (cmdFilesDB.Read())
+                NpgsqlDataReader leserVerwaisteBilder = new NpgsqlCommand("SELECT id_artikel, datei_pfad FROM std.artikel_bilder WHERE bearbeitet = 0", connectionMain).ExecuteReader();
+                while (leserVerwaisteBilder.Read())
                 {
                     //Bilderdatei ist nich mehr vorhanden
-                    cmdDeleteImageRecord.Parameters["@pfad"].Value = cmdFilesDB["datei_pfad"];
+                    cmdDeleteImageRecord.Parameters["@pfad"].Value = leserVerwaisteBilder["datei_pfad"];
                     cmdDeleteImageRecord.ExecuteNonQuery();
                     //Layout der Artikelverwaltung anstoßen
                     using (NpgsqlCommand cmd = new NpgsqlCommand("update std.artikel set stand_daten = y42.utc_now() where id = @id", connectionTools))
                     {
-                        cmd.Parameters.AddWithValue("@id", cmdFilesDB["id_artikel"]);
+                        cmd.Parameters.AddWithValue("@id", leserVerwaisteBilder["id_artikel"]);
                         cmd.ExecuteNonQuery();
-                        SimpleLog.Info("BilderDienst Bilddaten gelöscht : stand_daten bei id = " + cmdFilesDB["id_artikel"], true);
+                        SimpleLog.Info("BilderDienst Bilddaten gelöscht : stand_daten bei id = " + leserVerwaisteBilder["id_artikel"], true);
                     }
                 }
-                cmdFilesDB.Close();
+                leserVerwaisteBilder.Close();
             }
             catch (Exception ex)
             {

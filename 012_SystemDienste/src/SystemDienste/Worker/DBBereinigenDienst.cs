@@ -142,8 +142,8 @@ namespace SystemDienste.Worker
                         // A far-past default lets the first run proceed. An unparseable stored
                         // value makes every run return here. The time is written before the work,
                         // so the next run waits 7200 s (2 h) even if this one fails.
-                        DateTime result = DateTime.Parse(Option.LeseOption("Systemdienste.DBBereinigen.LetzterLauf", "31-12-1970 00:00:00"));
-                        if (result.AddSeconds(7200) > DateTime.UtcNow)
+                        DateTime letzterLauf = DateTime.Parse(Option.LeseOption("Systemdienste.DBBereinigen.LetzterLauf", "31-12-1970 00:00:00"));
+                        if (letzterLauf.AddSeconds(7200) > DateTime.UtcNow)
                             return; // Nicht ausführen.. letzer lauf ist weniger als 2 Stunden her
                        else
                             Option.SchreibeOption("Systemdienste.DBBereinigen.LetzterLauf", DateTime.UtcNow.ToString());
