@@ -195,9 +195,9 @@ namespace ShopwareConnector.HauptDialog
             {
                 conn.Open();
 
-                using (var readerv1 = new NpgsqlCommand("select id, name from y42.gruppen", conn))
+                using (var cmd = new NpgsqlCommand("select id, name from y42.gruppen", conn))
                 {
-                    using (var reader = readerv1.ExecuteReader())
+                    using (var reader = cmd.ExecuteReader())
                     {
                         while (reader.Read())
                         {

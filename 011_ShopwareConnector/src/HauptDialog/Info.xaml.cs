@@ -63,7 +63,7 @@ namespace ShopwareConnector.HauptDialog
                 conMp.Open();
 
                 // Tabellenname ermitteln
-                var anz = 0;
+                var marktplatzId = 0;
                 // The marketplace id is looked up by shop URL. When no row matches, ExecuteScalar
                 // gives null, which Convert turns into id 0.
                 using (var myCommand = new NpgsqlCommand($"select id from std.marktplaetze where import_id = @url", conMp))
@@ -71,43 +71,43 @@ namespace ShopwareConnector.HauptDialog
                     try
                     {
                         myCommand.Parameters.AddWithValue("@url", Settings.ShopURL);
-                        anz = Convert.ToInt32(myCommand.ExecuteScalar());
+                        marktplatzId = Convert.ToInt32(myCommand.ExecuteScalar());
                     }
                     catch { return; }
                 }
 
                 // The id selects a per-marketplace table, padded to five digits. For example, id
                 // 42 gives mpm.marktplaetze_matching_00042.
-                var tabellen = "mpm.marktplaetze_matching_" + anz.ToString("00000");
+                var tabelle = "mpm.marktplaetze_matching_" + marktplatzId.ToString("00000");
 
                 // Only rows flagged im_marktplatz = 1 are counted. If a query fails, the method
                 // returns and the later labels keep their previous values.
-                using (var myCommand = new NpgsqlCommand($"select count(*) from {tabellen} where zaltetix_typ='artikel' AND id_marktplatz = @id and im_marktplatz = 1", conMp))
+                using (var myCommand = new NpgsqlCommand($"select count(*) from {tabelle} where zaltetix_typ='artikel' AND id_marktplatz = @id and im_marktplatz = 1", conMp))
                 {
                     try
                     {
-                        myCommand.Parameters.AddWithValue("@id", anz);
+                        myCommand.Parameters.AddWithValue("@id", marktplatzId);
                         var anzArtikel = Convert.ToInt32(myCommand.ExecuteScalar());
                         anz_artikel.Content = anzArtikel.ToString("N0");
                     }
                     catch { return; }
                 }
 
-                using (var myCommand = new NpgsqlCommand($"select count(*) from {tabellen} where zaltetix_typ='artikelbild' AND id_marktplatz = @id and im_marktplatz = 1", conMp))
+                using (var myCommand = new NpgsqlCommand($"select count(*) from {tabelle} where zaltetix_typ='artikelbild' AND id_marktplatz = @id and im_marktplatz = 1", conMp))
                 {
                     try
                     {
-                        myCommand.Parameters.AddWithValue("@id", anz);
+                        myCommand.Parameters.AddWithValue("@id", marktplatzId);
                         var anzArtikelBilder = Convert.ToInt32(myCommand.ExecuteScalar());
                         anz_artikelbilder.Content = anzArtikelBilder.ToString("N0");
                     }
                     catch { return; }
                 }
-                using (var myCommand = new NpgsqlCommand($"select count(*) from {tabellen} where zaltetix_typ='marke' AND id_marktplatz = @id and im_marktplatz = 1", conMp))
+                using (var myCommand = new NpgsqlCommand($"select count(*) from {tabelle} where zaltetix_typ='marke' AND id_marktplatz = @id and im_marktplatz = 1", conMp))
                 {
                     try
                     {
-                        myCommand.Parameters.AddWithValue("@id", anz);
+                        myCommand.Parameters.AddWithValue("@id", marktplatzId);
                         var anzMarken = Convert.ToInt32(myCommand.ExecuteScalar());
                         anz_marken.Content = anzMarken.ToString("N0");
                     }
