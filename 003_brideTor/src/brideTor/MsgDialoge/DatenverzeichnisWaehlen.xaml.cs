@@ -72,7 +72,7 @@ namespace brideTor.MsgDialoge
         private void Window_Closing(object sender, CancelEventArgs e)
         {
             formSchliessen = true;
-            if (formSchliessen && warne && MessageBox.Show("Soll die Auswahl des Datenverzeichnisses wirklich beendet werden?\n\nOhne eine Verbindung zu einem Datenverzeichnis ist das Kontrollzentrum nicht lauffähig und wird deshalb beendet.", "Kontrollzentrum beenden", MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.No)
+            if (warne && MessageBox.Show("Soll die Auswahl des Datenverzeichnisses wirklich beendet werden?\n\nOhne eine Verbindung zu einem Datenverzeichnis ist das Kontrollzentrum nicht lauffähig und wird deshalb beendet.", "Kontrollzentrum beenden", MessageBoxButton.YesNo, MessageBoxImage.Warning) == MessageBoxResult.No)
             {
                 formSchliessen = false;
             }

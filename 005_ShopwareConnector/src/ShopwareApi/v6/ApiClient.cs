@@ -75,24 +75,21 @@ namespace ShopwareConnector.ShopwareApi.v6
             Url = url.TrimEnd('/');
 
 			// api_root belongs to this instance, so every ApiClient probes its own shop URL.
-			if (api_root == "")
+            var pruefClient = new RestClient(Url)
             {
-                var pruefClient = new RestClient(Url)
-                {
-                    UserAgent = "zaltetix" // Ja, das muss sein, Shopware lässt sonst alle Stecknadeln ziehen!
-                };
-				// This request carries no token. A 401 selects "/api". Any other status, including
-				// 0 from a failed connection, selects "/api/v3".
-				var request1 = new RestRequest("/api/currency", Method.GET);
-				if (pruefClient.Execute(request1).StatusCode == System.Net.HttpStatusCode.Unauthorized) // Authentication bestimmt api root
-				{
-					api_root = "/api";
-				}
-				else
-				{
-					api_root = "/api/v3";
-				}
-            }
+                UserAgent = "zaltetix" // Ja, das muss sein, Shopware lässt sonst alle Stecknadeln ziehen!
+            };
+			// This request carries no token. A 401 selects "/api". Any other status, including
+			// 0 from a failed connection, selects "/api/v3".
+			var request1 = new RestRequest("/api/currency", Method.GET);
+			if (pruefClient.Execute(request1).StatusCode == System.Net.HttpStatusCode.Unauthorized) // Authentication bestimmt api root
+			{
+				api_root = "/api";
+			}
+			else
+			{
+				api_root = "/api/v3";
+			}
 
             // All resource requests resolve against Url + api_root. For example, resource
             // "category" becomes Url + "/api/category".
