@@ -191,5 +191,33 @@ namespace Tests.SelectlineConnector
                 Datenbank.Wert("delete from std.bestellpositionen where id_bestellung = @b", ("@b", idBestellung));
             }
         }
+
+        /// <summary>
+        /// Eine Bestellung ohne Rechnungsadresse und eine nur mit Positionen anderer Module übergeht der Export, ohne
+        /// SelectLine anzusprechen; ihre Positionen bleiben unmarkiert.
+        /// </summary>
+        [Fact]
+        public void Bestellexport_uebergeht_Bestellungen_ohne_Rechnungsadresse_oder_ohne_eigene_Positionen()
+        {
+            long idAdresse = (long)Datenbank.Wert("insert into std.adressen (nachname) values ('Slt-Andere') returning id");
+            long ohneAdresse = (long)Datenbank.Wert("insert into std.bestellungen (marktplatz_bestellt_am) values (now()) returning id");
+            long nurAndere = (long)Datenbank.Wert("insert into std.bestellungen (marktplatz_bestellt_am, id_rechnungsadresse) values (now(), @a) returning id", ("@a", idAdresse));
+            Datenbank.Wert("insert into std.bestellpositionen (id_bestellung, artikel_import_kennung, artikel_nummer, anzahl) " +
+                "values (@o, @k, 'SLT-3', 1), (@n, 'Andere', 'X-2', 1)", ("@o", ohneAdresse), ("@n", nurAndere), ("@k", Kennung));
+            Settings.Belegtypkennung = "R";
+            Settings.BestellungsOptionenNeu = true;
+            Settings.ScriptBestellung = "";
+            Option.SchreibeOption(Kennung + ".ExportBestellungen.LetzterImport", "31-12-1970 00:00:00");
+            try
+            {
+                Rufe(new ExportBestellungen(), "Worker_DoWork", null, null);
+
+                Assert.Equal(0L, Datenbank.Wert("select count(*) from std.bestellpositionen where id_bestellung in (@o, @n) and in_wws_exportiert_am is not null", ("@o", ohneAdresse), ("@n", nurAndere)));
+            }
+            finally
+            {
+                Datenbank.Wert("delete from std.bestellpositionen where id_bestellung in (@o, @n)", ("@o", ohneAdresse), ("@n", nurAndere));
+            }
+        }
     }
 }

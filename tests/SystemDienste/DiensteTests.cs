@@ -93,6 +93,48 @@ namespace Tests.SystemDienste
         }
 
         [Fact]
+        public void ArtikelDienst_uebersetzt_ein_unveraendertes_Skript_nur_einmal()
+        {
+            long lager = Id("insert into std.lager (name, check_daten, hat_automatik, script) values ('SD Einmal', 'e', 1, 'bestand = 1;')");
+            long artikel = Id("insert into std.artikel (artikelnummer, check_daten) values ('SD-E', 'ce')");
+            var dienst = new Dienste().ArtikelDienst;
+            try
+            {
+                EinLauf(dienst);
+                int assemblies = AppDomain.CurrentDomain.GetAssemblies().Length;
+                Datenbank.Wert("update std.artikel set check_daten = 'ce2' where id = @id", ("@id", artikel));
+                EinLauf(dienst);
+
+                Assert.Equal("ce2", Datenbank.Wert("select check_systemdienst from std.artikel where id = @id", ("@id", artikel)));
+                Assert.Equal(assemblies, AppDomain.CurrentDomain.GetAssemblies().Length);
+            }
+            finally
+            {
+                Datenbank.Wert("update std.lager set hat_automatik = 0 where id = @id", ("@id", lager));
+            }
+        }
+
+        [Fact]
+        public void ArtikelDienst_laesst_die_Lager_geaendert_wenn_das_Markieren_der_Artikel_scheitert()
+        {
+            long lager = Id("insert into std.lager (name, check_daten) values ('SD Geaendert', 'g')");
+            Id("insert into std.artikel (artikelnummer, check_daten, check_systemdienst) values ('SD-F', 'cf', 'cf')");
+            Datenbank.Ausfuehren(DB.ConnectionStringAdmin,
+                "create function std.sd_fehler() returns trigger language plpgsql as $$ begin raise exception 'Testfehler'; end $$",
+                "create trigger sd_fehler before update on std.artikel for each row execute function std.sd_fehler()");
+            try
+            {
+                EinLauf(new Dienste().ArtikelDienst);
+            }
+            finally
+            {
+                Datenbank.Ausfuehren(DB.ConnectionStringAdmin, "drop trigger sd_fehler on std.artikel", "drop function std.sd_fehler()");
+            }
+
+            Assert.Equal(DBNull.Value, Datenbank.Wert("select check_systemdienst from std.lager where id = @id", ("@id", lager)));
+        }
+
+        [Fact]
         public void BilderDienst_liest_Bilder_ein_verkleinert_zu_grosse_und_benennt_Nicht_Bilder_um()
         {
             string root = Path.Combine(Datenbank.Datenverzeichnis, "Bilder");

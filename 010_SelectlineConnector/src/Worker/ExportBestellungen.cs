@@ -139,9 +139,10 @@ namespace SelectlineConnector.Worker
                     {
                         return;
                     }
-                    // nur Bestellungen auslesen, bei denen die Positionen noch nicht exportiert wurden.
-                    using (NpgsqlCommand command = new NpgsqlCommand(@"select distinct b.id from std.marktplaetze_bestellungen b, std.marktplaetze_bestellpositionen bp where b.id = bp.id_bestellung and bp.in_wws_exportiert_am IS NULL", connectionMain))
+                    // nur Bestellungen auslesen, bei denen die Positionen dieses Connectors noch nicht exportiert wurden.
+                    using (NpgsqlCommand command = new NpgsqlCommand(@"select distinct b.id from std.marktplaetze_bestellungen b, std.marktplaetze_bestellpositionen bp where b.id = bp.id_bestellung and bp.in_wws_exportiert_am IS NULL and bp.artikel_import_kennung = @aik", connectionMain))
                     {
+                        command.Parameters.AddWithValue("@aik", Settings.ModulKennungOptionen);
 
                         string mandant = Settings.Mandant;
                         NpgsqlDataReader resultSetml = command.ExecuteReader();
@@ -176,7 +177,7 @@ namespace SelectlineConnector.Worker
                             }
                             SelectlineBestellung bestellung = connectionTools.Get<SelectlineBestellung>(resultSetml["id"]);
                             // If no invoice address is set, RechnungsAdresse stays null and the
-                            // customer lookup below throws, which ends the whole run.
+                            // order is skipped below, after the script.
                             if (bestellung.IdRechnungsadresse != null)
                             {
                                 bestellung.RechnungsAdresse = connectionTools.Get<Adresse>(bestellung.IdRechnungsadresse);
@@ -186,9 +187,8 @@ namespace SelectlineConnector.Worker
                                 bestellung.LieferAdresse = connectionTools.Get<Adresse>(bestellung.IdLieferadresse);
                             }
                             // Only positions imported under this connector's module key are loaded
-                            // and later marked as exported. Orders whose remaining positions
-                            // belong to other modules therefore produce documents with no
-                            // positions.
+                            // and later marked as exported, as the query above selects only orders
+                            // that have such positions.
                             bestellung.bestellPositionen = connectionTools.GetList<MarktplatzBestellposition>(@"where id_bestellung = @idb and artikel_import_kennung = @aik", new { idb = bestellung.Id, aik = Settings.ModulKennungOptionen }).AsList();
                             bestellungszaehler++;
                             try
@@ -209,6 +209,13 @@ namespace SelectlineConnector.Worker
                                 Log($"Das CSV-Artikel Skript hat einen Laufzeitfehler verursacht.\n\n{ex.Message}\n\nBitte gehen Sie in die Einstellungen des SelectlineConnectors und bearbeiten Sie es dort.");
                             }
 
+
+                            // Without an invoice address no customer can be looked up or created.
+                            // The order stays unmarked and the run goes on with the next one.
+                            if (bestellung.RechnungsAdresse == null)
+                            {
+                                continue;
+                            }
 
                             conn.Open();
 
@@ -301,10 +308,9 @@ namespace SelectlineConnector.Worker
 
                             if (kundenVorhanden == 0 || Settings.BestellungsOptionenNeu)
                             {
-                                // MAX on a text column compares strings, not numbers, so "K9"
-                                // ranks above "K10" and the next number is derived from "K9". If
-                                // the table is empty this returns null and Regex.Match throws.
-                                string maxkuerzelstring = conn.QuerySingle<string>("SELECT MAX(Nummer) as nummer FROM KUNDEN");
+                                // The numbers are text, so the longest one ranks first and "K10"
+                                // comes before "K9". An empty table starts from "0".
+                                string maxkuerzelstring = conn.QuerySingleOrDefault<string>("SELECT TOP 1 Nummer FROM KUNDEN ORDER BY LEN(Nummer) DESC, Nummer DESC") ?? "0";
                                 string pattern = @"\d+";
                                 Match match = Regex.Match(maxkuerzelstring, pattern);
                                 // A highest number without any digit skips this order entirely.
@@ -385,16 +391,13 @@ namespace SelectlineConnector.Worker
                                 OlePos bp = orderRaw.CreatePos("A");                                    // jede Bestellposition ….
                                 bp.SetEingabeMenge(item.Anzahl.ToString());
                                 bp.SetArtikel(item.ArtikelNummer);                                  // ArtikelNr
-                                // Item.Preis is divided by 1.16 to get the net unit price,
-                                // whatever MwSatz is; for example a gross 11.60 becomes 10.00.
-                                // Positions with any other tax rate still get this same divisor,
-                                // so the net price and the tax percent set next are independent of
-                                // each other.
-                                bp.SetEinzelPreis(Convert.ToDouble(item.Preis)/1.16);
+                                // Item.Preis is divided by 1 plus the position's tax rate to get
+                                // the net unit price; for example a gross 11.90 at 19 becomes 10.00.
+                                bp.SetEinzelPreis(Convert.ToDouble(item.Preis) / (1 + Convert.ToDouble(item.MwSatz) / 100));
                                 
-                                // MwSatz is treated as a fraction and scaled to a percent, for
-                                // example 0.19 becomes 19.
-                                bp.SetSteuerProzent(Convert.ToDouble(item.MwSatz * 100));                        // MwSt setzen
+                                // MwSatz is stored as a percent by the order importers, for
+                                // example 19.
+                                bp.SetSteuerProzent(Convert.ToDouble(item.MwSatz));                        // MwSt setzen
                                 // Save(j) uses the running counter, which starts at 1 for the
                                 // first position and rises by one per position. Two positions
                                 // saved with the same number would replace each other, so j must

@@ -39,6 +39,11 @@ namespace SystemDienste.Worker
         {
             get; set;
         } = "";
+        /// <summary>
+        /// Compiled scripts by their source text. Each compilation loads an assembly that is never
+        /// unloaded, so an unchanged script is compiled only once and reused in later runs.
+        /// </summary>
+        private readonly Dictionary<string, dynamic> uebersetzteSkripte = new Dictionary<string, dynamic>();
         // -------------------------------------------------------------------------------
         public ArtikelDienst()
         {
@@ -149,8 +154,8 @@ namespace SystemDienste.Worker
             {
                 if (Convert.ToInt32(sh.ExecuteScalar()) > 0)
                 {
-                    // If marking the articles fails, the error is only logged inside the call, and
-                    // the warehouse markers are still reset here.
+                    // If marking the articles fails, the error is passed on and the warehouse
+                    // markers stay as they are, so the next run tries again.
                     SetzeArtikelAufNeuBerechnen();
                     using (var shu = new NpgsqlCommand("update std.lager set check_systemdienst = check_daten", connectionMain))
                     {
@@ -219,7 +224,17 @@ namespace SystemDienste.Worker
             catch (Exception ex)
             {
                 SimpleLog.Log(ex);
+                throw;
             }
+        }
+        private dynamic LadeSkript(string code)
+        {
+            if (!uebersetzteSkripte.TryGetValue(code, out dynamic skript))
+            {
+                skript = CSScript.Evaluator.LoadCode(code);
+                uebersetzteSkripte[code] = skript;
+            }
+            return skript;
         }
         private void HandleArtikel()
         {
@@ -273,7 +288,7 @@ namespace SystemDienste.Worker
                                     {
                                         if (l.HatAutomatik == 1)
                                         {
-                                            scripterLager[l.Id] = CSScript.Evaluator.LoadCode(@"
+                                            scripterLager[l.Id] = LadeSkript(@"
             using System;
             using System.Runtime;
             using System.Collections.Generic;
@@ -477,7 +492,7 @@ namespace SystemDienste.Worker
                                     {
                                         if (pl.HatAutomatik == 1)
                                         {
-                                            scripterPreislisten[pl.Id] = CSScript.Evaluator.LoadCode(@"
+                                            scripterPreislisten[pl.Id] = LadeSkript(@"
             using System;
             using System.Runtime;
             using System.Collections.Generic;
